@@ -22,6 +22,16 @@ public static partial class ErrorLog {
     /// <summary>Ersetzt bekannte Build-Wurzeln durch .\\ sodass nur Quellcode übrig bleibt.</summary>
     public static string StripBuildPaths(string text) => BuildRoot().Replace(text, ".\\");
 
+    /// <summary>Die error.log im Datenordner, für Core und App gleich.</summary>
+    public static string LogPath => Path.Combine(AppPaths.DataDir, "error.log");
+
+    /// <summary>Hängt einen Eintrag an die error.log an; ein Log wirft nie.</summary>
+    public static void Log(string? message, Exception? ex) {
+        if (message == null && ex == null) return;
+        try { File.AppendAllText(LogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {message}{(message != null && ex != null ? ": " : "")}{ex}\n\n"); }
+        catch { }
+    }
+
     /// <summary>Bereinigt die Datei auf der Platte.</summary>
     public static void CleanFile(string path) {
         // Cleaning a log must never throw, so any failure leaves the file as it was.

@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using Dapper;
 using ZALNEVIK.Core.Library;
+using ZALNEVIK.Core.Search;
 using ZALNEVIK.Core.Midi;
 using Microsoft.Data.Sqlite;
 

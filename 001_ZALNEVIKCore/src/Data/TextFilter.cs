@@ -2,6 +2,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using ZALNEVIK.Core.Library;
+using ZALNEVIK.Core.Search;
 namespace ZALNEVIK.Core.Data;
 /// <summary>Accent- and case-insensitive word matching for library search: diacritics are stripped
 /// and text is split into alphanumeric words.</summary>

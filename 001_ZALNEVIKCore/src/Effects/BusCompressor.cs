@@ -37,7 +37,7 @@ public sealed class BusCompressor
     public BusCompressor(int rate)
     {
         _rate = rate;
-        _rms = Core.Dsp.Coefficient(MeterSmoothingMs, _rate);
+        _rms = Dsp.Coefficient(MeterSmoothingMs, _rate);
         // Defaults match MasterCompressorSettings until the first Set arrives.
         _threshold = -18; _knee = 6;
     }
@@ -53,14 +53,14 @@ public sealed class BusCompressor
 
     public void Set(MasterCompressorSettings s)
     {
-        _attack = Core.Dsp.Coefficient(s.AttackMs, _rate);
-        _release = Core.Dsp.Coefficient(s.ReleaseMs, _rate);
+        _attack = Dsp.Coefficient(s.AttackMs, _rate);
+        _release = Dsp.Coefficient(s.ReleaseMs, _rate);
         _threshold = s.ThresholdDb;
         // A ratio below 1 is treated as 1, which gives a slope of 0 and no compression. A ratio of
         // 2.5 gives a slope of 0.6, so 10 dB over the threshold is reduced by 6 dB above the knee.
         _slope = 1 - 1 / Math.Max(1, s.Ratio);
         _knee = s.KneeDb;
-        _makeup = Core.Dsp.DbToGain(s.MakeupDb);
+        _makeup = Dsp.DbToGain(s.MakeupDb);
     }
 
     /// <summary>Drop the state: a ride in does not start from an old peak.</summary>
@@ -73,7 +73,7 @@ public sealed class BusCompressor
 
     /// <summary>The gain reduction for a detector level, in dB. 0 below the knee.</summary>
     public double Reduction(double levelDb) =>
-        Core.Dsp.CompressorReduction(levelDb, _threshold, _slope, _knee);
+        Dsp.CompressorReduction(levelDb, _threshold, _slope, _knee);
 
     /// <summary>
     /// Fill <paramref name="gains"/> with one gain per interleaved frame of the
@@ -112,7 +112,7 @@ public sealed class BusCompressor
             // exactly 0.
             if (_reduction < 1e-4f) _reduction = 0;
             if (_reduction > maxReduction) maxReduction = _reduction;
-            gains[i] = _reduction == 0 ? _makeup : _makeup * Core.Dsp.DbToGain(-_reduction);
+            gains[i] = _reduction == 0 ? _makeup : _makeup * Dsp.DbToGain(-_reduction);
         }
 
         // The shared meter is written once per block, not per frame.

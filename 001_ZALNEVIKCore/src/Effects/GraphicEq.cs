@@ -99,7 +99,7 @@ public sealed class GraphicEq
         _highCutOn = highOn;
 
         // The volume target, not the level: it then glides here (Process).
-        _levelTarget = Core.Dsp.DbToGain(s.LevelDb);
+        _levelTarget = Dsp.DbToGain(s.LevelDb);
     }
 
     public void Reset()

@@ -90,7 +90,7 @@ public sealed class LibraryScanner
 					// Adding or removing a .cdg or .lrc beside an untouched audio file re-analyzes
 					// it.
 					if (index.TryGetValue(audio, out var known)
-						&& known.Size == size && known.MTime == mtime
+						&& known.Size == size && known.Mtime == mtime
 						&& SamePath(known.CdgPath, cand.CdgPath) && SamePath(known.LrcPath, cand.LrcPath))
 					{
 						wasUnchanged = true;
@@ -106,7 +106,7 @@ public sealed class LibraryScanner
 				{
 					// One unreadable file must not abort the scan - everything re-checks on disk at play time.
 					Interlocked.Increment(ref errors);
-					App.Log("scan skipped " + audio, ex);
+					ErrorLog.Log("scan skipped " + audio, ex);
 				}
 				// Set only after the try, so each file bumps at most one counter, and an errored
 				// file bumps none.
@@ -216,7 +216,7 @@ public sealed class LibraryScanner
 		var ext = MidiLyrics.Extract(midi);
 		return new SongRecord(
 			cand.AudioPath, null, null,
-			ext.Items.Count > 0 ? SongKind.Midi : SongKind.None,
+			ext.Items.Count > 0 ? SongKind.Kar : SongKind.None,
 			ext.Artist, ext.Title ?? "",
 			midi.DurationMs + 1500,
 			size, mtime, ContentKey(data, default, size));

@@ -4,15 +4,6 @@ using System.Text.Json.Serialization;
 
 namespace ZALNEVIK.Core.Presentations;
 
-public enum SlideKind { Photo, Video, Message }
-
-/// <summary>Movimento di pan o zoom di una foto, oppure niente.</summary>
-public enum SlideMotion
-{
-    None, PanRight, PanLeft, PanUp, PanDown, ZoomIn, ZoomOut,
-    ZoomInRight, ZoomInLeft, ZoomInDown, ZoomInUp, ZoomOutRight, ZoomOutLeft
-}
-
 /// <summary>
 /// Una sola diapositiva della presentazione.
 /// </summary>

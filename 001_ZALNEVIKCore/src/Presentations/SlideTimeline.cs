@@ -361,7 +361,7 @@ public static class SlideTimeline
                 ? Target(slides[hi], music, hi, null) : music.EndMs;
 
             var photos = Enumerable.Range(lo, hi - lo)
-                .Where(i => slides[i].Kind == SlideKind.Text && !slides[i].Locked)
+                .Where(i => slides[i].Kind == SlideKind.Photo && !slides[i].Locked)
                 .ToList();
             if (photos.Count > 0)
             {

@@ -25,7 +25,7 @@ public static class TimelineEdit
             // A locked slide's start cannot move, so a grab near it drags the previous slide's end
             // instead.
             if (own && i > 0) return (i - 1, TimelineGrip.End);
-            return (i, slides[i].Locked ? TimelineGrip.None : TimelineGrip.Title);
+            return (i, slides[i].Locked ? TimelineGrip.None : TimelineGrip.Body);
         }
         // Past the last slide, a point within tolerance of the end still grabs her end.
         long last = EdgeAt(layout, count);

@@ -170,12 +170,12 @@ public sealed class QuizRepository
         public int Correct { get; init; }
 
         /// <summary>
-        /// An unknown kind text falls back to Audio instead of failing the whole read.
+        /// An unknown kind text falls back to Other instead of failing the whole read.
         /// </summary>
         public QuizRow ToRow() => new()
         {
             Id = Id, ItemId = ItemId,
-            Kind = Enum.TryParse(KindText, out QuizKind kind) ? kind : QuizKind.Audio,
+            Kind = Enum.TryParse(KindText, out QuizKind kind) ? kind : QuizKind.Other,
             Lyrics = Lyrics, StartMs = StartMs, Question = Question, Sentence = Sentence,
             Options = JsonSerializer.Deserialize<List<string>>(OptionsJson) ?? [],
             Correct = Correct,
