@@ -1,4 +1,3 @@
-using ZALNEVIK.Audio.Fx;
 using ZALNEVIK.Audio.Midi;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;

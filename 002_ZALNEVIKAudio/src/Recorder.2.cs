@@ -85,7 +85,7 @@ public sealed class Recorder : IDisposable
         _busWithoutVoice = route.BusWithoutVoice;
         if (route.UseVoice) _voice = voice;
 
-        bool fromBus = _kind is RecordingKind.Bus or RecordingKind.BusAndMic;
+        bool fromBus = _kind is RecordingKind.Player or RecordingKind.Mix;
         if (_voice is { } processor)
         {
             _captureRate = processor.SampleRate;
@@ -94,7 +94,7 @@ public sealed class Recorder : IDisposable
             _micLatencyMs = (processor.InputLatencyMs ?? _micLatencyMs) + processor.ProcessingLatencyMs;
             processor.Processed += OnVoice;
         }
-        else if (_kind != RecordingKind.Bus)
+        else if (_kind != RecordingKind.Player)
         {
             bool loopback = _source.Kind == RecordingKind.Loopback;
             var device = AudioDevices.Resolve(_source.DeviceId, loopback ? DataFlow.Render : DataFlow.Capture);
@@ -170,8 +170,8 @@ public sealed class Recorder : IDisposable
         bool karaoke = voiceOutput == VoiceOutput.Karaoke;
         return requested switch
         {
-            RecordingKind.Bus when karaoke => new RecordingRoute(RecordingKind.BusAndMic, true, true),
-            RecordingKind.BusAndMic when voiceOutput.HasValue && sameMic => new RecordingRoute(RecordingKind.BusAndMic, true, karaoke),
+            RecordingKind.Player when karaoke => new RecordingRoute(RecordingKind.Mix, true, true),
+            RecordingKind.Mix when voiceOutput.HasValue && sameMic => new RecordingRoute(RecordingKind.Mix, true, karaoke),
             RecordingKind.Input when voiceOutput.HasValue && sameMic => new RecordingRoute(RecordingKind.Input, true, false),
             _ => new RecordingRoute(requested, false, false)
         };
@@ -198,7 +198,7 @@ public sealed class Recorder : IDisposable
     {
         try
         {
-            var aligner = _kind == RecordingKind.BusAndMic
+            var aligner = _kind == RecordingKind.Mix
                 ? new StreamAligner(_captureRate, SampleRate, _micLatencyMs)
                 : null;
             var pending = new List<float>();
@@ -274,7 +274,7 @@ public sealed class Recorder : IDisposable
                 }
                 // Only sources that need a device or voice input fail after 5 seconds with no
                 // data; a bus recording never does.
-                if (!stopping && _kind != RecordingKind.Bus && !gotInput && clock.Elapsed > NoInputTimeout)
+                if (!stopping && _kind != RecordingKind.Player && !gotInput && clock.Elapsed > NoInputTimeout)
                     throw new NoAudioInputException(_kind == RecordingKind.Loopback);
                 if (stopping) break;
                 Thread.Sleep(20);

@@ -4,9 +4,9 @@ namespace ZALNEVIK.Audio;
 public enum RecordingKind
 {
     /// <summary>Il mix in uscita del programma.</summary>
-    Bus,
+    Player,
     /// <summary>Il mix in uscita insieme al microfono.</summary>
-    BusAndMic,
+    Mix,
     /// <summary>Il microfono o l'ingresso audio.</summary>
     Input,
     /// <summary>L'audio di sistema intero, catturato in loopback.</summary>

@@ -111,7 +111,7 @@ public sealed class VoiceProcessor : IDisposable
         Detach();
         _engine = engine;
         if (Output == VoiceOutput.None) { engine.Voice = this; return; }
-        if (Output == VoiceOutput.Engine)
+        if (Output == VoiceOutput.Karaoke)
         {
             // Same clock as the engine, so a fixed 100 ms block replaces the resampling live
             // buffer; SampleRate / 10 is 4,800 frames at 48 kHz.
@@ -149,9 +149,9 @@ public sealed class VoiceProcessor : IDisposable
             // ASIO input: driver input latency, chain, then either engine output latency or the
             // dedicated buffer plus live buffer.
             if (src != null) return (src.InputLatencyMs ?? 0)
-                + _chain.LatencyMs + (Output == VoiceOutput.Engine ? src.OutputLatencyMs ?? 0 : BufferMs + (_live?.LatencyMs ?? 0));
+                + _chain.LatencyMs + (Output == VoiceOutput.Karaoke ? src.OutputLatencyMs ?? 0 : BufferMs + (_live?.LatencyMs ?? 0));
             double bus = BufferMs;
-            if (Output == VoiceOutput.Engine && _engine != null)
+            if (Output == VoiceOutput.Karaoke && _engine != null)
                 bus = Math.Max(0, _engine.Bus.FramesRendered - _engine.HeardFrames) * 1000.0 / _engine.Format.SampleRate;
             return BufferMs + _chain.LatencyMs + (_live?.LatencyMs ?? 0) + bus;
         }

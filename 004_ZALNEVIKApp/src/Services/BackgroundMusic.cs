@@ -125,7 +125,7 @@ public sealed partial class BackgroundMusic : ObservableObject
         if (song is null) { _playing = false; return; }
         var old = Current; _current = index;
         PlayCurrent(song, FadeInMs);
-        if (old.IsPlaying) old.FadeTo(0, FadeInMs, stopAtEnd: true);
+        if (old.IsPlaying) old.FadeTo(0, FadeInMs, pauseWhenDone: true);
         _watch.Start();
     }
 
@@ -142,7 +142,7 @@ public sealed partial class BackgroundMusic : ObservableObject
         if (!_playing) return;
         _playing = false; _nextReady = false; NowPlaying = null;
         // Only decks still sounding get the fade; each stops itself when the fade completes.
-        foreach (var d in Decks) if (d.IsPlaying) d.FadeTo(0, FadeOutMs, stopAtEnd: true, false);
+        foreach (var d in Decks) if (d.IsPlaying) d.FadeTo(0, FadeOutMs, pauseWhenDone: true, false);
     }
 
     private void PlayCurrent(SongListItem song, int fadeInMs)
@@ -234,7 +234,7 @@ public sealed partial class BackgroundMusic : ObservableObject
         var old = Current;
         _current = 1 - _current;
         PlayCurrent(song, ms);
-        old.FadeTo(0, ms, stopAtEnd: true);
+        old.FadeTo(0, ms, pauseWhenDone: true);
     }
 
     /// <summary>

@@ -546,7 +546,7 @@ public sealed partial class PlayerService : ObservableObject, IDisposable
     {
         FinishMix();
         if (!Deck.IsPlaying) return;
-        Deck.FadeTo(0f, _settings().FadeOutSeconds * 1000, stopWhenDone: true);
+        Deck.FadeTo(0f, _settings().FadeOutSeconds * 1000, pauseWhenDone: true);
         _fadingOut = true;
     }
 

@@ -70,8 +70,8 @@ public sealed partial class VoiceFxService : ObservableObject, System.IDisposabl
     {
         var s = _settings();
         // The key covers only what needs a reopen. The output device counts only when the kind is
-        // "Device", so changing it while on Pipe or None causes no restart. Example:
-        // "mic|0|Pipe||40".
+        // "Device", so changing it while on Karaoke or None causes no restart. Example:
+        // "mic|0|Karaoke||40".
         var config = string.Join("|",
             s.VoiceFxInputDeviceId, s.VoiceFxInputChannel, s.VoiceFxOutputKind,
             s.VoiceFxOutputKind == "Device" ? s.VoiceFxOutputDeviceId : null, s.VoiceFxBufferMs);
@@ -210,13 +210,13 @@ public sealed partial class VoiceFxService : ObservableObject, System.IDisposabl
     }
 
     /// <summary>
-    /// Null or unknown values fall back to Pipe.
+    /// Null or unknown values fall back to Karaoke.
     /// </summary>
     static VoiceOutput ParseOutput(string? kind) => kind switch
     {
         "Device" => VoiceOutput.Device,
         "None" => VoiceOutput.None,
-        _ => VoiceOutput.Pipe,
+        _ => VoiceOutput.Karaoke,
     };
 
     public void Dispose()
