@@ -231,7 +231,7 @@ public sealed partial class PresentationRunner : ObservableObject
         IsRunning = true;
         if (!Silent)
             // From the song the music map puts at "start".
-            await _player.PlayAsync(_songs, from?.Index ?? 0, _rows, pitch: true, skipCount: true, seekMs: from is { } f ? (long)f.Start : null, mix: false);
+            await _player.PlayAsync(_songs, from?.Index ?? 0, _rows, autoAdvance: true, presentation: true, startMs: from is { } f ? (long)f.SongMs : null, cue: false);
     }
 
     /// <summary>The track running under these slides is still the edited one.</summary>
@@ -389,7 +389,7 @@ public sealed partial class PresentationRunner : ObservableObject
                 Silent = SilentPaused = false;
                 // The song is restarted through PlayAsync, seeking into it; the returned task is
                 // not awaited.
-                _player.PlayAsync(_songs, file, _rows, pitch: true, skipCount: true, seekMs: (long)offset, mix: false);
+                _player.PlayAsync(_songs, file, _rows, autoAdvance: true, presentation: true, startMs: (long)offset, cue: false);
             }
         }
         else if (!Silent)
@@ -423,6 +423,9 @@ public sealed partial class PresentationRunner : ObservableObject
     /// <summary>The show's running time.</summary>
     public long Elapsed => _elapsedBase + _clock.ElapsedMilliseconds;
 
+    /// <summary>Raised on every clock tick, for the cursor and the motion preview.</summary>
+    public event EventHandler? ElapsedChanged;
+
     private bool _stopping;
 
     // The running time after which the output fades out; 0 when none is set.
@@ -432,6 +435,7 @@ public sealed partial class PresentationRunner : ObservableObject
 
     private async void OnTick()
     {
+        ElapsedChanged?.Invoke(this, EventArgs.Empty);
         if (!IsRunning)
             return;
         // While the player is loading the clock holds, so the slides do not run ahead of music
@@ -531,7 +535,7 @@ public sealed partial class PresentationRunner : ObservableObject
         // The player's position is unsettled right after a song start, so drift correction waits a
         // second.
         _noSyncBefore = Elapsed + 1000;
-        _player.PlayAsync(_songs, file, _rows, pitch: true, skipCount: true, seekMs: (long)offset, mix: false);
+        _player.PlayAsync(_songs, file, _rows, autoAdvance: true, presentation: true, startMs: (long)offset, cue: false);
     }
 
     // Plays or pauses the clip (and its audio) with the show, and keeps it on the clock.

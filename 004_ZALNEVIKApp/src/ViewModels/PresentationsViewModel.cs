@@ -49,15 +49,16 @@ public sealed partial class PresentationsViewModel : ObservableObject
     private readonly Stopwatch _motionClock;
 
     public PresentationsViewModel(PresentationRepository repo, PresentationBackup backup,
-        PlaylistRepository playlists, SongMetaRepository meta, AppSettings settings)
+        PlaylistRepository playlists, SongMetaRepository meta, AppSettings settings,
+        IDialogs dialogs, Dispatcher dispatcher, PresentationRunner runner)
     {
         _repo = repo;
         _backup = backup;
         _playlists = playlists;
         _meta = meta;
         _settings = settings;
-        _dialogs = Services.Dialogs;
-        Runner = new PresentationRunner();
+        _dialogs = dialogs;
+        Runner = runner;
         Presentations = new ObservableCollection<PresentationInfo>();
         Playlists = new ObservableCollection<PlaylistInfo>();
         Slides = new ObservableCollection<SlideViewModel>();
@@ -996,7 +997,7 @@ public sealed partial class PresentationsViewModel : ObservableObject
         var model = slide.Model;
         // An explicit end wins; otherwise the measured length is used if known, and with neither
         // the end stays open.
-        if (endMs ?? (model.VideoLengthMs > 0 ? model.VideoLengthMs : (long?)null) is { } end)
+        if ((endMs ?? (model.VideoLengthMs > 0 ? model.VideoLengthMs : (long?)null)) is { } end)
             SlideTimeline.TrimVideo(Data, _music, index, startMs, end);
         else
         {

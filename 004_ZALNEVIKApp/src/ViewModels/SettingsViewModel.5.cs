@@ -9,7 +9,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 {
     // ------------------------------------------------------------------ tipi interni
 
-    public sealed record LanguageChoice(string Code, string Name);
+    public sealed partial record LanguageChoice(string Code, string Name);
     public sealed record DeviceChoice(string Id, string Name);
 
     public sealed partial class ShortcutRow : ObservableObject

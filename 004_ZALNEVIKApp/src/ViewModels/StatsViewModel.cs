@@ -175,7 +175,7 @@ public sealed partial class StatsViewModel : ObservableObject
         }
         var targets = Present(Targets(selected));
         if (targets.Count > 0)
-            _player.PlayAsync(targets, 0, persist: true);
+            _player.PlayAsync(targets, 0);
     }
 
     /// <summary>Riproduce i brani presenti della lista nell'ordine della classifica, a partire
@@ -187,7 +187,7 @@ public sealed partial class StatsViewModel : ObservableObject
         // player; a song that is itself missing gives -1 and nothing plays.
         var index = songs.IndexOf(stat.Song);
         if (index >= 0)
-            _player.PlayAsync(songs, index, persist: true);
+            _player.PlayAsync(songs, index);
     }
 
     /// <summary>Aggiunge a una playlist i brani selezionati (o tutta la lista).</summary>
