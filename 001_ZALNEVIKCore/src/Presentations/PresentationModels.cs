@@ -46,6 +46,9 @@ public sealed class Slide
     public int? DuckPercent { get; set; }
 
     public bool IsFile => Kind != SlideKind.Message;
+    /// <summary>Vale almeno una delle impostazioni proprie della slide.</summary>
+    public bool IsCustomized => LyricsArea is not null || LyricsLines is not null || Scrolling is not null
+        || BoxOpacity is not null || FadeMs is not null || DuckPercent is not null;
     public string DisplayName => IsFile
         ? System.IO.Path.GetFileName(Path ?? "")
         : (Text ?? "").Split('\n')[0].Trim();
