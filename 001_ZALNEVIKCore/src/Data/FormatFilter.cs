@@ -6,6 +6,7 @@ public enum FormatFilter
     All,
     Audio,
     Midi,
+    Video,
 }
 
 /// <summary>

@@ -269,6 +269,8 @@ public sealed partial class SongRepository
         if (q.NotWorking == NotWorkingFilter.OnlyNotWorking) where.Add("COALESCE(m.not_working, 0) = 1");
         if (q.Format == FormatFilter.Midi) where.Add(MidiFile.SqlCondition("s.path"));
         if (q.Format == FormatFilter.Audio) where.Add("NOT " + MidiFile.SqlCondition("s.path"));
+        if (q.Format == FormatFilter.Audio) where.Add("NOT " + VideoFile.SqlCondition("s.path"));
+        if (q.Format == FormatFilter.Video) where.Add(VideoFile.SqlCondition("s.path"));
         if (q.Folder != null) where.Add(FolderCondition(q.Folder, q.IncludeSubfolders, p, "f"));
 
         if (where.Count > 0) sql.Append(" WHERE ").AppendJoin(" AND ", where);

@@ -12,7 +12,7 @@ public static class PresentationExport
     public static long AudioFramesBefore(int videoFrame) => videoFrame * (long)SampleRate / 30;
 
     /// <summary>Durata stimata della resa in millisecondi, conto alla rovescia compreso.</summary>
-    public static long EstimateMs(long slidesMs, long musicMs, long stopAfterMs, bool countdown, int countdownSeconds)
+    public static long EstimateMs(long slidesMs, long musicMs, long stopAfterMs, bool countdown, int countdownSeconds = 5)
         => PresentationTiming.EndMs(slidesMs, musicMs, stopAfterMs) + (countdown ? countdownSeconds * 1000L : 0);
 
     /// <summary>0–99: il 100 % non si mostra prima della fine.</summary>

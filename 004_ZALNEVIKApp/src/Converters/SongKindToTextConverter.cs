@@ -16,13 +16,13 @@ public sealed class SongKindToTextConverter : IValueConverter
         value is SongKind kind
             ? kind switch
             {
-                SongKind.Syllable => "SYLT",
-                SongKind.Lrc or SongKind.Synchronized or SongKind.ClassicLrc => "LRC",
-                SongKind.Plain => "TXT",
+                SongKind.Sylt => "SYLT",
+                SongKind.UsltLrc or SongKind.Lyrics3 or SongKind.LrcFile => "LRC",
+                SongKind.UsltPlain => "TXT",
                 SongKind.Cdg => "CDG",
-                SongKind.ProKaraoke => "KAR",
-                SongKind.Khinsider => "KFN",
-                SongKind.AudioMp3 => "MP3",
+                SongKind.Kar => "KAR",
+                SongKind.Kfn => "KFN",
+                SongKind.Mkf => "MP3",
                 SongKind.Video => "MP4",
                 _ => "—",
             }

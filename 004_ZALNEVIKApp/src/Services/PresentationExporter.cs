@@ -411,7 +411,7 @@ public sealed partial class SlideFrame : CommunityToolkit.Mvvm.ComponentModel.Ob
         if (IsVideo)
             VideoMs = Slide.VideoStartMs + Math.Clamp(elapsed - StartMs, 0L, Math.Min(SpanMs, PieceMs));
         // Motion needs a positive span, since the span is the divisor of the progress fraction.
-        if (Slide.Motion == Core.Presentations.PresentationMotion.None || IsVideo || SpanMs <= 0)
+        if (Slide.Motion == Core.Presentations.SlideMotion.None || IsVideo || SpanMs <= 0)
             return;
         var (scale, dxf, dyf) = Core.Presentations.PresentationLayout.Motion(
             Slide.Motion, (double)(elapsed - StartMs) / SpanMs);

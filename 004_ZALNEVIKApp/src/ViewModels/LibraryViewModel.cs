@@ -292,7 +292,7 @@ public sealed partial class LibraryViewModel : ObservableObject
     private SongQuery BuildQuery() => new(
         SearchText,
         OnlyWithLyrics,
-        ListFilter switch { 1 or 5 or 9 => NotWorkingFilter.NotWorking, 2 or 6 or 10 => NotWorkingFilter.Working, _ => NotWorkingFilter.All },
+        ListFilter switch { 1 or 5 or 9 => NotWorkingFilter.OnlyNotWorking, 2 or 6 or 10 => NotWorkingFilter.OnlyWorking, _ => NotWorkingFilter.All },
         ListFilter switch { 4 or 5 or 6 => FormatFilter.Audio, 8 or 9 or 10 => FormatFilter.Video, _ => FormatFilter.All },
         false,
         ListLimit,
@@ -494,7 +494,7 @@ public sealed partial class LibraryViewModel : ObservableObject
         // Progress reports reach the dispatcher after a delay. Once IsScanning is false, a late
         // report must not turn the progress bar back on.
         if (!IsScanning) return; // la scansione è finita mentre l'avviso andava al dispatcher: non si rimette la barra
-        if (p.Phase == ScanPhase.Discovering)
+        if (p.Phase == ScanPhase.Enumerating)
         {
             ScanIndeterminate = true;
             Status = prefix + L.T("Ricerca dei file: {0} trovati", p.Processed.ToString("N0"));

@@ -301,7 +301,7 @@ public sealed partial class MainViewModel : ObservableObject
         _saveSettings();
     }
 
-    public string ChordsCaption => WithShortcut(L.T("ACCORDI"), nameof(ShortcutAction.Chords));
+    public string ChordsCaption => WithShortcut(L.T("ACCORDI"), nameof(Shortcuts.Chords));
 
     /// <summary>Enlarge or reduce the font — the live scale when lyrics are shown only on this computer.</summary>
     [RelayCommand(CanExecute = nameof(CanAdjust))]
@@ -340,8 +340,8 @@ public sealed partial class MainViewModel : ObservableObject
         if (metronome.IsOn && (metronome.Problem ?? metronome.Warning) is { } message) _dialogs.Error(message);
     }
 
-    public string GuideVoiceCaption => WithShortcut(L.T("GUIDA"), nameof(ShortcutAction.GuideVoice));
-    public string MidiPanicCaption => WithShortcut(L.T("PANICO"), nameof(ShortcutAction.MidiPanic));
+    public string GuideVoiceCaption => WithShortcut(L.T("GUIDA"), nameof(Shortcuts.GuideVoice));
+    public string MidiPanicCaption => WithShortcut(L.T("PANICO"), nameof(Shortcuts.MidiPanic));
     /// <summary>The caption names its hotkey too, when one is set.</summary>
     private string WithShortcut(string caption, string action)
         => Settings.Shortcuts.TryGetValue(action, out var keys) && keys.Length > 0 ? $"{caption} ({Hotkeys.Display(keys)})" : caption;

@@ -443,24 +443,24 @@ public sealed partial class PresentationsViewModel : ObservableObject
         foreach (var issue in issues)
         {
             var slide = Slides[issue.SlideIndex];
-            if (issue.Kind == TimelineIssueKind.LockedSongGone)
+            if (issue.Kind == TimelineIssueKind.MissingSong)
             {
                 slide.Warning = L.T("Il brano a cui è agganciata non è più nella playlist.");
                 continue;
             }
             var text = issue.Kind switch
             {
-                TimelineIssueKind.VideoTooDense => L.T("Il video «{0}» è stato accorciato: le slide bloccate non gli lasciano spazio.", slide.Name),
-                TimelineIssueKind.LockedTooDense => L.T("Il tratto prima di «{0}» è troppo pieno di {1}: la slide bloccata arriverà in ritardo. Togli una slide, oppure togli o sposta un lucchetto.", slide.Name, TimeText.Format(issue.ToMs - issue.FromMs)),
+                TimelineIssueKind.VideoShortened => L.T("Il video «{0}» è stato accorciato: le slide bloccate non gli lasciano spazio.", slide.Name),
+                TimelineIssueKind.Overfull => L.T("Il tratto prima di «{0}» è troppo pieno di {1}: la slide bloccata arriverà in ritardo. Togli una slide, oppure togli o sposta un lucchetto.", slide.Name, TimeText.Format(issue.ToMs - issue.FromMs)),
                 _ => L.T("Il tratto da {0} a {1} non si può riempire: ci sono solo video. Aggiungi una foto, oppure togli o sposta un lucchetto.", TimeText.Format(issue.FromMs), TimeText.Format(issue.ToMs))
             };
             slide.Warning = text;
-            Warnings.Add(issue.Kind == TimelineIssueKind.VideoTooDense
+            Warnings.Add(issue.Kind == TimelineIssueKind.VideoShortened
                 ? new TimelineWarning(text, L.T("Tieni così"), new RelayCommand(() =>
                     TrimVideo(slide, slide.Model.VideoStartMs, slide.Model.VideoStartMs + slide.DurationMs)))
                 : new TimelineWarning(text));
         }
-        var gone = issues.Count(i => i.Kind == TimelineIssueKind.LockedSongGone);
+        var gone = issues.Count(i => i.Kind == TimelineIssueKind.MissingSong);
         if (gone > 0) Warnings.Add(new TimelineWarning(
             L.T("{0} slide sono agganciate a un brano che non è più nella playlist.", gone),
             L.T("Togli tutti i lucchetti"), UnlockAllCommand));
@@ -822,12 +822,12 @@ public sealed partial class PresentationsViewModel : ObservableObject
         new(SlideMotion.PanDown, L.T("Scorri verso l'alto")),
         new(SlideMotion.ZoomIn, L.T("Avvicina")),
         new(SlideMotion.ZoomOut, L.T("Allontana")),
-        new(SlideMotion.ZoomOutRight, L.T("Avvicina verso destra")),
-        new(SlideMotion.ZoomOutLeft, L.T("Avvicina verso sinistra")),
-        new(SlideMotion.ZoomOutUp, L.T("Avvicina verso il basso")),
-        new(SlideMotion.ZoomOutDown, L.T("Avvicina verso l'alto")),
-        new(SlideMotion.ZoomInRight, L.T("Allontana da destra")),
-        new(SlideMotion.ZoomInLeft, L.T("Allontana da sinistra")),
+        new(SlideMotion.ZoomInRight, L.T("Avvicina verso destra")),
+        new(SlideMotion.ZoomInLeft, L.T("Avvicina verso sinistra")),
+        new(SlideMotion.ZoomInDown, L.T("Avvicina verso il basso")),
+        new(SlideMotion.ZoomInUp, L.T("Avvicina verso l'alto")),
+        new(SlideMotion.ZoomOutRight, L.T("Allontana da destra")),
+        new(SlideMotion.ZoomOutLeft, L.T("Allontana da sinistra")),
     ];
 
     private void ListChanged()
@@ -1141,7 +1141,7 @@ public sealed partial class PresentationsViewModel : ObservableObject
 
     public static string PlaceName(TextPlace p) => p switch
     {
-        TextPlace.Middle => L.T("Al centro"),
+        TextPlace.Center => L.T("Al centro"),
         TextPlace.Bottom => L.T("In basso"),
         _ => L.T("In alto")
     };
@@ -1150,7 +1150,7 @@ public sealed partial class PresentationsViewModel : ObservableObject
     [
         new(LyricsArea.Bottom, L.T("In basso")),
         new(LyricsArea.Top, L.T("In alto")),
-        new(LyricsArea.FullScreen, L.T("A tutto schermo")),
+        new(LyricsArea.Full, L.T("A tutto schermo")),
     ];
 
     public IReadOnlyList<int> LineChoices { get; }

@@ -76,7 +76,7 @@ public sealed partial class QuizPlayViewModel : ObservableObject
 
     /// Le schermate complete che copre il palco: il menù non serve con la partita
     /// aperta, le altre pagine del pannello restano raggiungibili.
-    public bool BlocksBackground => State.Phase is not (QuizPhase.Idle or QuizPhase.Registration or QuizPhase.Closed);
+    public bool BlocksBackground => State.Phase is not (QuizPhase.Off or QuizPhase.Registration or QuizPhase.Podium);
 
     /// Quanto resta aperta la prima fase. Nelle impostazioni generali.
     public int JoinMinutes
@@ -149,11 +149,11 @@ public sealed partial class QuizPlayViewModel : ObservableObject
         if (json is null) return;
         // Starting values used when the file can't be read: Idle discards the game below without
         // asking anything.
-        var (name, phase) = ("", QuizPhase.Idle);
+        var (name, phase) = ("", QuizPhase.Off);
         try { (name, phase) = QuizGame.Describe(json); } catch (JsonException) { /* file guasto: si riparte quiz nuovo */ }
         // A game that hadn't started or had already finished gets no prompt: it is thrown away
         // along with the one the host refuses.
-        if (phase is QuizPhase.Idle or QuizPhase.Closed || !_dialogs.Confirm(L.T("Quiz interrotto"), L.T("La partita del quiz \"{0}\" si è interrotta. Riprenderla da dove era?", name)))
+        if (phase is QuizPhase.Off or QuizPhase.Podium || !_dialogs.Confirm(L.T("Quiz interrotto"), L.T("La partita del quiz \"{0}\" si è interrotta. Riprenderla da dove era?", name)))
         {
             // Anche a "no" la partita si scarta, sennò la prossima pagina riproporrebbe
             // sempre la stessa.
@@ -224,8 +224,8 @@ public sealed partial class QuizPlayViewModel : ObservableObject
         QuizPhase.Registration => L.T("Si parte!"),
         QuizPhase.Answer => State.Index + 1 < State.Count ? L.T("Domanda successiva") : L.T("Classifica finale"),
         QuizPhase.Ranking => State.HasChallenge ? L.T("Sfida finale") : L.T("Mostra il podio"),
-        QuizPhase.ShowingChallenge => L.T("Mostra il podio"),
-        QuizPhase.ChallengeStarting => L.T("Inizia la sfida"),
+        QuizPhase.ChallengeOver => L.T("Mostra il podio"),
+        QuizPhase.ChallengeStart => L.T("Inizia la sfida"),
         QuizPhase.Challenge => L.T("Fai partire il brano di {0}", Finalist(State.Challenge?.Turn ?? 0)),
         _ => L.T("Avanti"),
     };
@@ -253,7 +253,7 @@ public sealed partial class QuizPlayViewModel : ObservableObject
     private async Task Stop()
     {
         // A game already at the podium closes without asking, because nothing is lost.
-        if (State.Phase != QuizPhase.Closed
+        if (State.Phase != QuizPhase.Podium
             && !_dialogs.Confirm(L.T("Chiudi il quiz"), L.T("Chiudere il quiz? La partita in corso si perde."))) return;
         await CloseAsync();
     }
@@ -359,12 +359,12 @@ public sealed partial class QuizPlayViewModel : ObservableObject
         QuizPhase.Answer when State.WheelRunning || State.Auto => L.T("Risposta della domanda {0} di {1}", State.Index + 1, State.Count),
         QuizPhase.Answer => L.T("Risposta della domanda {0} di {1}: Avanti per continuare", State.Index + 1, State.Count),
         QuizPhase.Ranking => L.T("Classifica finale"),
-        QuizPhase.ChallengeStarting => L.T("Sfida finale tra {0} e {1}: si aspetta il via", Finalist(0), Finalist(1)),
+        QuizPhase.ChallengeStart => L.T("Sfida finale tra {0} e {1}: si aspetta il via", Finalist(0), Finalist(1)),
         QuizPhase.Challenge when State.Challenge?.Waiting == true => L.T("Sfida finale: tocca a {0}, si aspetta il via", Finalist(State.Challenge.Turn)),
         QuizPhase.Challenge when State.Challenge?.Countdown == true => L.T("Sfida finale: tocca a {0}, si parte tra {1} s", Finalist(State.Challenge.Turn), SecondsLeft),
         QuizPhase.Challenge => L.T("Sfida finale: risponde {0}", Finalist(State.Challenge?.Turn ?? 0)),
-        QuizPhase.ShowingChallenge => L.T("Sfida finale: vince {0}", Finalist(State.Challenge?.Winner ?? 0)),
-        QuizPhase.Closed => L.T("Podio sugli schermi"),
+        QuizPhase.ChallengeOver => L.T("Sfida finale: vince {0}", Finalist(State.Challenge?.Winner ?? 0)),
+        QuizPhase.Podium => L.T("Podio sugli schermi"),
         _ => "",
     };
 
@@ -398,12 +398,12 @@ public sealed partial class QuizPlayViewModel : ObservableObject
     /// The large wheel spins both in the countdown before the first question and in the final
     /// tie-break, after Closed.
     /// </summary>
-    public bool ShowWheel => State.Phase == QuizPhase.Starting || (State.Phase == QuizPhase.Closed && State.RemainingMs > 0);
+    public bool ShowWheel => State.Phase == QuizPhase.Starting || (State.Phase == QuizPhase.Podium && State.RemainingMs > 0);
     /// Durante una risposta la ruota pazza torna a girare sotto le opzioni, uguale a quella del conto alla rovescia.
     public bool ShowSmallWheel => State.WheelRunning;
     /// Il podio coi tre gradini aspetta la fine della ruota pazza: finché gira
     /// (RemainingMs resta positivo) si vede lei.
-    public bool ShowPodium => State.Phase == QuizPhase.Closed && State.RemainingMs == 0;
+    public bool ShowPodium => State.Phase == QuizPhase.Podium && State.RemainingMs == 0;
 
     public string Clock
     {
@@ -440,7 +440,7 @@ public sealed partial class QuizPlayViewModel : ObservableObject
     private QuizQuestion? Current => State.Phase is QuizPhase.Challenge ? State.Challenge?.Question : State.Question;
 
     public string Prompt => Current?.Prompt ?? "";
-    public string? Sentence => Current is { Kind: QuizKind.Sentence } q ? q.Text : null;
+    public string? Sentence => Current is { Kind: QuizKind.Complete } q ? q.Text : null;
     public string SongText => Current?.SongText ?? "";
 
     /// <summary>
@@ -455,10 +455,10 @@ public sealed partial class QuizPlayViewModel : ObservableObject
     public bool ShowsPlayers => !ShowsQuestion && !IsChallenge;
 
     /// La schermata della ronda: l'annuncio che si parte, la domanda col suo brano e il podio finale.
-    public bool IsChallenge => State.Phase is QuizPhase.ChallengeStarting or QuizPhase.Challenge or QuizPhase.ShowingChallenge;
-    public bool IsChallengeStart => State.Phase == QuizPhase.ChallengeStarting;
+    public bool IsChallenge => State.Phase is QuizPhase.ChallengeStart or QuizPhase.Challenge or QuizPhase.ChallengeOver;
+    public bool IsChallengeStart => State.Phase == QuizPhase.ChallengeStart;
     public bool IsChallengeScreen => State.Phase == QuizPhase.Challenge;
-    public bool IsChallengeOver => State.Phase == QuizPhase.ShowingChallenge;
+    public bool IsChallengeOver => State.Phase == QuizPhase.ChallengeOver;
     public string VersusText => L.T("{0} contro {1}", Finalist(0), Finalist(1));
     public string CallText => L.T("{0} e {1}, preparatevi: si gioca dal telefono!", Finalist(0), Finalist(1));
     /// Durante il giro di uno c'è da leggere pure il conto alla rovescia che gli parte:

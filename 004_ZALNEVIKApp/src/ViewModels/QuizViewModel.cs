@@ -439,9 +439,9 @@ public sealed partial class QuizViewModel : ObservableObject
     public IReadOnlyList<Choice<QuizFormat>> Formats =>
     [
         new(QuizFormat.Mixed, L.T("Misto")),
-        new(QuizFormat.Mp3, "MP3"),
+        new(QuizFormat.Audio, "MP3"),
         new(QuizFormat.Midi, "MIDI"),
-        new(QuizFormat.Mp4, "MP4"),
+        new(QuizFormat.Video, "MP4"),
     ];
 
     [ObservableProperty] private int _randomCount = 20;
@@ -528,7 +528,7 @@ public sealed partial class QuizViewModel : ObservableObject
         SongResults.Clear();
         // At least two characters, ignoring spaces, are needed before the search runs.
         if (value.Trim().Length < 2) return;
-        foreach (var song in _songs.Search(new SongQuery(value.Trim(), false, NotWorkingFilter.Include, FormatFilter.All, false, 30, 0, null, false, true))) SongResults.Add(song);
+        foreach (var song in _songs.Search(new SongQuery(value.Trim(), false, NotWorkingFilter.All, FormatFilter.All, false, 30, 0, null, false, true))) SongResults.Add(song);
     }
 
     /// <summary>
@@ -545,7 +545,7 @@ public sealed partial class QuizViewModel : ObservableObject
         var path = row.Song.Path;
         // The new song has the same type of file as the current one. Any path that is neither MIDI
         // nor video counts as MP3.
-        var format = MidiFile.IsMidiPath(path) ? QuizFormat.Midi : VideoFile.IsVideoPath(path) ? QuizFormat.Mp4 : QuizFormat.Mp3;
+        var format = MidiFile.IsMidiPath(path) ? QuizFormat.Midi : VideoFile.IsVideoPath(path) ? QuizFormat.Video : QuizFormat.Audio;
         // Every song already in the rows is excluded, not only the current one.
         if (_repo.RandomSongs(1, format, Rows.Select(r => r.Song.Id).ToList()) is not [var song]) { _dialogs.Error(L.T("In libreria non ci sono altri brani in questo formato.")); return; }
         ReplaceSong(song);
@@ -574,7 +574,7 @@ public sealed partial class QuizViewModel : ObservableObject
         QuizKind.Title => L.T("Titolo"),
         QuizKind.Year => L.T("Anno"),
         QuizKind.Decade => L.T("Decennio"),
-        QuizKind.Finish => L.T("Completa la frase"),
+        QuizKind.Complete => L.T("Completa la frase"),
         _ => L.T("Altro"),
     };
 

@@ -512,7 +512,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         StageColorKind.Text => TextColor ?? StandardColor(kind),
         StageColorKind.LeadIn => LeadInColor ?? StandardColor(kind),
         StageColorKind.Chord => ChordColor ?? StandardColor(kind),
-        _ => _voiceColors[kind - StageColorKind.Voice0] ?? StandardColor(kind),
+        _ => _voiceColors[kind - StageColorKind.Voice1] ?? StandardColor(kind),
     };
 
     private string StandardColor(StageColorKind kind) => kind switch
@@ -523,7 +523,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         StageColorKind.SungLine => StageColors.AutoSung(BackgroundColor),
         StageColorKind.Artist => StageColors.AutoArtist(BackgroundColor),
         StageColorKind.LeadIn or StageColorKind.Chord => HighlightColor,
-        >= StageColorKind.Voice0 => DuetColors.Defaults[kind - StageColorKind.Voice0],
+        >= StageColorKind.Voice1 => DuetColors.Defaults[kind - StageColorKind.Voice1],
         _ => StageColors.Ink(BackgroundColor),
     };
 
@@ -566,7 +566,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             StageColorKind.Together => L.T("Colore delle voci insieme"),
             StageColorKind.Chord => L.T("Colore degli accordi"),
             StageColorKind.Title => L.T("Colore del titolo"),
-            _ => L.T("Colore della voce {0}", (int)row.Kind - (int)StageColorKind.Voice0 + 1),
+            _ => L.T("Colore della voce {0}", (int)row.Kind - (int)StageColorKind.Voice1 + 1),
         };
         var standard = StandardColor(row.Kind);
         var picked = _dialogs.PickColor(title, row.Hex, standard);
@@ -588,7 +588,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             case StageColorKind.Title: TitleColor = value; break;
             // Voice colours sit in an array with no change notification, so the refresh is called
             // directly here.
-            default: _voiceColors[row.Kind - StageColorKind.Voice0] = picked; RefreshStageColors(); break;
+            default: _voiceColors[row.Kind - StageColorKind.Voice1] = picked; RefreshStageColors(); break;
         }
     }
 

@@ -241,7 +241,7 @@ public sealed class PresentationTimeline : FrameworkElement
         var own = grip == TimelineGrip.Start
             ? layout.Starts[index]
             : layout.Starts[index] + layout.Durations[index];
-        var targets = new List<double>(data.Lines.Select(x => x.FromMs));
+        var targets = new List<double>(data.Lines.Select(x => (double)x.FromMs));
         if (CursorMs >= 0) targets.Add(CursorMs);
         targets.AddRange(layout.Starts.Select(x => (double)x).Where(x => x != own));
         targets.AddRange(layout.Starts.Zip(layout.Durations, (a, b) => (double)(a + b)).Where(x => x != own));
@@ -434,7 +434,7 @@ public sealed class PresentationTimeline : FrameworkElement
         // Held-back regions: untrusted, not empty (H-C93).
         foreach (var issue in data.Layout.Issues)
         {
-            if (issue.Kind is not (TimelineIssueKind.HoldBack or TimelineIssueKind.Untracked)) continue;
+            if (issue.Kind is not (TimelineIssueKind.Overfull or TimelineIssueKind.Underfull)) continue;
             if (Visible(issue.FromMs, issue.ToMs, w) is not { } r) continue;
             dc.PushOpacity(0.35);
             dc.DrawRectangle(Res("Err"), null, new Rect(r.X, SlidesTop, r.Width, Math.Max(10, h - SlidesTop)));
