@@ -1,3 +1,4 @@
+using Xunit;
 using ZALNEVIK.Audio;
 using ZALNEVIK.Audio.Midi;
 using ZALNEVIK.Core.Settings;

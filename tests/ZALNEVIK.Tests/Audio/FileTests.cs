@@ -1,4 +1,5 @@
 using NAudio.Wave;
+using Xunit;
 using ZALNEVIK.Audio;
 using ZALNEVIK.Audio.Midi;
 using ZALNEVIK.Core.Kfn;
@@ -52,7 +53,7 @@ public class FileTests
     public void Mp4VideoTrackIsNullWithoutAVideoTrack()
     {
         var dir = AudioFiles.Dir();
-        Assert.Null(Mp4VideoTrack.Read(AudioFiles.Mp4(dir, [10], [], handler: "soun")));
+        Assert.Null(Mp4VideoTrack.Read(AudioFiles.Mp4(dir, [10, 20, 30], [], handler: "soun")));
         Assert.Null(Mp4VideoTrack.Read(AudioFiles.Wav(dir, "a.wav", new float[100])));
     }
 
@@ -67,7 +68,8 @@ public class FileTests
 
         using var reader = ArchiveAudioReader.Open(path);
         var samples = new float[tone.Length + 100];
-        int read = ((ISampleProvider)reader).Read(samples, 0, samples.Length);
+        int read = 0;
+        for (int n; (n = ((ISampleProvider)reader).Read(samples, read, samples.Length - read)) > 0;) read += n;
 
         Assert.Equal(500, reader.TotalTime.TotalMilliseconds, 1);
         Assert.Equal(tone.Length, read);

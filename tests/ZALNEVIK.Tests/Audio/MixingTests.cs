@@ -1,3 +1,4 @@
+using Xunit;
 using ZALNEVIK.Core.Mixing;
 
 namespace ZALNEVIK.Tests.Audio;

@@ -1,4 +1,5 @@
 using NAudio.Wave;
+using Xunit;
 using ZALNEVIK.Audio;
 
 namespace ZALNEVIK.Tests.Audio;

@@ -1,3 +1,4 @@
+using Xunit;
 using ZALNEVIK.Core.Effects;
 
 namespace ZALNEVIK.Tests.Audio;
