@@ -10,7 +10,7 @@ public sealed class SoundTouchProcessor
 
     private readonly Fifo _in = new(), _mid = new(), _out = new();
     private int _rate = 44100, _channels = 2;
-    private float[] _tail = [];
+    private float[] _tail = [], _join = [];
     private bool _haveTail;
     private double _skip;          // fractional input frames still to skip
     private double _resample;      // position of the resampler between two stretched frames
@@ -96,14 +96,14 @@ public sealed class SoundTouchProcessor
             {
                 best = BestOffset(input, seek, overlap);
                 // The join: the previous segment's end fades out while this one fades in.
-                var join = new float[overlap * ch];
+                if (_join.Length != overlap * ch) _join = new float[overlap * ch];
                 for (int f = 0; f < overlap; f++)
                 {
                     float w = (float)f / overlap;
                     for (int c = 0; c < ch; c++)
-                        join[f * ch + c] = _tail[f * ch + c] * (1 - w) + input[(best + f) * ch + c] * w;
+                        _join[f * ch + c] = _tail[f * ch + c] * (1 - w) + input[(best + f) * ch + c] * w;
                 }
-                _mid.Append(join);
+                _mid.Append(_join);
             }
             else
             {
