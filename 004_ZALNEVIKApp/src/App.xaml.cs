@@ -299,7 +299,7 @@ public partial class App : Application
             SettingsWindow.OpenDonatePage(owner);
     }
 
-    private void ApplyTheme(string theme)
+    internal void ApplyTheme(string theme)
     {
         bool light = theme switch
         {
@@ -308,6 +308,8 @@ public partial class App : Application
             _ => false
         };
         var merged = Resources.MergedDictionaries;
+        // A theme picked again in the options replaces the two dictionaries merged before.
+        if (merged.Count >= 2) { merged.RemoveAt(1); merged.RemoveAt(0); }
         // The colour dictionary goes first and Theme.xaml right after it. This keeps both ahead of
         // any dictionaries already merged, and Theme.xaml can rely on the colours loaded before
         // it.

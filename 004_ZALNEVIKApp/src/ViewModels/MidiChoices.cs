@@ -4,7 +4,7 @@ using ZALNEVIK.Core.I18n;
 namespace ZALNEVIK.App.ViewModels;
 
 /// <summary>Scelta di un SoundFont (null = quello incluso).</summary>
-public sealed record SoundFontChoice(string? Path, string Name)
+public sealed partial record SoundFontChoice(string? Path, string Name)
 {
     public override string ToString() => Name;
 }

@@ -10,7 +10,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     // ------------------------------------------------------------------ tipi interni
 
     public sealed partial record LanguageChoice(string Code, string Name);
-    public sealed record DeviceChoice(string Id, string Name);
+    public sealed partial record DeviceChoice(string Id, string Name);
 
     public sealed partial class ShortcutRow : ObservableObject
     {

@@ -12,16 +12,16 @@ public sealed partial class SettingsViewModel : ObservableObject
     public sealed partial record LanguageChoice;
 
     /// <summary>A voice output choice for the Audio settings: its kind, device id and display name.</summary>
-    public sealed record VoiceOutputChoice(string Kind, string Id, string Name);
+    public sealed partial record VoiceOutputChoice(string Kind, string Id, string Name);
 
     /// <summary>A combo-box choice pairing a channel count / output mode with its display name.</summary>
-    public sealed record ChannelChoice(int Value, string Name);
+    public sealed partial record ChannelChoice(int Value, string Name);
 
     /// <summary>A colour-theme choice for the Settings "Window" picker: a theme code with its display name.</summary>
-    public sealed record ThemeChoice(string Code, string Name);
+    public sealed partial record ThemeChoice(string Code, string Name);
 
     /// <summary>A UI-scale choice for the Settings "Window" picker: a whole percentage with its display name.</summary>
-    public sealed record UiScaleChoice(int Percent, string Name);
+    public sealed partial record UiScaleChoice(int Percent, string Name);
 
     /// <summary>One editable colour row in the Settings stage page, holding its colour as a hex string.</summary>
     public sealed partial class StageColorRow : ObservableObject

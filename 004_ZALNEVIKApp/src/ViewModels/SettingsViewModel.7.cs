@@ -22,10 +22,10 @@ public sealed partial class SettingsViewModel : ObservableObject
     public sealed record LiveOption(string Key, string Name);
 
     /// <summary>Beat-metronome sound with its display name.</summary>
-    public sealed record MetronomeSoundChoice(MetronomeSound Sound, string Name);
+    public sealed partial record MetronomeSoundChoice(MetronomeSound Sound, string Name);
 
     /// <summary>Count-in length, in bars.</summary>
-    public sealed record CountInChoice(int Bars, string Name);
+    public sealed partial record CountInChoice(int Bars, string Name);
 
     /// <summary>Pair (seconds, name) for the QR-code time picker.</summary>
     public sealed record QrOption(int Seconds, string Name);
