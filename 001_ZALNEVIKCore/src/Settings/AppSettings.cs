@@ -10,7 +10,7 @@ namespace ZALNEVIK.Core.Settings;
 /// Everything defaults to the values the app has always shipped with, so a
 /// missing file (or a key added in a later version) leaves behaviour unchanged.
 /// </summary>
-public sealed class AppSettings {
+public sealed partial class AppSettings {
     /// <summary>
     /// Upper bounds for the matching settings below; 600 and 60 and 10 are seconds, 1000 is
     /// milliseconds.
