@@ -217,7 +217,7 @@ public sealed partial class SongRepository
         // The fallback compares a missing artist as an empty string, so a null artist argument
         // matches songs with no artist.
         return c.QueryFirstOrDefault<SongListItem>(
-            SelectListItem + """
+            SelectListItem + " " + """
              WHERE s.missing = 0 AND s.title = @title COLLATE NOCASE
                AND COALESCE(s.artist, '') = @artist COLLATE NOCASE
              ORDER BY s.id

@@ -1,3 +1,4 @@
+using Xunit;
 using ZALNEVIK.Core.Backup;
 using ZALNEVIK.Core.Data;
 

@@ -1,3 +1,4 @@
+using Xunit;
 using ZALNEVIK.Core.Data;
 
 namespace ZALNEVIK.Tests.Core;
