@@ -102,7 +102,7 @@ public sealed class LibraryScanner
 					}
 				}
 				catch (OperationCanceledException) { throw; }
-				catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
+				catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or InvalidDataException)
 				{
 					// One unreadable file must not abort the scan - everything re-checks on disk at play time.
 					Interlocked.Increment(ref errors);
