@@ -1,4 +1,3 @@
-using Xunit;
 using ZALNEVIK.Core.Backup;
 using ZALNEVIK.Core.Data;
 

@@ -1,4 +1,3 @@
-using Xunit;
 using ZALNEVIK.Core.Data;
 
 namespace ZALNEVIK.Tests.Core;
