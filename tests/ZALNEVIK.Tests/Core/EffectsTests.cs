@@ -1,4 +1,3 @@
-using Xunit;
 using ZALNEVIK.Core.Effects;
 
 namespace ZALNEVIK.Tests.Core;
