@@ -1,10 +1,11 @@
 using System.Collections.Concurrent;
-using System.Net;
 using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using ZALNEVIK.Core.Data;
 using ZALNEVIK.Core.Quiz;
@@ -140,6 +141,8 @@ public sealed class RemoteServer
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
+        // The App's process owns Ctrl+C and the stop signals; the server stops only through StopAsync.
+        builder.Services.AddSingleton<IHostLifetime, NoLifetime>();
         // All addresses, so phones on the local network reach it.
         builder.WebHost.UseKestrel(k => k.ListenAnyIP(port)).UseShutdownTimeout(TimeSpan.FromSeconds(2));
         var app = builder.Build();
@@ -231,6 +234,12 @@ public sealed class RemoteServer
         quiz.MapPost("/answer", (QuizAnswer a, HttpContext c) =>
             Done(Quiz.Answer(Device(c), a.Question, a.Option, a.Ms, a.Locked ?? true)));
         quiz.MapPost("/challenge", (QuizTap t, HttpContext c) => Done(Quiz.ChallengeAnswer(Device(c), t.Step, t.Option)));
+    }
+
+    private sealed class NoLifetime : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken ct) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken ct) => Task.CompletedTask;
     }
 
     private sealed record Booking(string? Singer, long SongId, int? Pitch, bool Record);

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Xunit;
 using Microsoft.Data.Sqlite;
 using ZALNEVIK.Core.Data;
 using ZALNEVIK.Core.Quiz;
@@ -148,7 +149,7 @@ public sealed class RemoteTests : IAsyncLifetime
         var modules = LanInfo.QrModules(LanInfo.ControlUrl("localhost", 8080, new string('a', 32)));
         Assert.All(modules, row => Assert.Equal(modules.Length, row.Length));
         Assert.Contains(modules, row => row.Contains(true));
-        Assert.Equal("\x89PNG"u8.ToArray(), LanInfo.QrPng("http://localhost:8080")[..4]);
+        Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, LanInfo.QrPng("http://localhost:8080")[..4]);
     }
 
     // Rules and error paths -----------------------------------------------------------------
@@ -217,7 +218,7 @@ public sealed class RemoteTests : IAsyncLifetime
         await events.ReadLineAsync();
 
         await server.SetControlAsync("new", server.Port);
-        Assert.Null(await events.ReadLineAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Null(await events.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
