@@ -217,7 +217,7 @@ public sealed partial class SongRepository
         // The fallback compares a missing artist as an empty string, so a null artist argument
         // matches songs with no artist.
         return c.QueryFirstOrDefault<SongListItem>(
-            SelectListItem + """
+            SelectListItem + " " + """
              WHERE s.missing = 0 AND s.title = @title COLLATE NOCASE
                AND COALESCE(s.artist, '') = @artist COLLATE NOCASE
              ORDER BY s.id
@@ -269,6 +269,8 @@ public sealed partial class SongRepository
         if (q.NotWorking == NotWorkingFilter.OnlyNotWorking) where.Add("COALESCE(m.not_working, 0) = 1");
         if (q.Format == FormatFilter.Midi) where.Add(MidiFile.SqlCondition("s.path"));
         if (q.Format == FormatFilter.Audio) where.Add("NOT " + MidiFile.SqlCondition("s.path"));
+        if (q.Format == FormatFilter.Audio) where.Add("NOT " + VideoFile.SqlCondition("s.path"));
+        if (q.Format == FormatFilter.Video) where.Add(VideoFile.SqlCondition("s.path"));
         if (q.Folder != null) where.Add(FolderCondition(q.Folder, q.IncludeSubfolders, p, "f"));
 
         if (where.Count > 0) sql.Append(" WHERE ").AppendJoin(" AND ", where);
