@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Xunit;
 using Microsoft.Data.Sqlite;
 using ZALNEVIK.Core.Data;
 using ZALNEVIK.Core.Quiz;
