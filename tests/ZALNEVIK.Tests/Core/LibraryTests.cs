@@ -242,7 +242,7 @@ public sealed class LibraryTests : IDisposable
             return [(byte)(n >> 24), (byte)(n >> 16), (byte)(n >> 8), (byte)n, .. Encoding.ASCII.GetBytes(type), .. body];
         }
         static byte[] Trak(string format) =>
-            Box("trak", Box("mdia", Box("minf", Box("stbl", Box("stsd", [0, 0, 0, 0, 0, 0, 0, 1], Box(format, new byte[20])))))));
+            Box("trak", Box("mdia", Box("minf", Box("stbl", Box("stsd", [0, 0, 0, 0, 0, 0, 0, 1], Box(format, new byte[20]))))));
         // the movie box after the media data, as unoptimised files have it
         File.WriteAllBytes(P("av1.mp4"), [.. Box("ftyp", new byte[8]), .. Box("mdat", new byte[64]), .. Box("moov", Trak("mp4a"), Trak("av01"))]);
         File.WriteAllBytes(P("h264.mp4"), [.. Box("ftyp", new byte[8]), .. Box("moov", Trak("avc1"), Trak("mp4a"))]);
