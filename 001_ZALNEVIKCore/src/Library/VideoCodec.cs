@@ -1,11 +1,10 @@
-using System.Buffers.Binary;
 using System.Text;
 
 namespace ZALNEVIK.Core.Library;
 
 /// <summary>
-/// Which optional codec package a video needs: the video track's codec is read from the MP4 box
-/// tree or from a Matroska file's codec ids.
+/// Which optional codec package a video needs: the video track's codec is read from the MP4 sample
+/// description (<see cref="Mp4VideoTrack"/>) or from a Matroska file's codec ids.
 /// </summary>
 public static class VideoCodec
 {
@@ -27,8 +26,16 @@ public static class VideoCodec
         if (!VideoFile.IsVideoPath(path)) return null;
         try
         {
+            if (!IsMatroska(path))
+                return Mp4VideoTrack.Read(path)?.Codec switch
+                {
+                    "av01" => Av1,
+                    "hvc1" or "hev1" => Hevc,
+                    "vp09" => Vp9,
+                    _ => null,
+                };
             using var s = File.OpenRead(path);
-            return IsMatroska(path) ? FromMatroska(s) : FromMp4(s, s.Length, 0);
+            return FromMatroska(s);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -46,46 +53,5 @@ public static class VideoCodec
             : text.Contains("V_MPEGH/ISO/HEVC") ? Hevc
             : text.Contains("V_VP9") ? Vp9
             : null;
-    }
-
-    /// <summary>Walks the boxes between the stream position and <paramref name="end"/>, down
-    /// moov/trak/mdia/minf/stbl, and reads each sample description's format.</summary>
-    private static CodecExtension? FromMp4(Stream s, long end, int depth)
-    {
-        Span<byte> head = stackalloc byte[16];
-        while (s.Position + 8 <= end)
-        {
-            long start = s.Position;
-            s.ReadExactly(head[..8]);
-            long size = BinaryPrimitives.ReadUInt32BigEndian(head);
-            string type = Encoding.ASCII.GetString(head[4..8]);
-            if (size == 1)
-            {
-                s.ReadExactly(head[8..16]);
-                size = (long)BinaryPrimitives.ReadUInt64BigEndian(head[8..]);
-            }
-            else if (size == 0) size = end - start;
-            if (size < 8 || start + size > end) return null;
-
-            if (depth < 5 && type is "moov" or "trak" or "mdia" or "minf" or "stbl")
-            {
-                if (FromMp4(s, start + size, depth + 1) is { } found) return found;
-            }
-            else if (type == "stsd" && size >= 24)
-            {
-                // version/flags and entry count, then the first entry's size and format
-                s.ReadExactly(head[..16]);
-                var codec = Encoding.ASCII.GetString(head[12..16]) switch
-                {
-                    "av01" => Av1,
-                    "hvc1" or "hev1" => Hevc,
-                    "vp09" => Vp9,
-                    _ => null,
-                };
-                if (codec is not null) return codec;
-            }
-            s.Position = start + size;
-        }
-        return null;
     }
 }

@@ -241,11 +241,15 @@ public sealed class LibraryTests : IDisposable
             int n = 8 + body.Length;
             return [(byte)(n >> 24), (byte)(n >> 16), (byte)(n >> 8), (byte)n, .. Encoding.ASCII.GetBytes(type), .. body];
         }
-        static byte[] Trak(string format) =>
-            Box("trak", Box("mdia", Box("minf", Box("stbl", Box("stsd", [0, 0, 0, 0, 0, 0, 0, 1], Box(format, new byte[20]))))));
+        // a track with empty sample tables: its handler, a 1000 Hz timescale and one sample entry
+        static byte[] Trak(string handler, string format) => Box("trak", Box("mdia",
+            Box("hdlr", [.. new byte[8], .. Encoding.ASCII.GetBytes(handler), .. new byte[12]]),
+            Box("mdhd", [.. new byte[12], 0, 0, 3, 232, .. new byte[8]]),
+            Box("minf", Box("stbl", Box("stsd", [0, 0, 0, 0, 0, 0, 0, 1], Box(format, new byte[78])),
+                Box("stsz", new byte[12]), Box("stts", new byte[8]), Box("stsc", new byte[8]), Box("stco", new byte[8])))));
         // the movie box after the media data, as unoptimised files have it
-        File.WriteAllBytes(P("av1.mp4"), [.. Box("ftyp", new byte[8]), .. Box("mdat", new byte[64]), .. Box("moov", Trak("mp4a"), Trak("av01"))]);
-        File.WriteAllBytes(P("h264.mp4"), [.. Box("ftyp", new byte[8]), .. Box("moov", Trak("avc1"), Trak("mp4a"))]);
+        File.WriteAllBytes(P("av1.mp4"), [.. Box("ftyp", new byte[8]), .. Box("mdat", new byte[64]), .. Box("moov", Trak("soun", "mp4a"), Trak("vide", "av01"))]);
+        File.WriteAllBytes(P("h264.mp4"), [.. Box("ftyp", new byte[8]), .. Box("moov", Trak("vide", "avc1"))]);
         File.WriteAllBytes(P("hevc.mkv"), [0x1A, 0x45, 0xDF, 0xA3, .. "V_MPEGH/ISO/HEVC"u8]);
 
         Assert.Equal(VideoCodec.Av1, VideoCodec.RequiredExtension(P("av1.mp4")));
