@@ -436,13 +436,12 @@ public partial class App : Application
         }
     }
 
-    public static string LogPath => Path.Combine(AppPaths.DataDir, "error.log");
+    public static string LogPath => ErrorLog.LogPath;
     public static void Log(Exception? ex)
     {
         if (ex == null) return;
-        // Logging never throws. A log that cannot be written is lost silently.
-        try { File.AppendAllText(LogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {ex}\n\n"); }
-        catch { }
+        // Logging never throws (Core's ErrorLog swallows its own errors).
+        ErrorLog.Log(null, ex);
     }
 
     private const int AsfwAny = -1;

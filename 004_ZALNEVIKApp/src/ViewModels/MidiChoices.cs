@@ -9,6 +9,24 @@ public sealed record SoundFontChoice(string? Path, string Name)
     public override string ToString() => Name;
 }
 
+/// <summary>Codifica dei testi MIDI (null = quella delle opzioni o automatica).</summary>
+public sealed record EncodingChoice(int? CodePage, string Name)
+{
+    public static EncodingChoice Utf8 { get; } = new(65001, "UTF-8");
+
+    public override string ToString() => Name;
+}
+
+/// <summary>
+/// Il sintetizzatore interno: la prima voce delle uscite e degli ingressi MIDI (nessuna porta) e lo
+/// strumento predefinito della tastiera (il programma General MIDI 1).
+/// </summary>
+public static class InternalMidi
+{
+    public const string DeviceName = "Interno";
+    public const string DefaultProgram = "Acoustic Grand Piano";
+}
+
 public static class MidiChoices
 {
     /// <summary>

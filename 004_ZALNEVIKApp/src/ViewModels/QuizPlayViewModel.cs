@@ -279,6 +279,41 @@ public sealed partial class QuizPlayViewModel : ObservableObject
     public IReadOnlyList<QuizRankRow> Second => [.. Ranking.Where(r => r.Position == 2)];
     public IReadOnlyList<QuizRankRow> Third => [.. Ranking.Where(r => r.Position == 3)];
 
+    /// La partita si è chiusa: dal podio, fermata o scartata.
+    public event Action? Ended;
+
+    /// Rilegge la partita: lo stato, le opzioni sul palco, la classifica, il brano e la
+    /// pausa; il timer gira solo a partita aperta.
+    private void Refresh()
+    {
+        bool wasOn = State.IsOn;
+        State = _game.Snapshot();
+        Options.Clear();
+        if (Current is { } q)
+        {
+            // The outcome shows from the answer on; in the duel, the options already
+            // played are out, and the right one shows once it is found.
+            var duel = State.Challenge;
+            for (int i = 0; i < q.Options.Count; i++)
+            {
+                bool right = i == q.Correct && (IsAnswer || duel is { Right: true });
+                bool wrong = IsAnswer ? i != q.Correct : duel?.Off.Contains(i) == true;
+                string count = IsAnswer && i < State.Choices.Count ? State.Choices[i].ToString() : "";
+                Options.Add(new QuizStageOption(((char)('A' + i)).ToString(), q.Options[i], right, wrong, count));
+            }
+        }
+        Ranking.Clear();
+        foreach (var r in State.Ranking)
+            Ranking.Add(new QuizRankRow(r.Position, r.Name, r.Points,
+                !IsElimination ? "" : r.OutAt is null ? new string('♥', r.Lives) : L.T("Eliminato"), r.OutAt is not null));
+        if (IsOn) _timer.Start(); else _timer.Stop();
+        FollowSong();
+        FollowPause();
+        // Every property reads from State, so all of them are raised.
+        OnPropertyChanged(string.Empty);
+        if (wasOn && !IsOn) Ended?.Invoke();
+    }
+
     private void OnTick()
     {
         // Tick comes before the snapshot, so the screen shows the state already advanced by the

@@ -33,6 +33,19 @@ public sealed partial class QuizViewModel : ObservableObject
     /// <summary>Il tabellone del gioco, qui nella vista.</summary>
     public QuizPlayViewModel Game { get; }
 
+    public QuizViewModel(QuizRepository repo, PlaylistRepository playlists, SongRepository songs, IDialogs dialogs, QuizPlayViewModel game)
+    {
+        _repo = repo;
+        _playlists = playlists;
+        _songs = songs;
+        _dialogs = dialogs;
+        Game = game;
+        Game.PropertyChanged += OnGamePropertyChanged;
+        Game.Ended += OnGameEnded;
+        // Loads the quizzes and playlists; with none open the rules are the defaults.
+        Refresh();
+    }
+
     /// <summary>Si modifica solo quando non c'è una partita in corso.</summary>
     public bool CanEdit => !Game.IsOn;
 
