@@ -10,7 +10,6 @@ using ZALNEVIK.Audio;
 using ZALNEVIK.Core.Data;
 using ZALNEVIK.Core.I18n;
 using ZALNEVIK.Core.Lyrics;
-using ZALNEVIK.Core.Metadata;
 using ZALNEVIK.Core.Midi;
 using ZALNEVIK.Core.Mixing;
 using ZALNEVIK.Core.Settings;

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using ZALNEVIK.Audio;
 using ZALNEVIK.Core;
 using ZALNEVIK.Core.I18n;
-using ZALNEVIK.Core.Karaoke;
 using ZALNEVIK.Core.Library;
 using ZALNEVIK.Core.Lyrics;
 using ZALNEVIK.Core.Settings;

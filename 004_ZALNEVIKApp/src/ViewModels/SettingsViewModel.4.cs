@@ -1,10 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZALNEVIK.App.Localization;
-using ZALNEVIK.App.Theming;
-using ZALNEVIK.App.Windows;
 using ZALNEVIK.Audio;
-using ZALNEVIK.Core.Configuration;
 using Microsoft.Win32;
 using NAudio.Wave;
 using Forms = System.Windows.Forms;

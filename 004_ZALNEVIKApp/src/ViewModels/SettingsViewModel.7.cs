@@ -3,7 +3,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZALNEVIK.Core.Data;
-using ZALNEVIK.Core.Karaoke;
 using ZALNEVIK.Core.Lyrics;
 using ZALNEVIK.Core.Midi;
 using ZALNEVIK.Core.Settings;

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using ZALNEVIK.App.Services;
-using ZALNEVIK.App.ViewStyle;
 using ZALNEVIK.Core.I18n;
 using ZALNEVIK.Core.Lyrics;
 
