@@ -43,7 +43,6 @@ public partial class MainWindow : Window
         vm.PlaySelected = () => _playSelected?.Invoke() == true;
         RestorePlacement();
         ApplySplits();
-        ApplyLibraryLayout();
 
         vm.PropertyChanged += (_, e) =>
         {
@@ -74,6 +73,8 @@ public partial class MainWindow : Window
 
         Loaded += (_, _) =>
         {
+            // Once the grid shows the library's list, so the saved sort goes to that view.
+            ApplyLibraryLayout();
             // The outputs need this window's handle to tell the PC's own screen.
             _outputs.Apply();
             if (App.TakeEngineWarning() is { } warning) _dialogs.Error(warning);
@@ -183,6 +184,30 @@ public partial class MainWindow : Window
                 () => _outputs.Suspend(!_outputs.IsSuspended)));
         }
         return items;
+    }
+
+    /// <summary>Which buttons the top bar shows, among those whose module is on.</summary>
+    private void OnTopBarMenuOpened(object sender, RoutedEventArgs e)
+    {
+        var bar = _vm.TopBar;
+        var names = new Dictionary<string, string>
+        {
+            [TopBarButtons.Record] = L.T("Registra"),
+            [TopBarButtons.Effects] = L.T("Effetti"),
+            [TopBarButtons.Background] = L.T("Musica di sottofondo"),
+            [TopBarButtons.MusicPrograms] = L.T("Programmi musicali"),
+            [TopBarButtons.ScanLibrary] = L.T("Scansione libreria"),
+            [TopBarButtons.Screens] = L.T("Schermi"),
+            [TopBarButtons.Settings] = L.T("Impostazioni"),
+        };
+        var items = new List<object>();
+        foreach (var button in TopBarButtons.All.Where(bar.IsAvailable))
+        {
+            var item = new MenuItem { Header = names[button], IsCheckable = true, IsChecked = bar.IsPinned(button) };
+            item.Click += (_, _) => bar.SetPinned(button, item.IsChecked);
+            items.Add(item);
+        }
+        Fill((MenuItem)sender, items);
     }
 
     /// <summary>F11 in this window: the outputs off and on again, or the first one on another screen.</summary>
@@ -626,8 +651,8 @@ public partial class MainWindow : Window
         var s = _vm.Settings;
         if (s.WindowWidth is > 0 and var width && s.WindowHeight is > 0 and var height)
         {
-            Width = width.Value;
-            Height = height.Value;
+            Width = width;
+            Height = height;
         }
         if (s.WindowLeft is { } left && s.WindowTop is { } top && IsReachable(left, top))
         {
@@ -644,7 +669,7 @@ public partial class MainWindow : Window
         var s = _vm.Settings;
         SetStars(LeftColumn, RightColumn, s.MainSplit ?? 0.5);
         SetStars(PlaylistsRow, StageRow, s.PlaylistsSplit ?? 0.6);
-        if (s.PresentationTimelineHeight is > 0 and var height) TimelineRow.Height = new GridLength(height.Value);
+        if (s.PresentationTimelineHeight is > 0 and var height) TimelineRow.Height = new GridLength(height);
         ApplySecondPane();
         ApplyFoldersColumn();
     }

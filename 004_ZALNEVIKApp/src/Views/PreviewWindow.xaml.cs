@@ -19,8 +19,8 @@ public partial class PreviewWindow : Window
         var s = App.Current.Settings;
         if (s.PreviewWidth is > 0 and var width && s.PreviewHeight is > 0 and var height)
         {
-            Width = width.Value;
-            Height = height.Value;
+            Width = width;
+            Height = height;
         }
         if (s.PreviewLeft is { } left && s.PreviewTop is { } top && MainWindow.IsReachable(left, top))
         {
