@@ -63,7 +63,6 @@ public partial class MainWindow : Window
         Timeline.DragEnded += p.EndDrag;
         Timeline.SlideDropped += p.MoveSlide;
         Timeline.CursorPlaced += p.PlaceCursor;
-        SlidesList.AllowDrop = true;
         SlidesList.Drop += (_, e) =>
         {
             if (e.Data.GetData(DataFormats.FileDrop) is not string[] paths) return;
