@@ -587,6 +587,9 @@ public partial class MainWindow : Window
     {
         // Lists inside the tabs raise the same event.
         if (e.OriginalSource != Tabs) return;
+        // The presentations tab is the presentation's stage window: while it is up, the stage and
+        // the transport belong to the presentation.
+        _vm.Presentation.IsActive = Tabs.SelectedItem == PresentationsTab;
         if (Tabs.SelectedItem == StatsTab) _vm.Stats.Refresh();
         else if (Tabs.SelectedItem == PresentationsTab) _vm.Presentations.Refresh();
         else if (Tabs.SelectedItem == QuizTab) _vm.Quiz.Refresh();
