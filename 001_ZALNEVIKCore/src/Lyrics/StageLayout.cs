@@ -39,6 +39,21 @@ public static class StageLayout
         return found;
     }
 
+    /// <summary>When a line's last item stops being sung.</summary>
+    public static long LineEndMs(LyricLineData line) =>
+        line.Items.Count > 0 ? line.Items[^1].Timestamp + Math.Max(0, line.Items[^1].DurationMs) : line.StartTime;
+
+    /// <summary>
+    /// When line <paramref name="index"/> leaves the stage's <paramref name="rows"/> lines: as the
+    /// line after it becomes the one sung when they scroll, as the next page's first line does
+    /// otherwise; null when no line takes its place.
+    /// </summary>
+    public static long? LeavesAtMs(IReadOnlyList<LyricLineData> lines, int index, int rows, bool scrolling)
+    {
+        var next = scrolling ? index + 1 : (index / rows + 1) * rows;
+        return next < lines.Count ? Math.Min(lines[next].StartTime, LineEndMs(lines[next - 1])) : null;
+    }
+
     /// <summary>The lead-in text as typed, trimmed and on one line; null when it holds nothing.</summary>
     public static string? CleanLeadInText(string? text) =>
         string.IsNullOrWhiteSpace(text)

@@ -5,7 +5,21 @@ namespace ZALNEVIK.Core.Lyrics;
 /// letter), how much of the line leaves at once (%), the direction (Up, Down, Left, Right) and the
 /// colour the pieces take (Sung or Text).
 /// </summary>
-public sealed record DissolveOptions(double Seconds, int Size, int Amount, string Direction, string Color);
+public sealed record DissolveOptions(double Seconds, int Size, int Amount, string Direction, string Color)
+{
+    /// <summary>
+    /// How far piece <paramref name="piece"/> of a line is on its way, <paramref name="elapsedMs"/>
+    /// after the line left: 0 while it still stands, 1 once it is gone. Amount % of the pieces
+    /// leave at once, the others one after another in a scattered order; each takes Amount % of
+    /// the seconds, so the last is gone as they end.
+    /// </summary>
+    public double Progress(int piece, double elapsedMs)
+    {
+        var share = Math.Clamp(Amount, 1, 100) / 100.0;
+        var order = piece * 0.6180339887 % 1;
+        return Math.Clamp((elapsedMs / (Seconds * 1000) - Math.Max(0, order - share)) / share, 0, 1);
+    }
+}
 
 /// <summary>
 /// The frame the chords are shown in on the stage, dragged there by the user: its left and top

@@ -48,6 +48,7 @@ public sealed class LyricsStageControl : FrameworkElement
     public static readonly DependencyProperty ScrollingLyricsProperty = Register(nameof(ScrollingLyrics), false);
     public static readonly DependencyProperty HighlightCurrentLineProperty = Register(nameof(HighlightCurrentLine), false);
     public static readonly DependencyProperty SmoothWipeProperty = Register(nameof(SmoothWipe), false);
+    public static readonly DependencyProperty DissolveProperty = Register<DissolveOptions?>(nameof(Dissolve), null);
     public static readonly DependencyProperty BackgroundColorProperty = Register(nameof(BackgroundColor), "#000000");
     public static readonly DependencyProperty TextColorProperty = Register<string?>(nameof(TextColor), null);
     public static readonly DependencyProperty CurrentLineColorProperty = Register<string?>(nameof(CurrentLineColor), null);
@@ -90,6 +91,8 @@ public sealed class LyricsStageControl : FrameworkElement
     public bool ScrollingLyrics { get => (bool)GetValue(ScrollingLyricsProperty); set => SetValue(ScrollingLyricsProperty, value); }
     public bool HighlightCurrentLine { get => (bool)GetValue(HighlightCurrentLineProperty); set => SetValue(HighlightCurrentLineProperty, value); }
     public bool SmoothWipe { get => (bool)GetValue(SmoothWipeProperty); set => SetValue(SmoothWipeProperty, value); }
+    /// <summary>How sung lines dissolve as they leave; null while they simply disappear.</summary>
+    public DissolveOptions? Dissolve { get => (DissolveOptions?)GetValue(DissolveProperty); set => SetValue(DissolveProperty, value); }
     public string BackgroundColor { get => (string)GetValue(BackgroundColorProperty); set => SetValue(BackgroundColorProperty, value); }
     public string? TextColor { get => (string?)GetValue(TextColorProperty); set => SetValue(TextColorProperty, value); }
     public string? CurrentLineColor { get => (string?)GetValue(CurrentLineColorProperty); set => SetValue(CurrentLineColorProperty, value); }
@@ -289,6 +292,40 @@ public sealed class LyricsStageControl : FrameworkElement
                 }
                 y += Row(size);
             }
+
+            // The sung lines that left lately, in the rows they stood in, break into pieces that
+            // drift away and fade.
+            if (Dissolve is { } dissolve)
+                for (var i = first - 1; i >= 0; i--)
+                {
+                    var gone = now - StageLayout.LeavesAtMs(lines, i, rows, ScrollingLyrics) ?? long.MaxValue;
+                    if (gone >= dissolve.Seconds * 1000) break;
+                    if (gone < 0) continue;
+                    var from = ScrollingLyrics ? i : i / rows * rows;
+                    var top = (h - Math.Min(rows, lines.Count - from) * Row(size)) / 2 + (i - from) * Row(size) + (chords.Count > 0 ? chordSize * 1.25 : 0);
+                    var content = Cased(lines[i].Text);
+                    var ft = Fit(content, size, dissolve.Color == "Text" ? text : sung, w, out var em);
+                    var at = new Point((w - ft.WidthIncludingTrailingWhitespace) / 2, top);
+                    var step = Math.Max(1, dissolve.Size);
+                    for (int start = 0, piece = 0; start < content.Length; start += step, piece++)
+                    {
+                        var length = Math.Min(step, content.Length - start);
+                        var part = dissolve.Progress(piece, gone);
+                        if (part >= 1 || string.IsNullOrWhiteSpace(content.Substring(start, length))
+                            || ft.BuildHighlightGeometry(at, start, length) is not { } box) continue;
+                        // Each piece goes its own distance, up to about two letters' height.
+                        var drift = em * 2 * part * (0.6 + piece * 0.7548776662 % 0.8);
+                        dc.PushTransform(new TranslateTransform(
+                            dissolve.Direction switch { "Left" => -drift, "Right" => drift, _ => 0 },
+                            dissolve.Direction switch { "Up" => -drift, "Down" => drift, _ => 0 }));
+                        dc.PushOpacity(1 - part);
+                        dc.PushClip(new RectangleGeometry(box.Bounds));
+                        dc.DrawText(ft, at);
+                        dc.Pop();
+                        dc.Pop();
+                        dc.Pop();
+                    }
+                }
         }
 
         if (ChordsShown)
@@ -308,8 +345,7 @@ public sealed class LyricsStageControl : FrameworkElement
     }
 
     /// <summary>When a line's last item stops being sung.</summary>
-    private static long End(LyricLineData line) =>
-        line.Items.Count > 0 ? line.Items[^1].Timestamp + Math.Max(0, line.Items[^1].DurationMs) : line.StartTime;
+    private static long End(LyricLineData line) => StageLayout.LineEndMs(line);
 
     /// <summary>The characters of <see cref="LyricLineData.Text"/> item <paramref name="k"/> covers.</summary>
     private static (int Start, int Length) Range(LyricLineData line, int k, int textLength)

@@ -204,6 +204,26 @@ public sealed class LyricsTests : IDisposable
         Assert.Equal(warns, LyricsCheck.Warning(items, duration, source) is not null);
     }
 
+    [Fact]
+    public void Sung_lines_leave_the_stage_one_by_one_when_scrolling_and_by_the_page_otherwise()
+    {
+        // Four lines a second apart, each sung for half a second; two rows on the stage.
+        var lines = StageLayout.GroupIntoLines([.. Enumerable.Range(0, 4).Select(i => new SyltLyricItem("", 1000 + i * 1000, "x", true, 500, 0))]);
+        Assert.Equal([1500L, 2500L, 3500L, null], Enumerable.Range(0, 4).Select(i => StageLayout.LeavesAtMs(lines, i, 2, scrolling: true)));
+        Assert.Equal([2500L, 2500L, null, null], Enumerable.Range(0, 4).Select(i => StageLayout.LeavesAtMs(lines, i, 2, scrolling: false)));
+    }
+
+    [Fact]
+    public void Dissolve_sends_its_amount_of_pieces_at_once_and_the_rest_before_its_end()
+    {
+        var pieces = Enumerable.Range(0, 20).ToList();
+        var some = new DissolveOptions(1, 1, 40, "Up", "Sung");
+        Assert.Equal(8, pieces.Count(p => some.Progress(p, 1) > 0));
+        Assert.All(pieces, p => Assert.Equal(1, some.Progress(p, 1000)));
+        var all = new DissolveOptions(2, 1, 100, "Up", "Sung");
+        Assert.All(pieces, p => Assert.Equal(0.25, all.Progress(p, 500), 6));
+    }
+
     [Theory]
     [InlineData(5000, 6000, 2000, 4000)]   // a lyric 1 s in: pulled back to 2 s before it
     [InlineData(0, 1000, 2000, 0)]         // not before the song's start
