@@ -52,6 +52,9 @@ public sealed class MidiSequencer
         _overridden = new bool[16];
         _noteOns = new int[16];
         _mix = new MidiSongSettings();
+        Array.Fill(_fileVolume, (byte)100);
+        Array.Fill(_filePan, (byte)64);
+        _drum[9] = 1;
         TotalMs = file.DurationMs + TailMs;
     }
 
