@@ -67,6 +67,7 @@ internal sealed unsafe class Dav1dSource : IVideoSource
     private readonly byte* _data;      // Dav1dData in memoria nativa
     private readonly byte* _picture;   // Dav1dPicture riempito da dav1d
     private bool _hasPicture;
+    private bool _disposed;
     private int _next;                 // prossimo campione da inviare
 
     private Dav1dSource(string path, Mp4VideoTrack track)
@@ -243,6 +244,8 @@ internal sealed unsafe class Dav1dSource : IVideoSource
 
     public void Dispose()
     {
+        if (_disposed) return;
+        _disposed = true;
         if (_ctx != 0)
         {
             ReleasePicture();
