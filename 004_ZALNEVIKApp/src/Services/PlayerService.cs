@@ -63,6 +63,7 @@ public sealed partial class PlayerService : ObservableObject, IDisposable
     private int _active;
     private Prepared? _next;
     private bool _preparing;
+    private bool _prepareFailed;
     private bool _mixing;
     private bool _fadingOut;
     private long _endMs;
@@ -727,6 +728,7 @@ public sealed partial class PlayerService : ObservableObject, IDisposable
         IsIdle = cue;
         IsPlaying = !cue;
         _fadingOut = false;
+        _prepareFailed = false;
         // The metronome never follows a presentation, and follows only a MIDI deck.
         Metronome?.Follow(IsPresentation ? null : MidiDeck, null);
         // The stored length is corrected only when it is more than a second off.
@@ -834,7 +836,7 @@ public sealed partial class PlayerService : ObservableObject, IDisposable
         var fadeMs = (long)(settings.CrossfadeSeconds * 1000L * Deck.Tempo);
         // With an 8 s crossfade at ratio 1 the next song is loaded once 18000 ms remain, and the
         // mix starts at 8000.
-        if (_next is null && remaining <= fadeMs + PreloadMarginMs)
+        if (_next is null && !_prepareFailed && remaining <= fadeMs + PreloadMarginMs)
         {
             _ = PrepareNextAsync();
             // The prepared song arrives asynchronously, so the mix can start no earlier than a
@@ -862,6 +864,7 @@ public sealed partial class PlayerService : ObservableObject, IDisposable
         }
         catch (Exception ex)
         {
+            if (token == _loadToken) _prepareFailed = true;
             Error?.Invoke(L.T("Impossibile riprodurre \"{0}\": {1}", new object[] { _context[index].DisplayName, ex.Message }));
         }
         finally
