@@ -201,8 +201,15 @@ public sealed class PresentationExporter
                 if (held != null) ArrayPool<byte>.Shared.Return(held);
                 // A failed or abandoned export removes its partial files; only a clean finish
                 // keeps them.
-                if (_delete || _error != null) files?.Delete();
-                else files?.Dispose();
+                try
+                {
+                    if (_delete || _error != null) files?.Delete();
+                    else files?.Dispose();
+                }
+                catch (Exception ex)
+                {
+                    _error ??= ex;
+                }
             }
         }
 
