@@ -192,7 +192,7 @@ public sealed partial class PresentationRunner : ObservableObject
 
         // A new run number: loads still pending from before the countdown are seen as stale by
         // ShowCore.
-        _run++;
+        counting = ++_run;
         _index = -1;
         // Before the music's own start the slides run alone, and StartMusic brings it in when the
         // clock reaches it.
@@ -224,6 +224,9 @@ public sealed partial class PresentationRunner : ObservableObject
             var slide = Math.Max(0, PresentationTiming.At(_durations, start).Index);
             Preload(slide);
             await Show(slide);
+            // A Stop or another start during the first load: this run must not come up.
+            if (_run != counting)
+                return;
         }
 
         // IsRunning is set only after the first slide is shown, so OnTick does nothing during the
