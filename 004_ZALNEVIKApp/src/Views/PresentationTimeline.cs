@@ -409,7 +409,7 @@ public sealed class PresentationTimeline : FrameworkElement
                 Math.Min(band.Right, w) - Math.Max(band.X, 0) - 8);
             // The gap runs from the previous song's end to this song's start. Visible returns null
             // when they touch or overlap, so only a real gap is shaded.
-            if (i > 0 && Visible(music.StartOf(i), music.EndOf(i - 1), w) is { } gap)
+            if (i > 0 && Visible(music.EndOf(i - 1), music.StartOf(i), w) is { } gap)
                 dc.DrawRectangle(Res("SignalSoft"), null, new Rect(gap.X, RulerH, gap.Width, RulerH));
         }
 
