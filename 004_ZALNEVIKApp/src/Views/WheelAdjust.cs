@@ -98,9 +98,10 @@ public static class WheelAdjust
         EventManager.RegisterClassHandler(typeof(Slider), UIElement.PreviewMouseWheelEvent,
             (MouseWheelEventHandler)((sender, e) =>
             {
-                // A wheel event already handled by the attached-property handler is skipped, so a
-                // slider that also has Up or Down bound is not stepped twice.
+                // A slider that also has Up or Down bound is left to the attached-property handler,
+                // so it is not stepped twice and its commands still fire.
                 if (e.Handled || !Selected.TryGetTarget(out var s) || !ReferenceEquals(s, sender)) return;
+                if (GetUp(s) is not null || GetDown(s) is not null) return;
                 e.Handled = true;
 
                 var pending = (int)s.GetValue(PendingDeltaProperty) + e.Delta;
