@@ -334,8 +334,9 @@ public sealed class VideoRecorder : IDisposable
             if (last != null) ArrayPool<byte>.Shared.Return(last);
             // fotogrammi rimasti in coda e mai scritti: i buffer tornano al pool
             while (_frames.TryDequeue(out var left)) ArrayPool<byte>.Shared.Return(left.Pixels);
-            // finalizza i file anche dopo un errore
-            files?.Dispose();
+            // finalizza i file anche dopo un errore; un errore qui si segnala, non esce dal thread
+            try { files?.Dispose(); }
+            catch (Exception ex) { Failed?.Invoke(ex); }
         }
     }
 
