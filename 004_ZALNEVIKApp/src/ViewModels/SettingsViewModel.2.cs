@@ -20,12 +20,12 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// normalize.</summary>
     public SettingsViewModel.Changes ApplyTo(AppSettings s)
     {
-        // Folders to add / remove since the last apply.
-        var toAdd = s.LibraryRoots.Except(LibraryRoots, StringComparer.OrdinalIgnoreCase)
+        // Folders to remove / add since the last apply.
+        var removed = s.LibraryRoots.Except(LibraryRoots, StringComparer.OrdinalIgnoreCase)
             .Where(r => LibraryPaths.CoveringRoot(r, LibraryRoots) is null).ToList();
-        // Roots dropped since the last apply, compared ignoring case, so a change of letter case
+        // Roots added since the last apply, compared ignoring case, so a change of letter case
         // alone is neither added nor removed.
-        var toRemove = LibraryRoots.Except(s.LibraryRoots, StringComparer.OrdinalIgnoreCase).ToList();
+        var added = LibraryRoots.Except(s.LibraryRoots, StringComparer.OrdinalIgnoreCase).ToList();
 
         // Worked out before `s` is overwritten below, since afterwards both sides would match. A
         // latency change alone also counts as a device change, because the output has to be
@@ -208,7 +208,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         // Normalize runs last, after every field is written, so it sees the whole new state; the
         // change flags were all worked out before any write and are not affected by it.
         s.Normalize();
-        return new Changes(toAdd, toRemove, deviceChanged, previewChanged, languageChanged, modules, effects);
+        return new Changes(removed, added, deviceChanged, previewChanged, languageChanged, modules, effects);
     }
 
     [ObservableProperty]
