@@ -14,8 +14,8 @@ public sealed class ArchiveAudioReader : WaveStream, ISampleProvider
     private readonly Stream _source;               // flusso dell'entry, di proprietà del lettore
     private readonly WaveStream _reader;           // decodifica del formato sorgente (Mp3/Wav/MF)
     private readonly ISampleProvider _samples;     // conversione su float a bit piena
-    private readonly int _sourceBytesPerSample;
-    private readonly int _destBytesPerSample;
+    private readonly int _sourceBytesPerFrame;
+    private readonly int _destBytesPerFrame;
 
     /// <summary>
     /// Apre l'audio del percorso dato: <c>.kfn</c>/<c>.karafun</c>,
@@ -66,19 +66,19 @@ public sealed class ArchiveAudioReader : WaveStream, ISampleProvider
 
         // Bytes per frame of the source, e.g. 16-bit stereo gives 2 * 2 = 4, while the float
         // output gives 4 * 2 = 8.
-        _sourceBytesPerSample = _reader.WaveFormat.BitsPerSample / 8 * _reader.WaveFormat.Channels;
-        _destBytesPerSample = 4 * _samples.WaveFormat.Channels;
+        _sourceBytesPerFrame = _reader.WaveFormat.BitsPerSample / 8 * _reader.WaveFormat.Channels;
+        _destBytesPerFrame = 4 * _samples.WaveFormat.Channels;
     }
 
     public override WaveFormat WaveFormat => _samples.WaveFormat;
 
     // In sample float: lunghezza e posizione si riportano dal formato sorgente a quello d'uscita.
-    public override long Length => _reader.Length / _sourceBytesPerSample * _destBytesPerSample;
+    public override long Length => _reader.Length / _sourceBytesPerFrame * _destBytesPerFrame;
     public override long Position
     {
-        get { lock (_lock) return _reader.Position / _sourceBytesPerSample * _destBytesPerSample; }
+        get { lock (_lock) return _reader.Position / _sourceBytesPerFrame * _destBytesPerFrame; }
         // A seek in float bytes is mapped back to source bytes the same way, so 8000 becomes 4000.
-        set { lock (_lock) _reader.Position = value / _destBytesPerSample * _sourceBytesPerSample; }
+        set { lock (_lock) _reader.Position = value / _destBytesPerFrame * _sourceBytesPerFrame; }
     }
 
     public int Read(float[] buffer, int offset, int count)

@@ -2,6 +2,7 @@ using System;
 using System.Numerics;
 using NAudio.Dmo;
 using NAudio.Wave;
+using ZALNEVIK.Core.Settings;
 
 namespace ZALNEVIK.Audio;
 
@@ -47,8 +48,8 @@ internal static class CaptureFormat
             dest[i] = stereo
                 ? channel switch
                 {
-                    1 => r.Sample(buffer, i, 0),
-                    2 => r.Sample(buffer, i, 1),
+                    VoiceFxChannels.Left => r.Sample(buffer, i, 0),
+                    VoiceFxChannels.Right => r.Sample(buffer, i, 1),
                     _ => (r.Sample(buffer, i, 0) + r.Sample(buffer, i, 1)) * 0.5f,
                 }
                 : r.Sample(buffer, i, 0);

@@ -183,9 +183,9 @@ internal sealed unsafe class Dav1dSource : IVideoSource
                 _hasPicture = true;
                 Width = *(int*)(_picture + PicWidth);
                 Height = *(int*)(_picture + PicHeight);
-                long dts = *(long*)(_picture + PicTimestamp);
-                ms = _track.Ms(dts);
-                endMs = _track.Ms(dts + *(long*)(_picture + PicDuration));
+                long pts = *(long*)(_picture + PicTimestamp);
+                ms = _track.Ms(pts);
+                endMs = _track.Ms(pts + *(long*)(_picture + PicDuration));
                 return true;
             }
             // Errors other than EAgain are tolerated up to MaxErrors per call, so one bad sample

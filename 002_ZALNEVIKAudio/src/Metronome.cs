@@ -207,13 +207,13 @@ public sealed class Metronome : ISampleProvider, IDisposable
             return;
         }
 
-        if (!deck.TryGetTiming(out long cursor, out double pitch, out double queued, out bool looping))
+        if (!deck.TryGetTiming(out long frame, out double contentMs, out double tempo, out bool countingIn))
         {
             return;
         }
         // The deck cursor is turned into wall time through the main engine's clock, so both
         // outputs share one timeline.
-        var timing = new DeckTiming(_main.FrameToWallMs(cursor), pitch, queued, looping);
+        var timing = new DeckTiming(_main.FrameToWallMs(frame), contentMs, tempo, countingIn);
 
         _schedule.Collect(grid, _countIn, timing, from, to, _clicks);
     }
@@ -256,15 +256,15 @@ public sealed class Metronome : ISampleProvider, IDisposable
     void Strike(bool downbeat)
     {
         (int plain, int accent) = MetronomeSounds.Notes(Sound);
-        bool acute = downbeat && Accent;
+        bool accented = downbeat && Accent;
 
         if (_lastKey >= 0)
         {
             _synth.NoteOff(Channel, _lastKey);
         }
 
-        _lastKey = acute ? accent : plain;
-        _synth.NoteOn(Channel, _lastKey, acute ? 127 : 90);
+        _lastKey = accented ? accent : plain;
+        _synth.NoteOn(Channel, _lastKey, accented ? MetronomeSounds.AccentVelocity : MetronomeSounds.NormalVelocity);
     }
     public bool Accent { get; set; } = true;
 

@@ -362,8 +362,7 @@ public static class SilenceScanner
     {
         if (MidiFile.IsMidiPath(path))
         {
-            var midi = MidiFile.Load(path);
-            return SilenceTrim.ForMidi(midi);
+            return SilenceTrim.ForMidi(MidiFile.Load(path));
         }
         using var file = ArchiveAudioReader.Open(path);
         var reader = (ISampleProvider)file;

@@ -28,7 +28,7 @@ public sealed class VideoFiles : IDisposable
         try
         {
             foreach (var o in outputs)
-                _files.Add(new Mp4Writer(o.Path, o.Width, o.Height, 30,
+                _files.Add(new Mp4Writer(o.Path, o.Width, o.Height, VideoFrames.Fps,
                     VideoFrames.BitRate(o.Height), audioRate));
         }
         catch { Dispose(); throw; }

@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 
 namespace ZALNEVIK.Audio;
 
-// Corsia video (ADR-008/9): il fotogramma all'istante d'uscita dell'audio. Un thread decodifica
+// Corsia video: il fotogramma all'istante d'uscita dell'audio. Un thread decodifica
 // in anticipo; un salto indietro o troppo avanti rispetto alla testa di decode chiede un seek,
 // che il thread esegue scartando i fotogrammi gia' pronti.
 public sealed class VideoFrameReader : IDisposable
@@ -154,14 +154,14 @@ public sealed class VideoFrameReader : IDisposable
                 lastSeek = seek;
             }
 
-            if (!source.Next(out long t, out long keyframe))
+            if (!source.Next(out long t, out long endMs))
             {
                 lock (_lock) _ended = true;
                 continue;
             }
-            // Frames whose keyframe is at or before the seek target are skipped; the first
-            // accepted frame clears lastSeek and later ones pass.
-            if (lastSeek >= 0 && keyframe <= lastSeek) continue; // precedente al salto: scarto i frame in ritardo
+            // Frames that end at or before the seek target are skipped; the first accepted frame
+            // clears lastSeek and later ones pass.
+            if (lastSeek >= 0 && endMs <= lastSeek) continue; // precedente al salto: scarto i frame in ritardo
             lastSeek = -1;
 
             int len = source.Width * source.Height * 4;
@@ -203,8 +203,8 @@ public sealed class VideoRecorder : IDisposable
     private int _framesWritten;
     private int _skipped;
 
-    private readonly ConcurrentQueue<(long, float[])> _bus = new();
-    private readonly ConcurrentQueue<(int I, byte[] Pixels)> _frames = new();
+    private readonly ConcurrentQueue<(long Frame, float[] Stereo)> _bus = new();
+    private readonly ConcurrentQueue<(int Index, byte[] Pixels)> _frames = new();
     private readonly Core.Recording.RecordingPauses _pauses = new();
     private readonly CancellationTokenSource _stop = new();
 
@@ -218,9 +218,9 @@ public sealed class VideoRecorder : IDisposable
     public int Height => _outputs[0].Height;
     public int FrameBytes => Width * Height * 4;
     public IReadOnlyList<Output> Outputs => _outputs;
-    public TimeSpan Elapsed => TimeSpan.FromSeconds(Volatile.Read(ref _framesWritten) / 30.0);
+    public TimeSpan Elapsed => TimeSpan.FromSeconds(Volatile.Read(ref _framesWritten) / (double)Core.Recording.VideoFrames.Fps);
     public int Skipped => Volatile.Read(ref _skipped);
-    public event Action<Exception>? Failed; // l'audio registrato prosegue: sessione ADR-001
+    public event Action<Exception>? Failed; // l'audio registrato prosegue
 
     public void Start()
     {
@@ -234,7 +234,7 @@ public sealed class VideoRecorder : IDisposable
     public void Pause() => _pauses.Pause(_engine.Bus.FramesRendered);
     public void Resume() => _pauses.Resume(_engine.Bus.FramesRendered);
 
-    // Dal motore (ADR-009): l'istante d'uscita dell'audio in fotogrammi da zero e il fotogramma
+    // Dal motore: l'istante d'uscita dell'audio in fotogrammi da zero e il fotogramma
     // che gli tocca, date le pause cumulative. -1 se nulla e' da fare qui.
     public int FrameDue()
     {
@@ -244,7 +244,7 @@ public sealed class VideoRecorder : IDisposable
         long heard = _engine.HeardFrames;
         if (heard < _start) return -1;
         // Heard time minus pauses, at 30 fps: 96,000 kept frames at 48 kHz give frame 60.
-        int due = (int)(_pauses.KeptFrames(_start, heard) * 30L / _engine.Format.SampleRate);
+        int due = (int)(_pauses.KeptFrames(_start, heard) * Core.Recording.VideoFrames.Fps / _engine.Format.SampleRate);
         // An index already requested returns -1, so each frame is captured once.
         return due < _nextFrame ? -1 : due;
     }
@@ -292,16 +292,16 @@ public sealed class VideoRecorder : IDisposable
                 {
                     // The limiter runs on every slice, including dropped parts, so its state
                     // follows the bus without gaps.
-                    postLimit.Process(slice.Item2, 2);
+                    postLimit.Process(slice.Stereo, 2);
                     // audio mixato prima dell'avvio: si scarta
-                    long start = Math.Max(slice.Item1, _start);
+                    long start = Math.Max(slice.Frame, _start);
                     // Frames after _start in this interleaved stereo slice; skip is the offset of
                     // the first kept one.
-                    int frames = (int)(slice.Item1 + slice.Item2.Length / 2 - start);
+                    int frames = (int)(slice.Frame + slice.Stereo.Length / 2 - start);
                     if (frames <= 0) continue;
-                    int skip = (int)(start - slice.Item1);
-                    foreach (var (start0, count) in _pauses.Kept(start, frames))
-                        files.WriteAudio(slice.Item2.AsSpan(2 * (skip + start0), 2 * count));
+                    int skip = (int)(start - slice.Frame);
+                    foreach (var (offset, count) in _pauses.Kept(start, frames))
+                        files.WriteAudio(slice.Stereo.AsSpan(2 * (skip + offset), 2 * count));
                 }
 
                 bool wrote = false;
@@ -310,7 +310,7 @@ public sealed class VideoRecorder : IDisposable
                     wrote = true;
                     if (last != null)
                         // buchi fino a 30, ~1 s: spreco plausibile, piu' no (evita disastro RAM)
-                        for (int gap = Math.Max(lastIndex + 1, frame.I - 30); gap < frame.I; gap++)
+                        for (int gap = Math.Max(lastIndex + 1, frame.Index - 30); gap < frame.Index; gap++)
                         {
                             WriteFrame(files, last, gap);
                             Interlocked.Increment(ref _skipped);
@@ -318,8 +318,8 @@ public sealed class VideoRecorder : IDisposable
                     // Frame buffers are assumed rented from ArrayPool; each is returned once after
                     // its last reuse as filler.
                     if (last != null) ArrayPool<byte>.Shared.Return(last);
-                    WriteFrame(files, frame.Pixels, frame.I);
-                    (last, lastIndex) = (frame.Pixels, frame.I);
+                    WriteFrame(files, frame.Pixels, frame.Index);
+                    (last, lastIndex) = (frame.Pixels, frame.Index);
                 }
 
                 // The stop flag is read before draining, so blocks and frames queued before Stop

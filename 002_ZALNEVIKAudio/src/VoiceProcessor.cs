@@ -5,7 +5,7 @@ using NAudio.Wave.SampleProviders;
 
 namespace ZALNEVIK.Audio;
 
-// Microfono + chain di effetti (ADR-004/007/010): WASAPI o un canale ASIO del motore.
+// Microfono + chain di effetti: WASAPI o un canale ASIO del motore.
 // Mono dal canale scelto, chain mono→stereo, ascolto sul motore o su un'uscita dedicata.
 public sealed class VoiceProcessor : IDisposable
 {
@@ -14,7 +14,7 @@ public sealed class VoiceProcessor : IDisposable
     private readonly AudioEngine? _source;
     private readonly int _channel;
     private readonly VoiceChain _chain;
-    private readonly WasapiOut? _out; // uscita dedicata (ADR-007)
+    private readonly WasapiOut? _out; // uscita dedicata
     // Live buffer o blocco diretto: impostati all'aggancio, letti dal thread audio.
     private volatile LiveBuffer? _live;
     private volatile DirectBlock? _direct; // stessa clock, niente resampling
@@ -47,7 +47,7 @@ public sealed class VoiceProcessor : IDisposable
         }
     }
 
-    // Microfono ASIO nel mix: clock e campioni del motore (ADR-007), niente secondo driver.
+    // Microfono ASIO nel mix: clock e campioni del motore, niente secondo driver.
     private VoiceProcessor(AudioEngine engine, AudioDeviceInfo input, int channel,
         VoiceOutput output, string outputId, int bufferMs)
     {
@@ -63,7 +63,7 @@ public sealed class VoiceProcessor : IDisposable
         if (output == VoiceOutput.Device) _out = OpenDeviceOutput(outputId);
     }
 
-    // Microfono da un ingresso ASIO del motore (ADR-010): lo stesso driver dell'audio,
+    // Microfono da un ingresso ASIO del motore: lo stesso driver dell'audio,
     // niente secondo driver ASIO sullo stesso device fisico.
     public static VoiceProcessor FromEngineInput(
         AudioEngine engine, string inputId, VoiceOutput output, string outputId, int bufferMs)
@@ -94,13 +94,13 @@ public sealed class VoiceProcessor : IDisposable
     public void Apply(VoiceFxSettings settings) => _chain.Apply(settings);
     public void SetLevels(double inputGainDb, double volumeDb) => _chain.SetLevels(inputGainDb, volumeDb);
 
-    // Intonazione sulla voce, semitoni (ADR-013)
+    // Intonazione sulla voce, semitoni
     public int SongPitch { get => _chain.SongPitch; set => _chain.SongPitch = value; }
 
     public double ProcessingLatencyMs => _chain.LatencyMs;
     public double? InputLatencyMs => _source?.InputLatencyMs;
 
-    // Aggancio al motore (ADR-007): con l'uscita sul motore la voce entra nel bus.
+    // Aggancio al motore: con l'uscita sul motore la voce entra nel bus.
     // Richiamabile per riagganciare; il microfono ASIO resta legato al suo motore.
     public void Attach(AudioEngine engine)
     {
@@ -172,7 +172,7 @@ public sealed class VoiceProcessor : IDisposable
             wo.Init(new SampleToWaveProvider(new LiveProvider(live, WaveFormat.CreateIeeeFloatWaveFormat(rate, 2))));
             return wo;
         }
-        catch { wo.Dispose(); throw; } // nessun WasapiOut orfano se l'init non riesce (ADR-001)
+        catch { wo.Dispose(); throw; } // nessun WasapiOut orfano se l'init non riesce
     }
 
     private void OnData(object? sender, WaveInEventArgs e)

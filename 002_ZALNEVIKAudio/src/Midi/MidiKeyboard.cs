@@ -114,7 +114,7 @@ public sealed class MidiKeyboard : IDisposable
   /// scalata per Volume.</summary>
   internal void Render(float[] mix, int count)
   {
-    // Clipola, fader e meter stanno su MasterBus.ProcessMixed (l'unica uscita).
+    // Volume master, limiter e clip stanno su MasterBus.Read (l'unica uscita).
     lock (_sync)
     {
       if (_synth == null) return;

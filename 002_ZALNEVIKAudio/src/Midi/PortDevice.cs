@@ -15,8 +15,8 @@ public sealed class PortDevice(MidiPort port, Func<long, double> frameToWallMs, 
         _blockStart = masterFrame;
         // True when another user held the port, so this device claims it and forces the volume to
         // be sent again.
-        var owned = !port.IsOwner(this);
-        if (owned) { port.Claim(this); _sentGain = -1; }
+        var reclaimed = !port.IsOwner(this);
+        if (reclaimed) { port.Claim(this); _sentGain = -1; }
         gain = Math.Clamp(gain, 0, 1);
         // Changes of 0.005 or less are not sent, which keeps the port free of repeated volume
         // messages.
@@ -28,7 +28,7 @@ public sealed class PortDevice(MidiPort port, Func<long, double> frameToWallMs, 
             var v = (int)Math.Round(gain * 0x3FFF);
             port.SysEx(this, Due(0), [0x7F, 0x7F, 0x04, 0x01, (byte)(v & 0x7F), (byte)(v >> 7)]);
         }
-        return owned;
+        return reclaimed;
     }
     /// <summary>
     /// Sound comes from the external port, so this stream only gives silence.
