@@ -717,13 +717,13 @@ public sealed partial class LibraryViewModel : ObservableObject
             }
         }
         // Con una scansione in corso o in coda, le cartelle nuove le prende quella completa.
-        var added0 = added.Where(Directory.Exists).ToList();
-        if (added0.Count > 0)
+        var existingAdded = added.Where(Directory.Exists).ToList();
+        if (existingAdded.Count > 0)
         {
             // A scan already running or queued will cover the new roots, so only a flag is set;
             // otherwise only the new folders are scanned.
             if (IsScanning || _fullScanQueued) _fullScanQueued = true;
-            else _ = ScanVisibleAsync(added0);
+            else _ = ScanVisibleAsync(existingAdded);
         }
 
         // During a scan the live timer keeps the list up to date, so only the folder tree is

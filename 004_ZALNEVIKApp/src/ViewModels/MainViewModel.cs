@@ -451,8 +451,8 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>
     /// Tempo moves in steps of 2; pitch and gain move in steps of 1.
     /// </summary>
-    [RelayCommand(CanExecute = nameof(CanAdjust))] private void TempoUp() => Player.SetTempo(Player.Tempo + 2);
-    [RelayCommand(CanExecute = nameof(CanAdjust))] private void TempoDown() => Player.SetTempo(Player.Tempo - 2);
+    [RelayCommand(CanExecute = nameof(CanAdjust))] private void TempoUp() => Player.SetTempo(Player.Tempo + SongAdjust.TempoStep);
+    [RelayCommand(CanExecute = nameof(CanAdjust))] private void TempoDown() => Player.SetTempo(Player.Tempo - SongAdjust.TempoStep);
     [RelayCommand(CanExecute = nameof(CanAdjust))] private void TempoReset() => Player.SetTempo(0);
     [RelayCommand(CanExecute = nameof(CanAdjust))] private void GainUp() => Player.SetGain(Player.GainDb + 1);
     [RelayCommand(CanExecute = nameof(CanAdjust))] private void GainDown() => Player.SetGain(Player.GainDb - 1);

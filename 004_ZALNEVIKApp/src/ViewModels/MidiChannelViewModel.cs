@@ -121,7 +121,7 @@ public sealed partial class MidiChannelViewModel : ObservableObject {
 
     /// <summary>Sets the octave shift, clamped to −2…+2, and passes it on to the mixer.</summary>
     private void SetOctave(int value) {
-        Octave = Math.Clamp(value, -2, 2);
+        Octave = Math.Clamp(value, -MidiChannelMix.MaxOctave, MidiChannelMix.MaxOctave);
         // The clamped value is read back from Octave, so a request for +3 when already at +2
         // stores +2 and sends +2 again rather than +3.
         Changed(c => c.Octave = Octave);

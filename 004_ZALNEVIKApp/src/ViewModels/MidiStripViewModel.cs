@@ -12,7 +12,7 @@ using ZALNEVIK.Core.Settings;
 namespace ZALNEVIK.App.ViewModels;
 
 /// <summary>Pásik kanálov na MIDI hlasy: Zobraziť/Ukryť, pilulky s živým
-/// blikom a klikom = stlmiť. P41. Polí sa ~12×/s, keď je panel viditeľný;
+/// blikom a klikom = stlmiť. Polí sa ~12×/s, keď je panel viditeľný;
 /// ináč stojí svoj tikot.</summary>
 public sealed partial class MidiStripViewModel : ObservableObject
 {

@@ -4,8 +4,8 @@ using ZALNEVIK.Core.Settings;
 namespace ZALNEVIK.App.ViewModels;
 
 /// <summary>
-/// Zapínacie moduly ako čítací pohľad na <see cref="AppSettings.Modules"/>
-/// (P38). Vlastník NIČOHO – <see cref="AppSettings"/> zostáva jediným
+/// Zapínacie moduly ako čítací pohľad na <see cref="AppSettings.Modules"/>.
+/// Vlastník NIČOHO – <see cref="AppSettings"/> zostáva jediným
 /// pôvodcom; pôvodcovia (Nastavenia) dajú <see cref="Refresh"/> po
 /// uložení.
 /// </summary>
@@ -34,11 +34,11 @@ public sealed class ModulesViewModel : ObservableObject
     /// <summary>
     /// True when either server module is on, so the tab stays while one remains enabled.
     /// </summary>
-    public bool Server => M.PhonesOn || M.ControlOn;  // záložka omrvinkovej lišty (P33)
+    public bool Server => M.PhonesOn || M.ControlOn;  // záložka omrvinkovej lišty
     public bool Battle => M.BattleOn;
-    public bool Background => M.Background;            // 'u video podkres', P27
-    public bool Effects => M.EffectsOn;                // vizuálne efekty (P32)
-    public bool EffectsSimple => M.EffectsSimple;      // zjednodušené ponuky (P42, k27a)
+    public bool Background => M.Background;            // 'u video podkres'
+    public bool Effects => M.EffectsOn;                // vizuálne efekty
+    public bool EffectsSimple => M.EffectsSimple;      // zjednodušené ponuky
 
     /// <summary>Pôvodca (Nastavenia) dal <see cref="AppSettings"/> novú
     /// hodnotu – väzby prekreslia všetko naraz.</summary>

@@ -11,7 +11,7 @@ using ZALNEVIK.Core.Settings;
 namespace ZALNEVIK.App.ViewModels;
 
 /// <summary>
-/// Zoznam hudobných programov (P20), filtrovateľný textom a stavom.
+/// Zoznam hudobných programov, filtrovateľný textom a stavom.
 /// </summary>
 public sealed partial class MusicProgramsViewModel : ObservableObject
 {
@@ -32,7 +32,7 @@ public sealed partial class MusicProgramsViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(ShowSentVisible))]
     private StatusFilter filter;
 
-    /// <summary>Prepínač "aj odoslané" (P20) – viditeľný iba pri filtri
+    /// <summary>Prepínač "aj odoslané" – viditeľný iba pri filtri
     /// bez stavu.</summary>
     [ObservableProperty]
     private bool showSent;

@@ -12,7 +12,7 @@ using ZALNEVIK.Core.I18n;
 
 namespace ZALNEVIK.App.ViewModels;
 
-/// Page 2: lists on the left, their songs on the right.
+/// Lists on the left, their songs on the right.
 /// One song reaches the stage in a single click; and any number of songs can be
 /// chosen at once, to be taken to or copied into another playlist.
 public sealed partial class PlaylistsViewModel : ObservableObject

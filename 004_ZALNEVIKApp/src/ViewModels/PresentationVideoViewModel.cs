@@ -291,12 +291,12 @@ public sealed partial class PresentationVideoViewModel : ObservableObject
         var outputs = new List<VideoRecorder.Output>();
         foreach (var height in heights)
         {
-            // The row height can differ from the nominal height, since VideoFrames sizes it
+            // The frame height can differ from the nominal height, since VideoFrames sizes it
             // against the screen aspect; the file name uses the returned value.
-            var (width, rowHeight) = VideoFrames.Size(height, screenWidth, screenHeight);
+            var (width, frameHeight) = VideoFrames.Size(height, screenWidth, screenHeight);
             // UniquePath keeps an existing file from being overwritten when the same name recurs
             // within one day.
-            outputs.Add(new VideoRecorder.Output(RecordingName.UniquePath(folder, $"{name} {rowHeight}p", ".mp4"), width, rowHeight));
+            outputs.Add(new VideoRecorder.Output(RecordingName.UniquePath(folder, $"{name} {frameHeight}p", ".mp4"), width, frameHeight));
         }
         return (outputs, name);
     }

@@ -658,8 +658,7 @@ public sealed partial class PresentationsViewModel : ObservableObject
     [RelayCommand]
     private void AddFiles()
     {
-        var files = _dialogs.OpenFiles(L.T("Aggiungi foto e video"), SlideMedia.FileFilter(L.T("Foto"), L.T("Video")));
-        AddPaths(files);
+        AddPaths(_dialogs.OpenFiles(L.T("Aggiungi foto e video"), SlideMedia.FileFilter(L.T("Foto"), L.T("Video"))));
     }
 
     [RelayCommand]

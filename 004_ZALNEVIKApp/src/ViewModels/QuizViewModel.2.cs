@@ -105,7 +105,7 @@ public sealed partial class QuizRowViewModel : ObservableObject
         set
         {
             // Two to six options; a letter per option runs from A to F.
-            value = Math.Clamp(value, 2, 6);
+            value = Math.Clamp(value, QuizOptions.Min, QuizOptions.Max);
             if (value == Model.Options.Count) return;
             if (IsAutomatic)
             {
@@ -131,7 +131,7 @@ public sealed partial class QuizRowViewModel : ObservableObject
     private void Propose()
     {
         // Never asks for fewer than two options, even if the row currently holds fewer.
-        _owner.Propose(Model, _song, Math.Max(2, Model.Options.Count));
+        _owner.Propose(Model, _song, Math.Max(QuizOptions.Min, Model.Options.Count));
         BuildOptions();
         Changed();
     }

@@ -256,7 +256,7 @@ public sealed partial class QuizViewModel : ObservableObject
         if (items.Count == 0) return [];
         var byItem = items.ToDictionary(i => i.ItemId, i => i.Song);
         // l'allineamento scrive nel database e propone le scelte: si fa su un thread a parte
-        var only = Settings.Kind;
+        var singleKind = Settings.Kind;
         // Alignment runs on a worker thread and writes to the database. Settings.Kind is copied
         // into a local first, so the lambda sees the kind as it was when loading started.
         var rows = await Task.Run(() =>
@@ -266,15 +266,15 @@ public sealed partial class QuizViewModel : ObservableObject
             // as Title with four proposed options.
             var kept = _repo.Align(quizId, items.Select(i => i.ItemId).ToList(), item =>
             {
-                var row = new QuizRow { Kind = only ?? QuizKind.Title };
-                Propose(row, byItem[item], 4);
+                var row = new QuizRow { Kind = singleKind ?? QuizKind.Title };
+                Propose(row, byItem[item], QuizOptions.Default);
                 return row;
             });
             // con un tipo solo, le domande d'altro tipo lo prendono, con scelte nuove
-            foreach (var row in kept.Where(r => only is not null && r.Kind != only))
+            foreach (var row in kept.Where(r => singleKind is not null && r.Kind != singleKind))
             {
-                row.Kind = only.Value;
-                Propose(row, byItem[row.ItemId], Math.Max(2, row.Options.Count));
+                row.Kind = singleKind.Value;
+                Propose(row, byItem[row.ItemId], Math.Max(QuizOptions.Min, row.Options.Count));
                 _repo.SaveRow(row);
             }
             return kept;
@@ -647,7 +647,7 @@ public sealed partial class QuizViewModel : ObservableObject
         get => Settings.Lives;
         // Stored values are clamped more widely than the offered choices: lives 1 to 9 against the
         // offered 1 to 5.
-        set { Settings.Lives = Math.Clamp(value, 1, 9); Save(); OnPropertyChanged(nameof(Lives)); }
+        set { Settings.Lives = Math.Clamp(value, QuizSettings.MinLives, QuizSettings.MaxLives); Save(); OnPropertyChanged(nameof(Lives)); }
     }
 
     public IReadOnlyList<int> SecondsChoices { get; } = [15, 20, 30, 45, 60];
@@ -656,7 +656,7 @@ public sealed partial class QuizViewModel : ObservableObject
     {
         get => Settings.QuestionSeconds;
         // 5 to 120 seconds; a value of 200 is stored as 120.
-        set { Settings.QuestionSeconds = Math.Clamp(value, 5, 120); Save(); OnPropertyChanged(nameof(QuestionSeconds)); }
+        set { Settings.QuestionSeconds = Math.Clamp(value, QuizSettings.MinSeconds, QuizSettings.MaxSeconds); Save(); OnPropertyChanged(nameof(QuestionSeconds)); }
     }
 
     public bool Challenge
@@ -697,7 +697,7 @@ public sealed partial class QuizViewModel : ObservableObject
         get => Settings.ChallengeSeconds;
         // The summary depends on ChallengeSeconds through ChallengeNeeded, so it is recomputed
         // here.
-        set { Settings.ChallengeSeconds = Math.Clamp(value, 5, 300); Save(); OnPropertyChanged(nameof(ChallengeSeconds)); UpdateSummary(); }
+        set { Settings.ChallengeSeconds = Math.Clamp(value, QuizSettings.MinSeconds, QuizSettings.MaxChallengeSeconds); Save(); OnPropertyChanged(nameof(ChallengeSeconds)); UpdateSummary(); }
     }
 
     public IReadOnlyList<int> PenaltyChoices { get; } = [3, 5, 10, 15];
@@ -706,7 +706,7 @@ public sealed partial class QuizViewModel : ObservableObject
     {
         get => Settings.PenaltySeconds;
         // 1 to 30 seconds, whatever is asked for.
-        set { Settings.PenaltySeconds = Math.Clamp(value, 1, 30); Save(); OnPropertyChanged(nameof(PenaltySeconds)); }
+        set { Settings.PenaltySeconds = Math.Clamp(value, 1, QuizSettings.MaxPenaltySeconds); Save(); OnPropertyChanged(nameof(PenaltySeconds)); }
     }
 
     public IReadOnlyList<int> OptionCounts { get; } = [2, 3, 4, 6, 8];

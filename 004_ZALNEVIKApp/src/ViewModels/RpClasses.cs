@@ -6,22 +6,22 @@ namespace ZALNEVIK.App.ViewModels;
 public sealed class NoteToggle : ObservableObject
 {
     private readonly VoiceFxViewModel owner;
-    private readonly int pitch;
+    private readonly int pitchClass;
 
-    public NoteToggle(VoiceFxViewModel owner, int pitchClass) { this.owner = owner; pitch = pitchClass; }
+    public NoteToggle(VoiceFxViewModel owner, int pitchClass) { this.owner = owner; this.pitchClass = pitchClass; }
 
-    public string Name => VoiceFxViewModel.NoteName(pitch);
+    public string Name => VoiceFxViewModel.NoteName(pitchClass);
     /// <summary>
     /// Pitch classes 1, 3, 6, 8 and 10 are the sharps within an octave, counting 0 as C.
     /// </summary>
-    public bool IsBlack => pitch is 1 or 3 or 6 or 8 or 10;
+    public bool IsBlack => pitchClass is 1 or 3 or 6 or 8 or 10;
 
     public bool IsOn
     {
         // The on/off state lives in the owner, not in this row, so every row reflects the one
         // shared note set.
-        get => owner.IsNoteOn(pitch);
-        set => owner.SetNote(pitch, value);
+        get => owner.IsNoteOn(pitchClass);
+        set => owner.SetNote(pitchClass, value);
     }
 
     /// <summary>refresh the binding after the owner's note set changes.</summary>

@@ -197,10 +197,10 @@ public sealed partial class SettingsViewModel : ObservableObject
         s.RemoteControlAutoLockSeconds = AutoLockSeconds;
 
         // Modules: report whether they, and the effects among them, changed.
-        var modules = s.Modules.SameAs(_modules) is false;
+        var modulesChanged = s.Modules.SameAs(_modules) is false;
         // Compared before the clone below overwrites the saved modules; doing this after the
         // assignment would always report no change.
-        var effects = s.Modules.Effects != _modules.Effects;
+        var effectsModeChanged = s.Modules.Effects != _modules.Effects;
         // A clone, so later edits in the window do not reach the saved settings until the next
         // apply.
         s.Modules = _modules.Clone();
@@ -208,7 +208,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         // Normalize runs last, after every field is written, so it sees the whole new state; the
         // change flags were all worked out before any write and are not affected by it.
         s.Normalize();
-        return new Changes(removed, added, deviceChanged, previewChanged, languageChanged, modules, effects);
+        return new Changes(removed, added, deviceChanged, previewChanged, languageChanged, modulesChanged, effectsModeChanged);
     }
 
     [ObservableProperty]

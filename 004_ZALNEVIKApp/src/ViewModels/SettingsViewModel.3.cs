@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZALNEVIK.Audio;
+using ZALNEVIK.Core.Midi;
 
 namespace ZALNEVIK.App.ViewModels;
 
@@ -32,7 +33,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(LiveRowsHint))]
     private string _lyricsFont = ""; // "" = default
 
-    [ObservableProperty] private string _lyricsCase = "Original";
+    [ObservableProperty] private string _lyricsCase = "AsIs";
 
     /// <summary>
     /// Kept as text, not a bool; "Off" is the starting state and IsLiveOn is re-announced on every
@@ -46,8 +47,8 @@ public sealed partial class SettingsViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsChordsOn))]
     private string _chords = "Off";
 
-    [ObservableProperty] private string _chordNotation = "Sexy";
-    [ObservableProperty] private string _chordDetail = "Basic";
+    [ObservableProperty] private string _chordNotation = "";
+    [ObservableProperty] private string _chordDetail = ChordDetails.Simple;
 
     /// <summary>
     /// A value of 100 is the starting scale, read as a percentage.

@@ -13,7 +13,7 @@ namespace ZALNEVIK.App.ViewModels;
 public sealed partial class SettingsViewModel : ObservableObject
 {
     /// <summary>What changes made by the save require, to be applied afterwards by
-    /// the Settings view: a device change, a new or removed chord-sheet root, preview
+    /// the Settings view: a device change, a new or removed library root, preview
     /// routed elsewhere, language changed, media modules toggled, or effects mode changed.</summary>
     public sealed partial record Changes;
 

@@ -130,7 +130,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         // Every module-dependent property is raised after any single change, because setters such
         // as SetSingers, SetPhones and SetControl can change other flags too, and the derived
         // properties (EffectsOn, ServerOn, CanChooseBattle) read several flags at once.
-        foreach (var step in new[]
+        foreach (var property in new[]
                  {
                      nameof(ModulePreview), nameof(ModuleSecondPlaylist), nameof(ModuleStats), nameof(ModuleRecording),
                      nameof(ModulePresentations), nameof(ModuleQuiz), nameof(ModuleMusicProgram), nameof(ModuleSingers),
@@ -139,7 +139,7 @@ public sealed partial class SettingsViewModel : ObservableObject
                      nameof(EffectsOn), nameof(PhonesOn), nameof(ControlOn), nameof(CanChooseBattle), nameof(ServerOn),
                  })
         {
-            OnPropertyChanged(step);
+            OnPropertyChanged(property);
         }
     }
 
@@ -280,9 +280,9 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     public bool IsStageQrOn => StageQrSeconds != -1;
 
-    public int MaxLockHoldSeconds => 10;
+    public int MaxLockHoldSeconds => AppSettings.MaxLockHoldSeconds;
 
-    public int MaxAutoLockSeconds => 60;
+    public int MaxAutoLockSeconds => AppSettings.MaxAutoLockSeconds;
 
     private bool TryParsePort(out int port)
     {
@@ -425,9 +425,9 @@ public sealed partial class SettingsViewModel : ObservableObject
         }
     }
 
-    public int MaxIdleNextSingers => 5;
+    public int MaxIdleNextSingers => IdleScreen.MaxNextSingers;
 
-    public int MaxScreenNameLength => 60;
+    public int MaxScreenNameLength => IdleScreen.MaxScreenNameLength;
 
     [RelayCommand]
     private void PickIdleLogo()

@@ -487,7 +487,7 @@ public sealed partial class SlideViewModel : ObservableObject
         {
             // Zoom stays between 0.2 and 6; RefreshStage also raises ZoomPercent, so the label
             // keeps up.
-            Model.Zoom = System.Math.Clamp(value, 0.2, 6);
+            Model.Zoom = System.Math.Clamp(value, PresentationLayout.MinZoom, PresentationLayout.MaxZoom);
             RefreshStage();
             owner.SlideChanged(false, true);
         }
@@ -578,8 +578,7 @@ public sealed partial class SlideViewModel : ObservableObject
         if (IsPhoto)
         {
             string path = Model.Path;                 // read on the UI thread
-            var thumb = await Task.Run(() => SlideMedia.LoadPhoto(path, width: 96));
-            Thumb = thumb;
+            Thumb = await Task.Run(() => SlideMedia.LoadPhoto(path, width: 96));
             return;
         }
         // The gate is taken before the probe and always given back in finally, even when the probe

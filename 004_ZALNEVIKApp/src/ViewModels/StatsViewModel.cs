@@ -75,7 +75,7 @@ public sealed partial class StatsViewModel : ObservableObject
     {
         get => _settings.StatsPeriodAmount;
         // Values outside 1–99 are clamped first; for example 150 is stored as 99.
-        set => Change(_settings.StatsPeriodAmount, Math.Clamp(value, 1, 99),
+        set => Change(_settings.StatsPeriodAmount, Math.Clamp(value, 1, AppSettings.MaxStatsPeriodAmount),
             v => _settings.StatsPeriodAmount = v);
     }
 
@@ -197,9 +197,9 @@ public sealed partial class StatsViewModel : ObservableObject
         if (targets.Count == 0) return;
         // The added songs include missing ones, unlike play and queue, which pass only present
         // songs.
-        var created = _playlists.AddSongs(targets, playlist, "");
+        var playlistName = _playlists.AddSongs(targets, playlist, "");
         // A null result means nothing was added, so no message is shown.
-        if (created != null) StatusText = L.T("Brani aggiunti alla playlist \"{0}\": {1}.", created, targets.Count);
+        if (playlistName != null) StatusText = L.T("Brani aggiunti alla playlist \"{0}\": {1}.", playlistName, targets.Count);
     }
 
     /// <summary>Aggiunge alla coda cantanti i brani presenti della selezione (o di tutta la
