@@ -172,8 +172,7 @@ public partial class App : Application
         // condition alone is enough to block it.
         void enforce()
         {
-            var blocked = presentationsVm.Runner.InProgress || quizPlay.BlocksBackground;
-            background.SetBlocked(blocked);
+            background.SetBlocked(presentationsVm.Runner.InProgress || quizPlay.BlocksBackground);
         }
         presentationsVm.Runner.PropertyChanged += (_, e) =>
         {

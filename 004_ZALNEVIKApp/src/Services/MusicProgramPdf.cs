@@ -76,7 +76,7 @@ public static class MusicProgramPdf
         using var stream = File.Create(path);
         // 595.28 by 841.89 is A4 in PDF points, so the 1654 by 2339 raster fills the page at 200
         // dpi.
-        PdfImagePage.Write(stream, pages, width, height, 595.28, 841.89);
+        PdfImagePage.Write(stream, pages, width, height, PdfImagePage.A4WidthPt, PdfImagePage.A4HeightPt);
     }
 
     private static FlowDocument Build(Content c)

@@ -412,7 +412,7 @@ public sealed partial class PlayerService : ObservableObject, IDisposable
     public event Action? MidiMixChanged;
 
     /// <summary>Switches the guide voice on or off, as one channel of the song's mix.</summary>
-    public bool SetGuideVoice(bool on) => SetMidiChannel(3, on);
+    public bool SetGuideVoice(bool on) => SetMidiChannel(MidiSongSettings.GuideChannel, on);
 
     /// <summary>Turns the guide voice off or on — what tapping its label does.</summary>
     public bool ToggleGuideVoice() => SetGuideVoice(!GuideVoiceOn);
@@ -530,7 +530,7 @@ public sealed partial class PlayerService : ObservableObject, IDisposable
     public void SetSyncOffset(long ms)
     {
         // Kept within five seconds either way.
-        SyncOffsetMs = Math.Clamp(ms, -5000, 5000);
+        SyncOffsetMs = Math.Clamp(ms, -MaxSyncOffsetMs, MaxSyncOffsetMs);
         if (Current is { } song) _meta.SetSyncOffset(song.ContentKey, SyncOffsetMs);
     }
 

@@ -2,6 +2,7 @@ using ZALNEVIK.Audio;
 using ZALNEVIK.Core.Data;
 using ZALNEVIK.Core.Lyrics;
 using ZALNEVIK.Core.Presentations;
+using ZALNEVIK.Core.Recording;
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -101,7 +102,7 @@ public sealed class PresentationExporter
             _outputs = outputs;
             // The run's clock is the audio already rendered at 48 kHz, not wall time: 96000 frames
             // rendered read as 2000 ms, so slides advance exactly with the sound written.
-            Runner = new PresentationRunner(player, () => _engine.Bus.FramesRendered * 1000L / 48000);
+            Runner = new PresentationRunner(player, () => _engine.Bus.FramesRendered * 1000L / PresentationExport.SampleRate);
             _frameBytes = outputs[0].Width * outputs[0].Height * 4;
             try
             {
@@ -124,7 +125,7 @@ public sealed class PresentationExporter
         /// <summary>
         /// Frames are written at 30 per second: 45 frames give 1500 ms.
         /// </summary>
-        public long WrittenMs => _written * 1000L / 30;
+        public long WrittenMs => _written * 1000L / VideoFrames.Fps;
 
         // A render task yields every dispatcher cycle, so the encoders are fed between
         // steps. A cancelled export and one whose disk filled up both land here.
@@ -177,7 +178,7 @@ public sealed class PresentationExporter
             byte[]? held = null;
             try
             {
-                files = new VideoFiles(_outputs, 48000);
+                files = new VideoFiles(_outputs, PresentationExport.SampleRate);
                 foreach (var (index, pixels, audio) in _queue.GetConsumingEnumerable())
                 {
                     // Close sets _delete before completing the queue, so frames still queued are
@@ -268,11 +269,11 @@ public sealed class PresentationExporter
     private static async Task RunAsync(Job job, PresentationRun run, bool countdown,
         IProgress<long> doneMs, CancellationToken cancel)
     {
-        var auto = ZALNEVIK.Core.Presentations.PresentationTiming.SlidesMs(run.Data);
+        var slidesMs = ZALNEVIK.Core.Presentations.PresentationTiming.SlidesMs(run.Data);
         const int countdownSeconds = 5;
         // Upper bound on written length: the estimate plus the music again plus a minute. Past it
         // the run is treated as never ending.
-        var limitMs = PresentationExport.EstimateMs(auto, run.MusicMs, 0L, countdown, countdownSeconds) +
+        var limitMs = PresentationExport.EstimateMs(slidesMs, run.MusicMs, 0L, countdown, countdownSeconds) +
             run.MusicMs + 60_000;
 
         var runner = job.Runner;
@@ -285,12 +286,12 @@ public sealed class PresentationExporter
             for (var n = countdownSeconds; n > 0; n--)
             {
                 runner.Countdown = n;
-                for (var within = 0; within < 30; within++)
+                for (var within = 0; within < VideoFrames.Fps; within++)
                 {
                     // During the countdown the render is held to real time, so frame 30 waits
                     // until one second of wall clock has passed; the number shown changes every 30
                     // frames.
-                    var due = frame * 1000L / 30 - wall.ElapsedMilliseconds;
+                    var due = frame * 1000L / VideoFrames.Fps - wall.ElapsedMilliseconds;
                     if (due > 0) await Task.Delay((int)due, cancel);
                     await Advance(job, cancel);
                 }
@@ -343,7 +344,7 @@ public sealed class PresentationExporter
         var written = job.WrittenMs;
         // At least one frame, so an empty export divides by one instead of zero in the per-frame
         // averages.
-        var frames = Math.Max(1, (int)(written * 30 / 1000));
+        var frames = Math.Max(1, (int)(written * VideoFrames.Fps / 1000));
         var name = string.Join("+", outputs.Select(o => o.Height + "p"));
         // Average per frame in milliseconds: ticks times 1000 over the stopwatch frequency over
         // the frame count.

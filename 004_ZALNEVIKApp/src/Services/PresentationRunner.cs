@@ -99,7 +99,7 @@ public sealed partial class PresentationRunner : ObservableObject
     private List<long> _durations = [];
 
     private int _index = -1;
-    private int _shownSecond = -1;
+    private int _statusKey = -1;
 
     // Second a clip was last placed at — -1 when none has been since the clip started, so a
     // paused video re-lands on its frame when the slide switches back on.
@@ -377,7 +377,7 @@ public sealed partial class PresentationRunner : ObservableObject
         _noSyncBefore = ms + 1000;
         // -1 for both forces the slide and the status line to be rebuilt on the next tick.
         _index = -1;
-        _shownSecond = -1;
+        _statusKey = -1;
 
         // Where the mapping says music plays, the player follows; where none does, the
         // slides run on in silence.
@@ -875,9 +875,9 @@ public sealed partial class PresentationRunner : ObservableObject
         // Two keys per second: even while playing, odd while paused, so a pause change rebuilds
         // the text within the same second.
         var key = (int)(elapsed / 1000) * 2 + (paused ? 1 : 0);
-        if (key == _shownSecond && StatusText.Length > 0)
+        if (key == _statusKey && StatusText.Length > 0)
             return;
-        _shownSecond = key;
+        _statusKey = key;
 
         var slide = L.T("Slide {0} di {1}", ShownIndex + 1, _durations.Count);
         StatusText = elapsed < total

@@ -53,7 +53,7 @@ public static class QrSheet
         using var file = File.Create(path);
         // The bitmap keeps its pixel size, and the PDF page is given A4 in points (595.28 by
         // 841.89), so the image fills the page at 200 dpi.
-        PdfImagePage.Write(file, page, Width, Height, 595.28, 841.89); // A4
+        PdfImagePage.Write(file, page, Width, Height, PdfImagePage.A4WidthPt, PdfImagePage.A4HeightPt); // A4
     }
 
 

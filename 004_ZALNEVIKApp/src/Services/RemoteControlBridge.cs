@@ -87,9 +87,8 @@ public sealed class RemoteControlBridge : IRemoteControl
         var player = _main.Player;
 
         // Col sottofondo in corso si rifiutano i comandi su posizione, tonalità, tempo, canto guida, testo e volume.
-        bool backgroundPlaying = _main.BackgroundPlaying;
-        if (backgroundPlaying && (command is RemoteCommand.Seek or RemoteCommand.SetPitch or RemoteCommand.SetTempo
-                                  or RemoteCommand.SetGuideVoice or RemoteCommand.SetFontScale or RemoteCommand.SetVolume))
+        if (_main.BackgroundPlaying && (command is RemoteCommand.Seek or RemoteCommand.SetPitch or RemoteCommand.SetTempo
+                                        or RemoteCommand.SetGuideVoice or RemoteCommand.SetFontScale or RemoteCommand.SetVolume))
             return false;
 
         try

@@ -123,7 +123,7 @@ public sealed class CaptureMedia : FrameworkElement
             return;
         }
 
-        var (treePixels, tw0, th0) = current;
+        var (sourcePixels, sourceWidth, sourceHeight) = current;
 
         // The picture's rectangle in the root, clipped to the root and to every clipping ancestor
         var gt = TransformToAncestor(root);
@@ -146,13 +146,13 @@ public sealed class CaptureMedia : FrameworkElement
         int dx = (int)Math.Floor(visible.X), dy = (int)Math.Floor(visible.Y);
         int dw = (int)Math.Ceiling(visible.Right) - dx, dh = (int)Math.Ceiling(visible.Bottom) - dy;
         // The frame object itself identifies it (a decoder hands back a fresh one per frame)
-        var oid = (object?)_frame ?? treePixels;
-        var g = (oid, box, dx, dy, dw, dh, Fade, (gt as Transform)?.Value ?? Matrix.Identity);
+        var frameKey = (object?)_frame ?? sourcePixels;
+        var inputs = (frameKey, box, dx, dy, dw, dh, Fade, (gt as Transform)?.Value ?? Matrix.Identity);
         // The drawing is rebuilt only when frame, box, pixel rectangle, fade or transform differ;
         // an empty drawing is always rebuilt, so a prior Clear never leaves the stage blank.
-        if (_drawing.Children.Count > 0 && g.Equals(_last)) return;
-        _last = g;
-        (byte[] srcPx, int sw, int sh) = Shrink(treePixels, tw0, th0, box.Width);
+        if (_drawing.Children.Count > 0 && inputs.Equals(_last)) return;
+        _last = inputs;
+        (byte[] srcPx, int sw, int sh) = Shrink(sourcePixels, sourceWidth, sourceHeight, box.Width);
 
         if (_pixels.Length != dw * dh * 4) _pixels = new byte[dw * dh * 4];
         VideoFrames.Place(srcPx, sw, sh, _pixels, dw, dh,

@@ -12,10 +12,10 @@ namespace ZALNEVIK.App.Stage;
 public sealed class CdgSurface
 {
     private CdgDecoder? _decoder;
-    private readonly int[] _buffer = new int[300 * 216];
+    private readonly int[] _buffer = new int[CdgDecoder.Width * CdgDecoder.Height];
 
     public WriteableBitmap Bitmap { get; } = new(
-        300, 216, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null);
+        CdgDecoder.Width, CdgDecoder.Height, 96, 96, System.Windows.Media.PixelFormats.Bgr32, null);
 
     public CdgSurface(FrameClock clock)
     {
@@ -48,6 +48,6 @@ public sealed class CdgSurface
     /// Stride is 300 pixels x 4 bytes, matching Bgr32's one int per pixel.
     /// </summary>
     private void Present() =>
-        Bitmap.WritePixels(new System.Windows.Int32Rect(0, 0, 300, 216),
-            _buffer, 300 * 4, 0);
+        Bitmap.WritePixels(new System.Windows.Int32Rect(0, 0, CdgDecoder.Width, CdgDecoder.Height),
+            _buffer, CdgDecoder.Width * 4, 0);
 }

@@ -214,8 +214,7 @@ public partial class MainWindow : Window
     {
         if (_outputs.HasWindows) { _outputs.Suspend(!_outputs.IsSuspended); return; }
         var mine = System.Windows.Forms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(this).Handle);
-        var screens = OutputWindowManager.Screens;
-        _outputs.Toggle(screens.FirstOrDefault(s => s.DeviceName != mine.DeviceName) ?? mine);
+        _outputs.Toggle(OutputWindowManager.Screens.FirstOrDefault(s => s.DeviceName != mine.DeviceName) ?? mine);
     }
 
     private List<object> RecordItems()

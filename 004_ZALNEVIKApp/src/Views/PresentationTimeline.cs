@@ -9,7 +9,7 @@ using ZALNEVIK.Core.Presentations;
 
 namespace ZALNEVIK.App.Views;
 
-/// <summary>The whole-presentation overview: songs as labelled bands, bible below the line, slides as thumbnails.</summary>
+/// <summary>The whole-presentation overview: songs as labelled bands, lyric lines below the line, slides as thumbnails.</summary>
 public sealed class PresentationTimeline : FrameworkElement
 {
     public static readonly DependencyProperty DataProperty =
@@ -80,13 +80,13 @@ public sealed class PresentationTimeline : FrameworkElement
     /// <summary>A slide's lock button was clicked.</summary>
     public event Action<SlideViewModel>? LockClicked;
 
-    /// <summary>A drag on a start or end grip got past the dead zone. H8.</summary>
+    /// <summary>A drag on a start or end grip got past the dead zone.</summary>
     public event Action<SlideViewModel, TimelineGrip>? DragStarted;
 
     /// <summary>The pointer moved past the dead zone with the grip held.</summary>
     public event Action<long>? Dragged;
 
-    /// <summary>The gesture ended or was lost — always, exactly once with <see cref="DragStarted"/>. H8.</summary>
+    /// <summary>The gesture ended or was lost — always, exactly once with <see cref="DragStarted"/>.</summary>
     public event Action? DragEnded;
 
     /// <summary>A song was dropped; the second is the slide index to insert before.</summary>
@@ -161,7 +161,7 @@ public sealed class PresentationTimeline : FrameworkElement
     private void Relayout()
     {
         // A drag owns the pointer's time; sliding the timeline under it would silently shift the NEXT press,
-        // which is what you are about to click (H-C45).
+        // which is what you are about to click.
         if (_press is not { Dragging: true })
             _view.Resize(ActualWidth, Data?.EndMs ?? 0);
         Redraw();
@@ -197,7 +197,7 @@ public sealed class PresentationTimeline : FrameworkElement
         e.Handled = true;
     }
 
-    /// <summary>The slide under the pointer and, in the grip zones, the edge near it. H8.</summary>
+    /// <summary>The slide under the pointer and, in the grip zones, the edge near it.</summary>
     private (int Index, TimelineGrip Grip) HitAt(TimelineData data, Point p)
     {
         if (p.Y < SlidesTop) return (-1, TimelineGrip.None);
@@ -268,13 +268,13 @@ public sealed class PresentationTimeline : FrameworkElement
             press.Dragging = true;
             // A body drag moves a song and gets no DragStarted; its result is reported through
             // SlideDropped on release instead.
-            if (press.Grip != TimelineGrip.Body) DragStarted?.Invoke(press.Slide, press.Grip); // the model owes one End (H8)
+            if (press.Grip != TimelineGrip.Body) DragStarted?.Invoke(press.Slide, press.Grip); // the model owes one End
         }
 
         var rawMs = Math.Max(0, _view.Ms(p.X));
         if (press.Grip == TimelineGrip.Body)
         {
-            // Dropping in the middle of a slide is meaningless; a drop always fits somewhere (H-C46).
+            // Dropping in the middle of a slide is meaningless; a drop always fits somewhere.
             _dropIndex = TimelineEdit.DropIndex(data.Layout, rawMs);
             InvalidateVisual();
             return;
@@ -327,11 +327,11 @@ public sealed class PresentationTimeline : FrameworkElement
         Relayout();
     }
 
-    /// <summary>The lock button's hit area in visible time: inside the slide's own band, or not at all. H-C90.</summary>
+    /// <summary>The lock button's hit area in visible time: inside the slide's own band, or not at all.</summary>
     private Rect? LockRect(TimelineData data, int i)
     {
-        var song = data.Layout.Starts[i];
-        if (Visible(song, song + data.Layout.Durations[i], ActualWidth) is not { } r) return null;
+        var start = data.Layout.Starts[i];
+        if (Visible(start, start + data.Layout.Durations[i], ActualWidth) is not { } r) return null;
         // A slide entered before the view is clipped at its left edge; its own middle is still on screen.
         var right = Math.Min(r.X + r.Width, ActualWidth);
         // No lock button when under 40 px of the slide is on screen, matching the width at which
@@ -413,7 +413,7 @@ public sealed class PresentationTimeline : FrameworkElement
                 dc.DrawRectangle(Res("SignalSoft"), null, new Rect(gap.X, RulerH, gap.Width, RulerH));
         }
 
-        // ---- bible: one outline, two lanes when registrations overlap --------
+        // ---- lyric lines: one outline, two lanes when lines overlap ----------
         foreach (var line in data.Lines)
         {
             if (Visible(line.FromMs, line.ToMs, w) is not { } outer) continue;
@@ -431,7 +431,7 @@ public sealed class PresentationTimeline : FrameworkElement
         // ---- slides (bottom row) ----------------------------------------------
         DrawSlides(dc, data, w, Math.Max(10, h - SlidesTop), card, rail);
 
-        // Held-back regions: untrusted, not empty (H-C93).
+        // Held-back regions: untrusted, not empty.
         foreach (var issue in data.Layout.Issues)
         {
             if (issue.Kind is not (TimelineIssueKind.Overfull or TimelineIssueKind.Underfull)) continue;
@@ -441,7 +441,7 @@ public sealed class PresentationTimeline : FrameworkElement
             dc.Pop();
         }
 
-        // Where the dragged song would land (H-C46): the same boundary the drop commits to.
+        // Where the dragged song would land: the same boundary the drop commits to.
         if (_dropIndex >= 0 && data.Layout.Starts.Count > 0)
         {
             // An index past the last slide means "append", so the marker sits at the end of the
@@ -453,7 +453,7 @@ public sealed class PresentationTimeline : FrameworkElement
             dc.DrawLine(new Pen(Res("Signal"), 3), new Point(x, SlidesTop - 2), new Point(x, h));
         }
 
-        // empty-slide end of presentation: dashed end line (P54 E)
+        // empty-slide end of presentation: dashed end line
         if (music.EndMs > 0 && music.EndMs <= visibleEnd)
         {
             var x = Math.Round(_view.X(music.EndMs)) + 0.5;
@@ -469,7 +469,7 @@ public sealed class PresentationTimeline : FrameworkElement
         }
     }
 
-    /// <summary>The screen span of a time range, or null when wholly off screen (P54 C).</summary>
+    /// <summary>The screen span of a time range, or null when wholly off screen.</summary>
     private Rect? Visible(double fromMs, double toMs, double w)
     {
         var l = _view.X(fromMs);
@@ -486,22 +486,21 @@ public sealed class PresentationTimeline : FrameworkElement
 
     /// <summary>
     /// Every slide at its own start named by the shared layout — which is the table the engine plays.
-    /// H-C36, H-C37.
     /// </summary>
-    private void DrawSlides(DrawingContext dc, TimelineData data, double w, double sh, Brush card, Pen railPen)
+    private void DrawSlides(DrawingContext dc, TimelineData data, double w, double slideHeight, Brush card, Pen railPen)
     {
         var accent = new Pen(Res("Signal"), 2);
-        var lim = data.Layout;
+        var layout = data.Layout;
         for (var i = 0; i < Count(data); i++)
         {
-            var st = lim.Starts[i];
-            if (Visible(st, st + data.Layout.Durations[i], w) is not { } r) continue;
+            var start = layout.Starts[i];
+            if (Visible(start, start + data.Layout.Durations[i], w) is not { } r) continue;
             var s = data.Slides[i];
 
-            var band = new Rect(r.X, SlidesTop, r.Width, sh);
+            var band = new Rect(r.X, SlidesTop, r.Width, slideHeight);
             // This opacity is pushed before the clip and popped after the outline, so the pushes
             // and pops nest in the right order and the outline dims too.
-            if (s.Missing) dc.PushOpacity(0.45);                            // D6
+            if (s.Missing) dc.PushOpacity(0.45);
 
             // Clip first, so the image may repeat itself past its slide.
             dc.PushClip(new RectangleGeometry(band));
@@ -511,19 +510,19 @@ public sealed class PresentationTimeline : FrameworkElement
             {
                 // Tile width keeps the thumbnail's aspect ratio at the strip's height: a 160×90
                 // image in a 72 px strip is 128 px wide.
-                var width = sh * thumb.Width / thumb.Height;
-                var at0 = _view.X(st);
+                var width = slideHeight * thumb.Width / thumb.Height;
+                var at0 = _view.X(start);
                 // Index of the first whole repeat at or left of the visible edge, so off-screen
                 // tiles are not drawn. With at0 = -250 and width = 100, floor(250 / 100) = 2 and
                 // tiling starts at x = -50. Only when it is 0 is the full-opacity original in
                 // view.
                 var first = (int)Math.Max(0, Math.Floor((Math.Max(band.X, 0) - at0) / width));
-                if (first == 0) dc.DrawImage(thumb, new Rect(at0, band.Y, width, sh));
-                dc.PushOpacity(RepeatOpacity);                              // H-C33, §10 #2
+                if (first == 0) dc.DrawImage(thumb, new Rect(at0, band.Y, width, slideHeight));
+                dc.PushOpacity(RepeatOpacity);
                 // Repeats start at copy 1 at the least, so the original at at0 is never drawn
                 // again dimmed.
                 for (var x = at0 + Math.Max(first, 1) * width; x < Math.Min(band.Right, w); x += width)
-                    dc.DrawImage(thumb, new Rect(x, band.Y, width, sh));
+                    dc.DrawImage(thumb, new Rect(x, band.Y, width, slideHeight));
                 dc.Pop();
             }
 
@@ -534,9 +533,9 @@ public sealed class PresentationTimeline : FrameworkElement
                 var tri = new StreamGeometry();
                 using (var g = tri.Open())
                 {
-                    g.BeginFigure(new Point(_view.X(st), band.Top), true, true);
-                    g.LineTo(new Point(_view.X(st) + fadeW, band.Top), false, false);
-                    g.LineTo(new Point(_view.X(st), band.Bottom), false, false);
+                    g.BeginFigure(new Point(_view.X(start), band.Top), true, true);
+                    g.LineTo(new Point(_view.X(start) + fadeW, band.Top), false, false);
+                    g.LineTo(new Point(_view.X(start), band.Bottom), false, false);
                 }
                 tri.Freeze();
                 dc.DrawGeometry(Shade, null, tri);
