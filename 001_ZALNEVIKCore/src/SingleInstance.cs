@@ -15,7 +15,7 @@ namespace ZALNEVIK.Core;
 public sealed class SingleInstance : IDisposable {
     private readonly Mutex _mutex;
     private readonly CancellationTokenSource _cts = new();
-    private readonly string _pipe;
+    private readonly string _pipeName;
 
     public bool IsFirst { get; }
 
@@ -25,17 +25,17 @@ public sealed class SingleInstance : IDisposable {
         var key = Path.TrimEndingDirectorySeparator(Path.GetFullPath(dataDir)).ToUpperInvariant();
         // The first 16 hex characters of the hash give a short, stable name per data folder,
         // shared by mutex and pipe.
-        _pipe = "IxletiaKaraokePlayer-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)))[..16];
+        _pipeName = "IxletiaKaraokePlayer-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)))[..16];
         // Only the creator of the named mutex is first; the mutex lives until Dispose, which
         // releases the claim.
-        _mutex = new Mutex(false, "Local\\" + _pipe, out var created);
+        _mutex = new Mutex(false, "Local\\" + _pipeName, out var created);
         IsFirst = created;
     }
 
     /// <summary>Übergibt die Argumente an die andere Instanz. Nach spätestens timeoutMs giveup</summary>
     public bool Send(IEnumerable<string> args, int timeoutMs = 10000) {
         try {
-            using var client = new NamedPipeClientStream(".", _pipe, PipeDirection.Out, PipeOptions.CurrentUserOnly);
+            using var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
             // Throws TimeoutException if no server is listening within timeoutMs, reported as
             // false.
             client.Connect(timeoutMs);
@@ -55,7 +55,7 @@ public sealed class SingleInstance : IDisposable {
             try {
                 // A fresh single-connection server per loop, so each later launch is served one at
                 // a time.
-                await using var server = new NamedPipeServerStream(_pipe, PipeDirection.In, 1,
+                await using var server = new NamedPipeServerStream(_pipeName, PipeDirection.In, 1,
                     PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
                 await server.WaitForConnectionAsync(_cts.Token);
                 using var reader = new StreamReader(server);

@@ -39,13 +39,13 @@ public sealed class PlaylistBackup
 
     private readonly PlaylistRepository playlists;
 
-    private readonly SongMetaRepository song_meta;
+    private readonly SongMetaRepository songMeta;
 
     public PlaylistBackup(SongRepository songs, PlaylistRepository playlists, SongMetaRepository meta)
     {
         this.songs = songs;
         this.playlists = playlists;
-        song_meta = meta;
+        songMeta = meta;
     }
 
     /// <summary>Serialize the playlists (all, or only the listed ones) to the 1.2.0 format.</summary>
@@ -76,7 +76,7 @@ public sealed class PlaylistBackup
 
     /// <summary>
     /// Import a community list: the name is taken from the file, songs are matched
-    /// by path or by filename (fallback artist - title), and an ".eliveparams" next to
+    /// by path or by filename (fallback artist - title), and a "_params/&lt;file or stem&gt;.ini" next to
     /// a listed file also restores that song's settings.
     /// </summary>
     public ImportResult ImportList(string path)
@@ -182,7 +182,7 @@ public sealed class PlaylistBackup
         return paths;
     }
 
-    // ============ ".eliveparams" of the other players ============
+    // ============ "_params/<file or stem>.ini" of the other players ============
 
     /// <summary>
     /// Sets the per-song settings of a track listed in a .txt list from the parameters
@@ -203,23 +203,23 @@ public sealed class PlaylistBackup
         int pitch = Math.Clamp(values.Transpose, -MaxPitch, MaxPitch);
         if (pitch != 0)
         {
-            song_meta.SetPitch(song.ContentKey, pitch);
+            songMeta.SetPitch(song.ContentKey, pitch);
         }
 
         if (values.Tempo != 0)
         {
-            song_meta.SetTempo(song.ContentKey, SongAdjust.ClampTempo(values.Tempo));
+            songMeta.SetTempo(song.ContentKey, SongAdjust.ClampTempo(values.Tempo));
         }
 
         if (values.Gain != 0)
         {
-            song_meta.SetGain(song.ContentKey, SongAdjust.ClampGain(values.Gain));
+            songMeta.SetGain(song.ContentKey, SongAdjust.ClampGain(values.Gain));
         }
 
         if (song.IsMidi)
         {
             // Works on a copy, so the stored settings change only when ApplyTo reports a change.
-            MidiSongSettings midi = song_meta.Get(song.ContentKey).MidiSettings.Clone();
+            MidiSongSettings midi = songMeta.Get(song.ContentKey).MidiSettings.Clone();
             MidiFile file = null;
             try
             {
@@ -231,7 +231,7 @@ public sealed class PlaylistBackup
             }
             if (values.ApplyTo(midi, file))
             {
-                song_meta.SetMidi(song.ContentKey, midi);
+                songMeta.SetMidi(song.ContentKey, midi);
             }
         }
         return pitch;

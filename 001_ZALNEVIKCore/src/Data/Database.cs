@@ -397,15 +397,15 @@ public sealed class Database
             // Artist may be null on either side. Two nulls compare equal here and count as a
             // match.
             var (artist, title) = FilenameMetadata.Parse(r.Path);
-            bool fromFile = r.Artist == artist || NameNotFromFile(r.Artist);
+            bool artistFromFile = r.Artist == artist || NameNotFromFile(r.Artist);
             bool titleFromFile = r.Title == title || NameNotFromFile(r.Title);
             // Rows that match neither way are left untouched, mtime included.
-            if (fromFile || titleFromFile)
+            if (artistFromFile || titleFromFile)
             {
                 // Setting mtime to 0 marks the song for re-indexing.
                 c.Execute("UPDATE songs SET artist_from_file = @artistFromFile, "
                         + "title_from_file = @titleFromFile, mtime = 0 WHERE id = @Id",
-                        new { r.Id, artistFromFile = fromFile, titleFromFile }, tx);
+                        new { r.Id, artistFromFile, titleFromFile }, tx);
             }
         }
     }

@@ -3,18 +3,18 @@ using Dapper;
 using ZALNEVIK.Core.I18n;
 namespace ZALNEVIK.Core.Data;
 /// <summary>
-/// Playlists (admin-built, Intro §5.A) and shared playlists (admin-built but live-read by the
-/// singer tablets - a distinct entity from the queue / sala list, Intro §5.J) plus their ordered items.
+/// Playlists (admin-built) and shared playlists (admin-built but live-read by the
+/// singer tablets - a distinct entity from the queue / sala list) plus their ordered items.
 /// </summary>
 public sealed class PlaylistRepository : IPitchRows
 {
-    private readonly Database acr;
+    private readonly Database db;
 
-    public PlaylistRepository(Database db) => this.acr = db;
+    public PlaylistRepository(Database db) => this.db = db;
 
     public List<PlaylistInfo> List()
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         // Singer song lists sit at the bottom (below manual playlists), newest day first. The derived
         // `has_program` flag says whether a music program is attached to the playlist.
         return c.Query<PlaylistInfo>("""
@@ -27,19 +27,19 @@ public sealed class PlaylistRepository : IPitchRows
 
     public long Create(string name)
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         long now = Database.Now();
         return c.ExecuteScalar<long>(@"INSERT INTO playlists(name, created_at, updated_at) VALUES (@name, @now, @now) RETURNING id",
             new { name = name.Trim(), now });
     }
 
     /// <summary>
-    /// Get the daily singers playlist for <paramref name="day"/>, creating it if needed (UX_SPEC
-    /// §5.21): one per day, so a same-day re-visit reuses it.
+    /// Get the daily singers playlist for <paramref name="day"/>, creating it if needed:
+    /// one per day, so a same-day re-visit reuses it.
     /// </summary>
     public (long Id, bool Created) EnsureSingersPlaylist(string day, string name)
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         using var tx = c.BeginTransaction();
         // The lookup and insert share a transaction so two same-day calls don't create two lists;
         // the early return disposes the transaction uncommitted, which is harmless since only a
@@ -53,11 +53,11 @@ public sealed class PlaylistRepository : IPitchRows
         return (id, true);
     }
 
-    /// <summary>Get the background-music playlist (UX_SPEC §5.17), creating it if needed — one, and it isn't
+    /// <summary>Get the background-music playlist, creating it if needed — one, and it isn't
     /// shared.</summary>
     public long EnsureBackgroundPlaylist(string name)
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         using var tx = c.BeginTransaction();
         // Only one background playlist is expected; if several were flagged, the first one SQLite
         // returns is used.
@@ -77,21 +77,21 @@ public sealed class PlaylistRepository : IPitchRows
     /// was renamed.</summary>
     public bool TranslateDefaultNames(ZALNEVIK.Core.I18n.Lng lang)
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         var targets = c.Query<PlaylistInfo>(
             "SELECT id, name, singers_day, is_background FROM playlists WHERE is_background = 1 OR singers_day IS NOT NULL").AsList();
         bool changed = false;
         foreach (var p in targets)
         {
-            string w = DefaultName(p, lang);
+            string defaultName = DefaultName(p, lang);
             // Already in the target language: nothing to write.
-            if (p.Name == w) continue;
+            if (p.Name == defaultName) continue;
             // A name counts as a default if it matches the default in any language, so Italian →
             // English → Italian still renames, while a user-edited name never does.
             bool ours = Enum.GetValues<ZALNEVIK.Core.I18n.Lng>().Any(other => p.Name == DefaultName(p, other));
             if (!ours) continue; // a custom name - leave it
             // updated_at is left alone, since this rename is not a user edit.
-            c.Execute("UPDATE playlists SET name = @name WHERE id = @id", new { id = p.Id, name = w });
+            c.Execute("UPDATE playlists SET name = @name WHERE id = @id", new { id = p.Id, name = defaultName });
             changed = true;
         }
         return changed;
@@ -108,7 +108,7 @@ public sealed class PlaylistRepository : IPitchRows
 
     public void Rename(long id, string name)
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         c.Execute("UPDATE playlists SET name = @name, updated_at = @now WHERE id = @id", new { id, name = name.Trim(), now = Database.Now() });
     }
 
@@ -116,16 +116,16 @@ public sealed class PlaylistRepository : IPitchRows
     /// with it (<c>ON DELETE CASCADE</c>).</summary>
     public void Delete(long id)
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         c.Execute("DELETE FROM playlists WHERE id = @id", new { id });
     }
 
     /// <summary>Delete every date-keyed singers' playlist that holds nothing (no songs, no
-    /// program, no presentation, no quiz) (UX_SPEC §5.21); returns how many
+    /// program, no presentation, no quiz); returns how many
     /// went.</summary>
     public int DeleteEmptySingersPlaylists()
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         // A singers' list still holding a program, presentation or quiz is kept even with no
         // songs; manual and background lists are never touched.
         return c.Execute("""
@@ -141,7 +141,7 @@ public sealed class PlaylistRepository : IPitchRows
     /// <summary>Mark which playlist is the exclusive shared one (at most one); pass <c>false</c> to clear.</summary>
     public void SetShared(long id, bool shared)
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         using var tx = c.BeginTransaction();
         // Clearing all flags first inside the same transaction keeps at most one shared playlist;
         // clearing (shared false) only touches this row.
@@ -152,13 +152,13 @@ public sealed class PlaylistRepository : IPitchRows
 
     public long? SharedPlaylistId()
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         return c.ExecuteScalar<long?>("SELECT id FROM playlists WHERE is_shared = 1 LIMIT 1");
     }
 
     public List<PlaylistEntry> Items(long playlistId)
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         const string sql = """
             SELECT i.id AS item_id, i.playlist_id, i.order_index, i.added_at, i.pitch AS item_pitch, x.*
             FROM playlist_items i
@@ -194,7 +194,7 @@ public sealed class PlaylistRepository : IPitchRows
     /// (<see cref="SongMetaRepository.PitchOfSong"/>). Raises <see cref="SongAdded"/>.</summary>
     public long AddSong(long playlistId, long songId, int? pitch = null)
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         using var tx = c.BeginTransaction();
         // Order numbers start at 0 for an empty playlist (MAX is null, so -1 + 1) and otherwise
         // follow the largest, so a list at 0,1,4 gets 5; gaps left by removals are never filled
@@ -214,7 +214,7 @@ VALUES (@playlistId, @songId, @next, @now, COALESCE(@pitch, " + SongMetaReposito
     /// saved pitch; returns the new item id.</summary>
     public long ReplaceSong(long itemId, long songId)
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         using var tx = c.BeginTransaction();
         // QuerySingle throws when the item id does not exist, before anything is deleted.
         var (playlistId, order) = c.QuerySingle<(long PlaylistId, long OrderIndex)>(
@@ -232,7 +232,7 @@ VALUES (@playlistId, @songId, @order, @now, " + SongMetaRepository.PitchOfSong("
 
     public void RemoveItem(long itemId)
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         // Removal doesn't renumber the rest or update updated_at; the gap is harmless because
         // ordering is relative.
         c.Execute("DELETE FROM playlist_items WHERE id = @itemId", new { itemId });
@@ -241,7 +241,7 @@ VALUES (@playlistId, @songId, @order, @now, " + SongMetaRepository.PitchOfSong("
     /// Move an item up (-1) or down (+1) by swapping order_index with its neighbour.
     public void Move(long playlistId, long itemId, int delta)
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         using var tx = c.BeginTransaction();
         // The id tie-break matches Items, so the positions seen here are the ones the user sees
         // even when order_index values repeat.
@@ -261,7 +261,7 @@ VALUES (@playlistId, @songId, @order, @now, " + SongMetaRepository.PitchOfSong("
 
     public int? GetPitch(long itemId)
     {
-        using var c = acr.Open();
+        using var c = db.Open();
         return c.ExecuteScalar<int?>("SELECT pitch FROM playlist_items WHERE id = @itemId", new { itemId });
     }
 
@@ -269,7 +269,7 @@ VALUES (@playlistId, @songId, @order, @now, " + SongMetaRepository.PitchOfSong("
     public void SetPitch(long itemId, int pitch)
     {
         int n;
-        using (var c = acr.Open())
+        using (var c = db.Open())
             n = c.Execute("UPDATE playlist_items SET pitch = @pitch WHERE id = @itemId", new { itemId, pitch });
         // A missing item updates zero rows and raises nothing.
         if (n > 0) PitchChanged?.Invoke(itemId, pitch);
@@ -310,14 +310,14 @@ public sealed class QueueEntry : PitchedEntry
     public string Singer { get; init; } = "";
     public string Source { get; init; } = "";
     public string Note { get; init; }
-    /// The admin's reject reason the singer is shown when their song is declined (Intro §5.H);
+    /// The admin's reject reason the singer is shown when their song is declined;
     /// null or empty for a song declined without one.
     public string RejectReason { get; init; }
     /// The rejection notice text shown for a declined song.
     public string RejectText { get; init; }
-    /// Opt-in per queued song (UX_SPEC §5.4, singer's singSong/latestSong params).
+    /// Opt-in per queued song.
     public bool Record { get; init; }
-    /// The song was picked through the battle-mode selection (UX_SPEC §5.29).
+    /// The song was picked through the battle-mode selection.
     public bool Battle { get; init; }
     public long RequestedAt { get; init; }
     // Song details — what the admin sees in the queue.

@@ -254,11 +254,11 @@ public sealed class QueueRepository(Database db) : IPitchRows
                 MoveBeforePending(c, tx, id);
             // The reason and text are cleared for any status other than rejected, so a row taken
             // back out of rejected loses them.
-            var reasoned = status == "rejected";
+            var rejected = status == "rejected";
             c.Execute("UPDATE queue SET status = @status, reject_reason = @reason, reject_text = @text WHERE id = @id",
                       new { id, status,
-                            reason = reasoned ? reason ?? "other" : null,
-                            text = reasoned && !string.IsNullOrWhiteSpace(text) ? text.Trim() : null }, tx);
+                            reason = rejected ? reason ?? "other" : null,
+                            text = rejected && !string.IsNullOrWhiteSpace(text) ? text.Trim() : null }, tx);
             // Events below fire only after commit, so handlers read the committed state.
             tx.Commit();
         }

@@ -202,7 +202,7 @@ public sealed partial class SongRepository
         return c.QuerySingleOrDefault<SongListItem>(SelectListItem + " WHERE s.path = @path", new { path });
     }
 
-    /// <summary>For ".kp backup": a song (by filename, else by artist and title) that already
+    /// <summary>For the playlist backup import: a song (by filename, else by artist and title) that already
     /// exists on this machine.</summary>
     public SongListItem? FindForBackup(string? fileName, string? artist, string title)
     {
@@ -348,7 +348,7 @@ public sealed partial class SongRepository
     internal static string? BuildFuzzyMatch(string text, IReadOnlyList<string> terms)
     {
         bool any = false;
-        var out_ = TextFilter.Words(text).Select(w =>
+        var clauses = TextFilter.Words(text).Select(w =>
         {
             var variants = terms.Select(t =>
             {
@@ -364,7 +364,7 @@ public sealed partial class SongRepository
                 ? $"(\"{w}\"* OR {string.Join(" OR ", variants.Select(t => "\"" + t + "\"*"))})"
                 : "\"" + w + "\"*";
         }).ToList();
-        return any ? string.Join(" AND ", out_) : null;
+        return any ? string.Join(" AND ", clauses) : null;
     }
 
     private static string EscapeLike(string s) =>

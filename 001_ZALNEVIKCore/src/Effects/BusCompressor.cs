@@ -14,7 +14,7 @@ namespace ZALNEVIK.Core.Effects;
 /// </summary>
 public sealed class BusCompressor
 {
-    private const double MeterSmoothingMs = 10;
+    private const double DetectorSmoothingMs = 10;
 
     private readonly int _rate;
 
@@ -22,7 +22,7 @@ public sealed class BusCompressor
     /// One-pole coefficient for the mean-square detector, fixed by the sample rate when the
     /// compressor is built.
     /// </summary>
-    private readonly float _rms; // level detector smoothing
+    private readonly float _detectorCoef; // level detector smoothing
 
     private float _attack;
     private float _release;
@@ -37,7 +37,7 @@ public sealed class BusCompressor
     public BusCompressor(int rate)
     {
         _rate = rate;
-        _rms = Dsp.Coefficient(MeterSmoothingMs, _rate);
+        _detectorCoef = Dsp.Coefficient(DetectorSmoothingMs, _rate);
         // Defaults match MasterCompressorSettings until the first Set arrives.
         _threshold = -18; _knee = 6;
     }
@@ -97,9 +97,9 @@ public sealed class BusCompressor
                 var v = MathF.Abs(x[i * channels + c]);
                 if (v > level) level = v;
             }
-            // The smoothed square of the per-frame peak across channels. A larger _rms means a
+            // The smoothed square of the per-frame peak across channels. A larger _detectorCoef means a
             // slower detector.
-            _meanSquare = _rms * _meanSquare + (1f - _rms) * level * level;
+            _meanSquare = _detectorCoef * _meanSquare + (1f - _detectorCoef) * level * level;
             // Floor at −120 dB so that silence never reaches the log of zero.
             var db = _meanSquare < 1e-12f ? -120d : 10d * Math.Log10(_meanSquare);
             // Only the smoothing state and the meter are floats; the dB

@@ -12,7 +12,7 @@ namespace ZALNEVIK.Core.Effects;
 public sealed class NoiseGate
 {
     readonly int _rate;
-    readonly float _envAttack, _envRelease, _open;
+    readonly float _envAttack, _envRelease, _openCoef;
     float _closeCoef;
     readonly int _holdFrames;
     float _openAt, _closeAt;
@@ -30,7 +30,7 @@ public sealed class NoiseGate
         _envRelease = Dsp.Coefficient(30, rate);
 
         // near instant attack, so no words are lost.
-        _open = Dsp.Coefficient(1, rate);
+        _openCoef = Dsp.Coefficient(1, rate);
         // Hold in samples; integer division, so 44100 gives 2205.
         _holdFrames = rate / 20; // 50 ms
 
@@ -74,7 +74,7 @@ public sealed class NoiseGate
             }
 
             float target = IsOpen ? 1 : 0;
-            float coefficient = target > _gain ? _open : _closeCoef;
+            float coefficient = target > _gain ? _openCoef : _closeCoef;
 
             _gain = coefficient * _gain + (1 - coefficient) * target;
 

@@ -18,12 +18,12 @@ public static class L
     public static string In(Lng lang, string it) =>
         lang == Lng.It || string.IsNullOrEmpty(it)
             ? it
-            : LinguaTesti.M.TryGetValue(it, out var row) && !string.IsNullOrEmpty(row[(int)lang - 1])
+            : LinguaTesti.Texts.TryGetValue(it, out var row) && !string.IsNullOrEmpty(row[(int)lang - 1])
                 ? row[(int)lang - 1]
                 : it;
 
     /// <summary>Tutte le chiavi italiane con il loro testo nella lingua indicata.</summary>
-    public static Dictionary<string, string> All(Lng lang) => LinguaTesti.M.Keys.ToDictionary(k => k, k => In(lang, k));
+    public static Dictionary<string, string> All(Lng lang) => LinguaTesti.Texts.Keys.ToDictionary(k => k, k => In(lang, k));
 
     /// <summary>Come T, poi formattato con la cultura corrente.</summary>
     public static string T(string it, params object[] args) => string.Format(System.Globalization.CultureInfo.CurrentCulture, T(it), args);

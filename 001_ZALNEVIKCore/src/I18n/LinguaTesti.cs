@@ -7,7 +7,7 @@ namespace ZALNEVIK.Core.I18n;
 /// </summary>
 public static class LinguaTesti
 {
-    public static readonly Dictionary<string, string[]> M = new()
+    public static readonly Dictionary<string, string[]> Texts = new()
     {
         ["1 battuta"] = ["1 bar", "1 Takt", "1 compás", "1 小节", "1 takt", "1 takt", "1 mesure"],
         ["2 battute"] = ["2 bars", "2 Takte", "2 compases", "2 小节", "2 takta", "2 takta", "2 mesures"],

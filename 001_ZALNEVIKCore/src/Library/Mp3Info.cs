@@ -41,10 +41,10 @@ public static class Mp3Info
             if (!TryHeader(head, i, out var h)) continue;
             // One header can match by chance inside compressed audio, so the header a whole
             // frame later must agree too.
-            int frameStart = i + h.FrameLength;
+            int nextFrame = i + h.FrameLength;
             // When the next header lies past the end of the head, the single match is accepted
             // unconfirmed.
-            if (frameStart + 4 <= head.Length && !TryHeader(head, frameStart, out _)) continue;
+            if (nextFrame + 4 <= head.Length && !TryHeader(head, nextFrame, out _)) continue;
 
             // Clamped at zero for a tail tag length or head offset larger than the file.
             long audioLength = Math.Max(0L, fileLength - i - tailTag);

@@ -213,12 +213,12 @@ public sealed class LibraryScanner
 	{
 		var data = File.ReadAllBytes(cand.AudioPath);
 		var midi = MidiFile.Parse(data);
-		var ext = MidiLyrics.Extract(midi);
+		var lyrics = MidiLyrics.Extract(midi);
 		return new SongRecord(
 			cand.AudioPath, null, null,
-			ext.Items.Count > 0 ? SongKind.Kar : SongKind.None,
-			ext.Artist, ext.Title ?? "",
-			midi.DurationMs + 1500,
+			lyrics.Items.Count > 0 ? SongKind.Kar : SongKind.None,
+			lyrics.Artist, lyrics.Title ?? "",
+			midi.DurationMs + MidiSequencer.TailMs,
 			size, mtime, ContentKey(data, default, size));
 	}
 
@@ -303,7 +303,7 @@ public sealed class LibraryScanner
 			var hash = XxHash64.HashToUInt64(head.AsSpan(mp3.AudioStart, len));
 			return $"a{mp3.AudioLength:x}-{hash:x16}";
 		}
-		var keyHash = XxHash64.HashToUInt64(head.AsSpan(0, Math.Min(65536, head.Length)));
+		var keyHash = XxHash64.HashToUInt64(head.AsSpan(0, Math.Min(Id3LyricsParser.HeadAudioBytes, head.Length)));
 		// Example: a 5,000,000-byte file with no MP3 audio info gives "f4c4b40-" followed by 16
 		// hex digits.
 		return $"f{size:x}-{keyHash:x16}";

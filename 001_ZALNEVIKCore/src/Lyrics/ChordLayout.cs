@@ -3,9 +3,8 @@ using ZALNEVIK.Core.Midi;
 namespace ZALNEVIK.Core.Lyrics;
 
 /// <summary>
-/// Pure placement logic for the chord sheet, free of Avalonia and Core.Graphics so it
-/// can be unit-tested and never piggyback on a lyric rebuild (see design.md,
-/// chord-sheet project → Decisions → Placement timing / Crowded lines).
+/// Pure placement logic for the chord sheet, so it can be unit-tested and never
+/// piggyback on a lyric rebuild.
 ///
 /// A chord is "entering at its syllable" once the song is within
 /// <see cref="AnticipationMs"/> of its chord-change tick, so the anticipation tag lands
@@ -18,8 +17,7 @@ public static class ChordLayout
     /// How far ahead of a chord-change tick its tag appears. MIDI chord changes are
     /// played a moment early relative to the vocal by nature of how the track is
     /// produced; warping the track itself would silently re-roll the user's seeds every
-    /// time, exactly the same reasoning <c>MelodyTrack.RepickDroppedRatio</c>'s own
-    /// comment gives.
+    /// time.
     /// </summary>
     public const long AnticipationMs = 150;
 
@@ -27,28 +25,25 @@ public static class ChordLayout
     /// How long a line keeps its chords visible past its last syllable. A tag is drawn
     /// at most once per line, at the syllable nearest its tick - its length grows with
     /// the chord's name - not stretched across every syllable: a long run of notes per
-    /// word is the normal shape of this music (see each melody item's own Count in
-    /// keffect/midi/track/melody.toml) and a stretched version of this would bleed one
-    /// chord's length visually into the next from every certainty.
+    /// word is the normal shape of this music and a stretched version of this would
+    /// bleed one chord's length visually into the next from every certainty.
     /// </summary>
     public const long TailMs = 2500;
 
     /// <summary>
     /// A chord-change tick with less than this much song left before the next one reads
-    /// as a transit note, not a placement (design.md, "Crowded lines": at project
-    /// scratch's 160 BPM / flipper_music's 132 BPM inter-word ticks land 24-480ms apart,
-    /// mostly grace-note transit) - recovering a real chord from that is a separate,
-    /// deliberately-skipped project (no tempo or subdivision signature survives case
-    /// insensitivity's cased spelling: 22 vs 2 "C" spellings, 24 vs 4 "Cm").
+    /// as a transit note, not a placement (at 160 BPM / 132 BPM inter-word ticks land
+    /// 24-480ms apart, mostly grace-note transit) - recovering a real chord from that
+    /// is a separate, deliberately-skipped project (no tempo or subdivision signature
+    /// survives case insensitivity's cased spelling: 22 vs 2 "C" spellings, 24 vs 4 "Cm").
     /// </summary>
     public const long MinLeftoverMs = 250;
 
     /// <summary>
-    /// Where a line's chord window ends: a little past its own last syllable (design.md,
-    /// "talks past the end of its last syllable"), or sooner if the next line's first
-    /// syllable already starts - one line's samples end exactly when the next begins
-    /// (KARAOKE-PLAN.md, "Two lyric lines" precedent), which is not a real overlap to
-    /// tolerate anywhere, least of all here.
+    /// Where a line's chord window ends: a little past its own last syllable, or sooner
+    /// if the next line's first syllable already starts - one line's samples end exactly
+    /// when the next begins, which is not a real overlap to tolerate anywhere, least of
+    /// all here.
     /// </summary>
     public static long WindowEnd(IReadOnlyList<LyricLineData> lines, int index)
     {
@@ -65,9 +60,7 @@ public static class ChordLayout
     /// Place every line's chord markers: an entry tag for each distinct chord that
     /// becomes active inside the line's own display window (the chord already sounding
     /// at the line's first syllable included), at the syllable its tick lands on ahead
-    /// of time - see <see cref="ChordEvent"/> for why a lyric-only song (<c>pick</c>,
-    /// always, and <c>clear</c>, before its stem-separated melody sample has loaded)
-    /// still lands here with <see cref="ChordEvent.StartTick"/> = 0.
+    /// of time.
     /// </summary>
     public static PlacedChord[][] Place(
         IReadOnlyList<LyricLineData> lines,
@@ -91,10 +84,9 @@ public static class ChordLayout
             var windowEnd = WindowEnd(lines, i) - syncOffsetMs;
 
             // The chord already sounding at the line's first syllable - it gets the
-            // tag already painted once that syllable lights up (design.md, "Placement
-            // timing") - unless it's a transit note about to give way to the next one
-            // (MinLeftoverMs), which would only ever read as a second tag landing
-            // unhelpfully close to it a moment later.
+            // tag already painted once that syllable lights up - unless it's a transit
+            // note about to give way to the next one (MinLeftoverMs), which would only
+            // ever read as a second tag landing unhelpfully close to it a moment later.
             var seed = IndexAt(chords, lineStart);
             // Kept when at least MinLeftoverMs of the chord remains after lineStart, or when it is
             // the last chord, since no later chord can follow it. With lineStart 10000 and EndMs
@@ -135,10 +127,9 @@ public static class ChordLayout
     /// some line's window does cover it - this is the normal case all song, intros and
     /// outros included, since every line's window starts where the previous one ends
     /// and always extends past its own last syllable. Everything else is
-    /// <see cref="ChordLayout"/>'s own known residual blind spot (chord-sheet project →
-    /// Decisions → "Instrumental chords", design.md): audio before the first lyric
-    /// line, or in the middle of a lyric with no upcoming line to cross into it (a
-    /// gap of more than a minute, or the song's closing stretch).
+    /// <see cref="ChordLayout"/>'s own known residual blind spot: audio before the
+    /// first lyric line, or in the middle of a lyric with no upcoming line to cross
+    /// into it (a gap of more than a minute, or the song's closing stretch).
     /// </summary>
     public static InstrumentalChords? Instrumental(
         IReadOnlyList<LyricLineData> lines,
@@ -149,10 +140,10 @@ public static class ChordLayout
         var current = IndexAt(chords, songMs);
         if (current < 0) return null;
 
-        // Windows extend *past* their own line's own timing (TailMs - design.md,
-        // "talks past the end of its last syllable"), so comparing songMs against a
-        // line's own start only ever reports a lyric's clearly between two
-        // windows, not the whole stretch the line itself is still holding onto.
+        // Windows extend *past* their own line's own timing (TailMs), so comparing
+        // songMs against a line's own start only ever reports a lyric's clearly
+        // between two windows, not the whole stretch the line itself is still holding
+        // onto.
         var songStart = songMs + syncOffsetMs;
         var active = StageLayout.FindActiveLineIndex(lines, songStart);
         // Null only while songStart is still inside the active line's window. Past that window,
@@ -195,11 +186,10 @@ public static class ChordLayout
 
     /// <summary>
     /// The part of <paramref name="line"/>'s joined <see cref="LyricLineData.Text"/> a
-    /// leading blank-timestamp word (<see cref="SyllableParser"/> tokenises it as its
-    /// own <see cref="SyltLyricItem"/>, KARAOKE-PLAN.md's deferred Reference-comparison
-    /// question's actual finding - not just cosmetic trim, the whole slot is a real
-    /// slot) would otherwise push every later char index off by. Exposed for testing -
-    /// the Avalonia stage's own chord-row layout uses this, never calls it on its own.
+    /// leading blank-timestamp word (tokenised as its own <see cref="SyltLyricItem"/> -
+    /// not just cosmetic trim, the whole slot is a real slot) would otherwise push every
+    /// later char index off by. Exposed for testing - the stage's chord-row layout uses
+    /// this, never calls it on its own.
     /// </summary>
     public static int CharOf(LyricLineData line, int syllable)
     {

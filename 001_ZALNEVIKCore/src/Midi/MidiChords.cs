@@ -45,12 +45,12 @@ public static class MidiChords
         {
             var seg = segments[i];
             double total = energy[i].Sum();
-            var demeaned = total > 0 ? energy[i].Select(v => v / total).ToArray() : energy[i];
+            var shares = total > 0 ? energy[i].Select(v => v / total).ToArray() : energy[i];
             // A segment is weak when its weighted note time averages under half a voice across its
             // length, or fewer than two pitch classes reach 10% of its energy; weak segments
             // favour the silence state.
-            bool weak = total < 0.5 * (seg.End - seg.Start) || demeaned.Count(v => v >= 0.1) < 2;
-            int beats = bass[i].Sum();
+            bool weak = total < 0.5 * (seg.End - seg.Start) || shares.Count(v => v >= 0.1) < 2;
+            int samples = bass[i].Sum();
             double changeCost = i == 0 ? 0 : seg.Downbeat ? ChangeOnDownbeat : seg.HalfBar ? ChangeOnHalfBar : ChangeOffBeat;
 
             int best = 0;
@@ -63,7 +63,7 @@ public static class MidiChords
             {
                 double emission = s == silence
                     ? (weak ? SilenceScore : 0)
-                    : Score(candidates[s], intervals[candidates[s].Quality], demeaned, bass[i], beats, weak);
+                    : Score(candidates[s], intervals[candidates[s].Quality], shares, bass[i], samples, weak);
 
                 double stay = prevScores[s];
                 // Changing chord costs less on downbeats and half-bars, so changes snap to strong
@@ -101,12 +101,12 @@ public static class MidiChords
         return events;
     }
 
-    static double Score(Chord chord, int[] intervals, double[] e, int[] bass, int samples, bool weak)
+    static double Score(Chord chord, int[] intervals, double[] shares, int[] bass, int samples, bool weak)
     {
         double spelled = 0, miss = 0;
         foreach (int o in intervals)
         {
-            double v = e[(chord.Root + o) % 12];
+            double v = shares[(chord.Root + o) % 12];
             spelled += v;
             if (v < PresentThreshold)
                 miss += (PresentThreshold - v) / PresentThreshold *
@@ -176,8 +176,8 @@ public static class MidiChords
                 continue;
             }
             // A note-off with no open note is dropped.
-            if (!open.TryGetValue(key, out var start) || start.Count == 0) continue;
-            var (t, velocity) = start.Pop();
+            if (!open.TryGetValue(key, out var opened) || opened.Count == 0) continue;
+            var (t, velocity) = opened.Pop();
             Emit(t, e.Ms, e.Data1, velocity);
         }
         // Notes still sounding at the end are closed at the file duration.

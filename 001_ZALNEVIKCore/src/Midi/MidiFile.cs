@@ -233,8 +233,7 @@ public sealed class MidiFile
                     // payload.
                     if (bytes.Length > 0 && bytes[^1] == 0xF7)
                     {
-                        var trimTo = bytes.Length - 1;
-                        bytes = bytes[..trimTo];
+                        bytes = bytes[..^1];
                     }
                     raw.Add(new(tick, order++, track, 0xF0, 0, 0, 0, bytes.ToArray()));
                 }

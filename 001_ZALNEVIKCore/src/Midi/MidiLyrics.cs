@@ -29,7 +29,7 @@ public static Result? Extract(MidiFile file, int? codePage = null)
     // Events are grouped by track and meta type, so text and lyric events on one track compete as
     // separate candidates.
     var byTrack = new Dictionary<(int Track, byte Type), List<MidiEvent>>();
-    var revisions = new List<byte[]>();
+    var titleTags = new List<byte[]>();
     byte[]? xfLn = null;
     foreach (var e in file.Events)
     {
@@ -40,7 +40,7 @@ public static Result? Extract(MidiFile file, int? codePage = null)
         {
             // A bare "@" or "@T" with nothing after it is dropped; the first "@T" gives the title
             // and the second gives the artist.
-            if (b.Length > 2 && b[1] == 'T') revisions.Add(b[2..]);
+            if (b.Length > 2 && b[1] == 'T') titleTags.Add(b[2..]);
         }
         else if (StartsWith(b, "XF"u8))
         {
@@ -62,9 +62,9 @@ public static Result? Extract(MidiFile file, int? codePage = null)
 
     // Guessing looks at the chosen lyrics and the "@T" text but not XFln, which is decoded the
     // same way anyway.
-    var decode = Decoder(codePage, lyrics.Select(e => e.Bytes!).Concat(revisions));
-    var title = revisions.Count > 0 ? Clean(decode(revisions[0])) : xfLn == null ? (string?)null : Clean(decode(xfLn));
-    var artist = revisions.Count > 1 ? Clean(decode(revisions[1])) : null;
+    var decode = Decoder(codePage, lyrics.Select(e => e.Bytes!).Concat(titleTags));
+    var title = titleTags.Count > 0 ? Clean(decode(titleTags[0])) : xfLn == null ? (string?)null : Clean(decode(xfLn));
+    var artist = titleTags.Count > 1 ? Clean(decode(titleTags[1])) : null;
 
     var items = new List<SyltLyricItem>(lyrics.Count);
     var nl = "";

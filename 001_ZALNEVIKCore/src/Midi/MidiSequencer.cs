@@ -206,8 +206,8 @@ public sealed class MidiSequencer
                 sink.Send(e.Status, (byte)(played - 1), e.Data2);
                 return;
             case 0xA0:
-                var amt = _sounding[ch, e.Data1];
-                if (amt != 0) sink.Send(e.Status, (byte)(amt - 1), e.Data2);
+                var held = _sounding[ch, e.Data1];
+                if (held != 0) sink.Send(e.Status, (byte)(held - 1), e.Data2);
                 return;
             case 0xB0 when e.Data1 == 7:   // channel volume
                 _fileVolume[ch] = e.Data2;

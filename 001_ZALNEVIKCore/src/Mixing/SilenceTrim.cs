@@ -180,18 +180,18 @@ public sealed class SilenceTrim
             else if ( e.Command == 176 && e.Data1 == 64 )
             {
                 // Controller 64 is the sustain pedal; 64 and above is down.
-                var down_ = e.Data2 >= 64;
+                var pedalDown = e.Data2 >= 64;
                 // Only a release of a pedal that was down moves the end, and never earlier than
                 // the last note event.
-                if ( down[e.Channel] && !down_ ) last = Math.Max( last, e.Ms );
-                down[e.Channel] = down_;
+                if ( down[e.Channel] && !pedalDown ) last = Math.Max( last, e.Ms );
+                down[e.Channel] = pedalDown;
             }
         }
 
-        if ( first < 0 ) return (0, file.DurationMs + 1500); // nothing: leave it where it was
+        if ( first < 0 ) return (0, file.DurationMs + MidiSequencer.TailMs); // nothing: leave it where it was
 
         // Something still sounding, or a pedal still down, at the end: the file's end is the take's end.
         var at = sounding > 0 || down.Contains( true ) ? file.DurationMs : Math.Min( file.DurationMs, (long)Math.Round( last ) );
-        return (first, at + 1500);
+        return (first, at + MidiSequencer.TailMs);
     }
 }

@@ -32,21 +32,21 @@ public static class PdfImagePage
         var offsets = new List<long>();
         string kids = string.Join(" ", Enumerable.Range(0, pages.Count).Select(i => $"{3 + 3 * i} 0 R"));
 
-        void Ascii_(string s) => pdf.Write(Ascii(s));
+        void WriteAscii(string s) => pdf.Write(Ascii(s));
         void Object(string dict, byte[]? stream = null)
         {
             offsets.Add(pdf.Position);
-            Ascii_($"{offsets.Count} 0 obj\n{dict}\n");
+            WriteAscii($"{offsets.Count} 0 obj\n{dict}\n");
             if (stream is not null)
             {
-                Ascii_("stream\n");
+                WriteAscii("stream\n");
                 pdf.Write(stream);
-                Ascii_("\nendstream\n");
+                WriteAscii("\nendstream\n");
             }
-            Ascii_("endobj\n");
+            WriteAscii("endobj\n");
         }
 
-        Ascii_("%PDF-1.4\n");
+        WriteAscii("%PDF-1.4\n");
         pdf.Write([0x25, 0xE2, 0xE3, 0xCF, 0xD3, 0x0A]);
         Object("<< /Type /Catalog /Pages 2 0 R >>");
         Object($"<< /Type /Pages /Kids [{kids}] /Count {pages.Count} >>");
@@ -70,7 +70,7 @@ public static class PdfImagePage
         var table = new StringBuilder($"xref\n0 {offsets.Count + 1}\n0000000000 65535 f \n");
         foreach (var o in offsets) table.Append(CultureInfo.InvariantCulture, $"{o:D10} 00000 n \n");
         table.Append(CultureInfo.InvariantCulture, $"trailer\n<< /Size {offsets.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        Ascii_(table.ToString());
+        WriteAscii(table.ToString());
         pdf.Position = 0;
         pdf.CopyTo(output);
     }

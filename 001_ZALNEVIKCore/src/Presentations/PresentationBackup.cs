@@ -71,8 +71,8 @@ public sealed class PresentationBackup
 
         // A blank name falls back to the translated default, so the created presentation never
         // gets an empty name.
-        string saved = string.IsNullOrWhiteSpace(file.Name) ? I18n.L.T("Presentazione") : file.Name;
-        return (presentations.Create(saved, listId, data), listResult);
+        string presentationName = string.IsNullOrWhiteSpace(file.Name) ? I18n.L.T("Presentazione") : file.Name;
+        return (presentations.Create(presentationName, listId, data), listResult);
     }
 
     private sealed record FileData(string Format, int Version, string Name, PresentationData Presentation, JsonElement? Playlist);

@@ -1,3 +1,5 @@
+using ZALNEVIK.Core.Recording;
+
 namespace ZALNEVIK.Core.Presentations;
 
 /// <summary>
@@ -9,7 +11,7 @@ public static class PresentationExport
     public const int SampleRate = 48000;
 
     /// <summary>Campioni audio che precedono il fotogramma <paramref name="videoFrame"/>, a 30 fotogrammi al secondo.</summary>
-    public static long AudioFramesBefore(int videoFrame) => videoFrame * (long)SampleRate / 30;
+    public static long AudioFramesBefore(int videoFrame) => videoFrame * (long)SampleRate / VideoFrames.Fps;
 
     /// <summary>Durata stimata della resa in millisecondi, conto alla rovescia compreso.</summary>
     public static long EstimateMs(long slidesMs, long musicMs, long stopAfterMs, bool countdown, int countdownSeconds = 5)

@@ -58,7 +58,7 @@ public sealed class PresentationSettings
         DuckPercent = Math.Clamp(DuckPercent, 0, 100);
         // Upper bound is 3,599,000 ms, one second short of an hour, while photo and message times
         // may reach a full hour.
-        StopAfterMs = Math.Clamp(StopAfterMs, 0, 3_599_000);
+        StopAfterMs = Math.Clamp(StopAfterMs, 0, PresentationTiming.MaxStopAfterMs);
         MusicDelayMs = Math.Clamp(MusicDelayMs, 0, MaxMusicDelayMs);
     }
 

@@ -6,7 +6,7 @@ namespace ZALNEVIK.Core.Presentations;
 /// edge along one axis; zoom eases the whole image in or out as it fills
 /// the screen. None is a still on screen.
 ///
-/// The wire numbering is part of the frozen .zalnevik schema.
+/// The wire numbering is frozen.
 /// </summary>
 public enum SlideMotion
 {

@@ -62,7 +62,7 @@ public static class SlideTimeline
                     span += Shrink(data, Enumerable.Range(lo, hi - lo).Reverse()
                         .Where(i => i != origin && !slides[i].Locked
                             && slides[i].Kind == SlideKind.Video),
-                        -span, 1000L);
+                        -span, PresentationTiming.MinSlideMs);
                 }
 
                 // Whatever could not be shared out is reported: overfull on the locked slide being
@@ -164,9 +164,9 @@ public static class SlideTimeline
         s.StartMs = startMs;
         // The anchor is kept only if the song moment maps back to exactly the same start;
         // otherwise the slide stays locked with no anchor and falls back to her stored start.
-        if (music.ToSong(startMs) is var (song, min)
-            && music.ToPresentation(song, min) == startMs)
-        { s.AnchorKey = song; s.AnchorMs = min; }
+        if (music.ToSong(startMs) is var (song, songMs)
+            && music.ToPresentation(song, songMs) == startMs)
+        { s.AnchorKey = song; s.AnchorMs = songMs; }
         else { s.AnchorKey = null; s.AnchorMs = 0; }
     }
 
@@ -230,7 +230,7 @@ public static class SlideTimeline
         var s = data.Slides[index];
         if (s.Kind != SlideKind.Video) return null;
 
-        const long minMs = 1000L;
+        const long minMs = PresentationTiming.MinSlideMs;
         long start = Math.Max(0L, videoStartMs);
         if (s.VideoLengthMs > 0)
             start = Math.Min(start, Math.Max(0L, s.VideoLengthMs - minMs));
@@ -262,12 +262,12 @@ public static class SlideTimeline
         int nextLocked = index + 1;
         while (nextLocked < data.Slides.Count && !data.Slides[nextLocked].Locked) nextLocked++;
         long give = 0;
-        foreach (var i in layout.Issues)
-            if (i.Kind == TimelineIssueKind.Overfull && i.SlideIndex == nextLocked)
-                give = i.FromMs - i.ToMs;   // the span runs past the next locked slide; she gives back the overrun
-            else if (i.Kind == TimelineIssueKind.Underfull && i.SlideIndex == index
+        foreach (var issue in layout.Issues)
+            if (issue.Kind == TimelineIssueKind.Overfull && issue.SlideIndex == nextLocked)
+                give = issue.FromMs - issue.ToMs;   // the span runs past the next locked slide; she gives back the overrun
+            else if (issue.Kind == TimelineIssueKind.Underfull && issue.SlideIndex == index
                 && slide.Kind != SlideKind.Video)
-                give = i.ToMs - i.FromMs;   // she ends the span short of its target, so she takes up the room
+                give = issue.ToMs - issue.FromMs;   // she ends the span short of its target, so she takes up the room
         if (give != 0)
         {
             long wanted = Math.Max(1000L, Ms(data, index) + give);
@@ -299,8 +299,8 @@ public static class SlideTimeline
         // The split point is relative to the slide's laid-out start; both halves must keep at
         // least one second.
         long at = atMs - Settle(data, music).Starts[index];
-        if (at < 1000L
-            || length - at < 1000L) return null;
+        if (at < PresentationTiming.MinSlideMs
+            || length - at < PresentationTiming.MinSlideMs) return null;
 
         var rest = slide.Clone();
         rest.VideoStartMs = slide.VideoStartMs + at;
@@ -326,18 +326,18 @@ public static class SlideTimeline
     public static TimelineLayout? ChangeHere(
         PresentationData data, MusicMap music, int shownIndex, long atMs)
     {
-        // The index named music_ is the slide after the one on screen; the first slide cannot be
+        // The index named next is the slide after the one on screen; the first slide cannot be
         // given a start this way.
-        int music_ = shownIndex + 1;
-        if (music_ < 1 || music_ >= data.Slides.Count) return null;
+        int next = shownIndex + 1;
+        if (next < 1 || next >= data.Slides.Count) return null;
 
         // what she has said about when she appears is discarded: the whole point is that
         // she appears when the music is here
-        data.Slides[music_].Locked = false;
+        data.Slides[next].Locked = false;
         // Unlocking first lets SetStart act on a slide that was locked, since it refuses locked
         // slides.
-        SetStart(data, music, music_, atMs);
-        return Lock(data, music, music_);
+        SetStart(data, music, next, atMs);
+        return Lock(data, music, next);
     }
 
     // --- fill the gaps -----------------------------------------------------------
@@ -369,7 +369,7 @@ public static class SlideTimeline
                 long holds = SumMs(data, lo, hi) - photos.Sum(i => Ms(data, i));
                 // Example: 61000 free over 4 photos gives 15250, rounded down to 15200; never
                 // under 2000 even if the run then overflows.
-                long each = Math.Max(2000L, (end - starts[lo] - holds) / photos.Count / 100 * 100);
+                long each = Math.Max(PresentationTiming.MinFitPhotoMs, (end - starts[lo] - holds) / photos.Count / 100 * 100);
                 foreach (int i in photos) slides[i].DurationMs = each;
                 changed += photos.Count;
             }
@@ -408,15 +408,15 @@ public static class SlideTimeline
             // A slide already at or under the minimum gives nothing and is skipped.
             long take = Math.Min(ms - minMs, needMs - got);
             if (take <= 0) continue;
-            var h = data.Slides[idx];
-            if (h.Kind == SlideKind.Video)
+            var slide = data.Slides[idx];
+            if (slide.Kind == SlideKind.Video)
             {
                 // Only the first cut records the full length, so the warning shows how long the
                 // video was before any shrinking.
-                if (h.ShortenedFromMs == 0) h.ShortenedFromMs = ms;
-                h.VideoEndMs = h.VideoStartMs + ms - take;
+                if (slide.ShortenedFromMs == 0) slide.ShortenedFromMs = ms;
+                slide.VideoEndMs = slide.VideoStartMs + ms - take;
             }
-            else h.DurationMs = ms - take;
+            else slide.DurationMs = ms - take;
             got += take;
         }
         return got;

@@ -14,17 +14,17 @@ public static class TimelineEdit
             long end = start + layout.Durations[i];
             // Ends are exclusive, so a point on a boundary belongs to the later slide.
             if (ms < start || ms >= end) continue;
-            bool own = ms - start <= toleranceMs;
+            bool nearStart = ms - start <= toleranceMs;
             // Near both edges of a short slide, whichever edge is closer wins.
-            if (end - ms <= toleranceMs && (!own || end - ms < ms - start))
+            if (end - ms <= toleranceMs && (!nearStart || end - ms < ms - start))
                 return (i, TimelineGrip.End);
             // The first non-video slide has no start grip, since her start is the presentation's
             // start.
-            if (own && !slides[i].Locked && (slides[i].Kind == SlideKind.Video || i > 0))
+            if (nearStart && !slides[i].Locked && (slides[i].Kind == SlideKind.Video || i > 0))
                 return (i, TimelineGrip.Start);
             // A locked slide's start cannot move, so a grab near it drags the previous slide's end
             // instead.
-            if (own && i > 0) return (i - 1, TimelineGrip.End);
+            if (nearStart && i > 0) return (i - 1, TimelineGrip.End);
             return (i, slides[i].Locked ? TimelineGrip.None : TimelineGrip.Body);
         }
         // Past the last slide, a point within tolerance of the end still grabs her end.

@@ -29,7 +29,7 @@ public static class TimelineLyrics
             var (own, offset) = lyrics[i];
             // Lyric times are shifted back by the sync offset before mapping into presentation
             // time.
-            long At(int lo) => music.ToPresentation(i, own[lo].StartTime - offset);
+            long At(int line) => music.ToPresentation(i, own[line].StartTime - offset);
             var start = music.StartOf(i);
             var end = music.EndOf(i);
             for (int j = 0; j < own.Count; j++)

@@ -410,12 +410,12 @@ public sealed partial class QuizGame
             if (player.OutAt is not null) return "out";
             if (player.Answers.ContainsKey(_index)) return "already_answered";
 
-            var question_ = _questions[_index];
-            if (option < 0 || option >= question_.Options.Count) return "bad_option";
+            var asked = _questions[_index];
+            if (option < 0 || option >= asked.Options.Count) return "bad_option";
 
             // What the client reports — or, out of tolerance, what the server saw with network margin.
             var ms = Math.Clamp(Math.Clamp(clientMs, elapsed - MaxLatencyMs, elapsed), 0, QuestionMs);
-            var right = option == question_.Correct;
+            var right = option == asked.Correct;
             var reply = new Reply(option, ms, right ? Points(ms, QuestionMs) : 0, right);
 
             if (!locked)
@@ -529,7 +529,7 @@ public sealed partial class QuizGame
 
     public string? Export()
     {
-        SavedPlayer Save(Player w) => new(w.Id, w.Device, w.Name, w.Points, w.Lives, w.OutAt, w.TotalMs, w.Answers, w.Pending);
+        SavedPlayer Save(Player player) => new(player.Id, player.Device, player.Name, player.Points, player.Lives, player.OutAt, player.TotalMs, player.Answers, player.Pending);
         using (_lock.EnterScope())
         {
             if (_phase == QuizPhase.Off) return null;

@@ -47,9 +47,8 @@ public sealed class StreamAligner
         // Scarto misurato sull'ultimo frame ricevuto, al netto della latenza
         var measured = Received - 1 - _latency - busFrameNow * _nominal;
         // il primo pacco dà direttamente la misura
-        double first = measured;
         // Later packets move the estimate by 1% of the gap, smoothing arrival jitter.
-        if (!_anchored) { _offset = first; _anchored = true; }
+        if (!_anchored) { _offset = measured; _anchored = true; }
         else _offset += (measured - _offset) * Alpha;
     }
 

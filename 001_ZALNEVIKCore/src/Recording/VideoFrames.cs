@@ -84,7 +84,7 @@ public static class VideoFrames
             {
                 // Green and alpha sit in the upper half of each 16-bit lane and red and blue in
                 // the lower, so two channels interpolate in one multiply.
-                uint over = Lerp(Lerp(top2[x0[x]], top2[x1[x]], w[x]), Lerp(bot[x0[x]], bot[x1[x]], w[x]), (uint)wy);
+                uint over = Lerp(Lerp(top2[x0[x]], top2[x1[x]], w[x]), Lerp(bot[x0[x]], bot[x1[x]], w[x]), wy);
                 line[x] = alpha == 256 ? over : Lerp(0, over, alpha);
             }
         });

@@ -235,7 +235,7 @@ public sealed partial class AppSettings {
     public List<string> OutputScreens { get; set; } = [];
 
     /// <summary>How many singers after the current one show on the idle screen's Next card.</summary>
-    public int IdleNextSingers { get; set; } = 3;
+    public int IdleNextSingers { get; set; } = IdleScreen.DefaultNextSingers;
 
     /// <summary>The app's name, shown on the idle screen and page title.</summary>
     public string ScreenName { get; set; } = "Ixletia Karaoke Player";

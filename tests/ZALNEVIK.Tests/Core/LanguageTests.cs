@@ -25,7 +25,7 @@ public sealed class LanguageTests
     public void Every_row_holds_seven_texts_with_the_placeholders_of_its_key()
     {
         static string Holes(string s) => string.Join(" ", Regex.Matches(s, @"\{\d+[^}]*\}").Select(m => m.Value).Order());
-        Assert.All(LinguaTesti.M, row =>
+        Assert.All(LinguaTesti.Texts, row =>
         {
             Assert.Equal(7, row.Value.Length);
             Assert.All(row.Value, text => Assert.False(string.IsNullOrWhiteSpace(text), row.Key));
