@@ -118,14 +118,12 @@ public sealed class VoiceFxSettings
         Chorus.Depth = Clamp(Chorus.Depth, 0, 100);
         Chorus.Feedback = Clamp(Chorus.Feedback, 0, 90);
         Chorus.Level = Clamp(Chorus.Level, 0, 100);
-        // The upper bound matches EchoSettings.MaxTimeMs, so change both together.
         Echo.TimeMs = Clamp(Echo.TimeMs, 40, EchoSettings.MaxTimeMs);
         Echo.Feedback = Clamp(Echo.Feedback, 0, 90);
         Echo.HighCutHz = Clamp(Echo.HighCutHz, 1000, 12000);
         Echo.Level = Clamp(Echo.Level, 0, 100);
         Reverb.Size = Clamp(Reverb.Size, 0, 100);
         Reverb.Damping = Clamp(Reverb.Damping, 0, 100);
-        // The upper bound matches ReverbSettings.MaxPreDelayMs, so change both together.
         Reverb.PreDelayMs = Clamp(Reverb.PreDelayMs, 0, ReverbSettings.MaxPreDelayMs);
         Reverb.Width = Clamp(Reverb.Width, 0, 100);
         Reverb.LowCutHz = Clamp(Reverb.LowCutHz, 20, 1000);
