@@ -316,10 +316,11 @@ public sealed class VideoRecorder : IDisposable
                             Interlocked.Increment(ref _skipped);
                         }
                     // Frame buffers are assumed rented from ArrayPool; each is returned once after
-                    // its last reuse as filler.
+                    // its last reuse as filler. last takes the new buffer before the write, so a
+                    // write that fails leaves finally to return that one, not the returned one.
                     if (last != null) ArrayPool<byte>.Shared.Return(last);
-                    WriteFrame(files, frame.Pixels, frame.Index);
                     (last, lastIndex) = (frame.Pixels, frame.Index);
+                    WriteFrame(files, frame.Pixels, frame.Index);
                 }
 
                 // The stop flag is read before draining, so blocks and frames queued before Stop
